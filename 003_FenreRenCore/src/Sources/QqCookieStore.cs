@@ -144,6 +144,7 @@ namespace FenreRen.Core.Sources
             Success = 2,
             Expired = 3,
             Failed = 4,
+            Error = 5,
         }
 
         public QqLoginState State = QqLoginState.Unknown;
