@@ -16,7 +16,7 @@ namespace FenreRen.Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("HOME", Home);
         }
