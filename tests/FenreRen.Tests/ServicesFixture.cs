@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Runtime.CompilerServices;
 using FenreRen.Stubs.Services;
 using Xunit;
 
@@ -22,17 +20,6 @@ namespace FenreRen.Tests
         }
 
         public void Dispose() { Host.Stop(); }
-
-        // The cookie and library files (ApplicationData) of the whole test run go to a temporary
-        // folder, never to this machine's user.
-        [ModuleInitializer]
-        internal static void IsolateAppData()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "fenreren-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
-        }
     }
 
     [CollectionDefinition(Name)]
