@@ -26,7 +26,6 @@ namespace FenreRen.UI
         /// </summary>
         private static readonly Dictionary<string, bool> _edgeDown = new Dictionary<string, bool>(8);
         private static bool _prevClick;
-        private static bool _stylesEnsured;
 
         // UiPage: 0 首页 1 列表页 2 正播页
         internal static int _uiPage = 0;
@@ -44,15 +43,15 @@ namespace FenreRen.UI
 
         /// <summary>
         /// Harmony prefix: returning true lets the classic panel draw, returning false skips it.
-        /// Any exception sets _faulted, which is never cleared, so the classic panel is used for
-        /// the rest of the run.
+        /// Any exception sets _faulted, which is never cleared, and puts 001's UiPage back to -1,
+        /// so the classic panel draws for the rest of the run.
         /// </summary>
         internal static bool Prefix()
         {
             if (!Enabled || _faulted) return true;
             if (!R.Ready) return true;
             try { Render(); return false; }
-            catch (Exception e) { _faulted = true; Plugin.Log.LogError("[UI] 新界面绘制异常，本次运行退回经典界面：" + e); return true; }
+            catch (Exception e) { _faulted = true; R.S("UiPage", -1); Plugin.Log.LogError("[UI] 新界面绘制异常，本次运行退回经典界面：" + e); return true; }
         }
 
         private static void Render()
@@ -71,8 +70,9 @@ namespace FenreRen.UI
             LibrarySync.Tick();
             LibraryPage.Tick();
 
-            // EnsureStyles is called only once per run, on the first open frame.
-            if (!_stylesEnsured) { _stylesEnsured = true; R.Call("EnsureStyles"); }
+            // 001's CycleTheme (the theme pill also hits its _rTheme) destroys its style textures, and
+            // only EnsureStyles rebuilds them; it returns at once while they are built.
+            R.Call("EnsureStyles");
             // Push page to the manager so its Tick (media-key detection) knows the current view.
             if (_sentPage != _uiPage) { _sentPage = _uiPage; R.Call("SetUiPage", _uiPage); }
             bool pickerOpen = R.G<bool>("StylePickerOpen", false);

@@ -26,7 +26,7 @@ namespace FenreRen.UI {
             Card(new Rect(x, cy, cw, ch), "ne", "网易云音乐", R.NeteaseLogin() ? "已登录" : "未登录（会员曲会 -110）",
                 new Color(0.91f, 0.28f, 0.28f), () => Enter(Platform.Netease));
             Card(new Rect(x + cw + gap, cy, cw, ch), "qq", "QQ 音乐", R.QqLogin() ? "已登录" : "未登录（付费曲取不到）",
-                new Color(0.19f, 0.76f, 0.49f), () => Enter(Platform.Qq));
+                new Color(0.19f, 0.76f, 0.49f), () => Enter(Platform.QQ));
             // Read here for the card text and accent colour. Card reads it again for its corner
             // badge.
             bool localOn = R.G<bool>("LocalMode", false);

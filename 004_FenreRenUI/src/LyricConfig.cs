@@ -91,12 +91,12 @@ namespace FenreRen.UI
             {
                 var lc = HarmonyLib.AccessTools.TypeByName("FenreRen.LyricColors");
                 if (lc == null) return "自定义";
-                var f = lc.GetField("Presets", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                var f = lc.GetField("Presets", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                 var arr = f != null ? f.GetValue(null) as System.Array : null;
                 // An index past the end of the array also falls back to 自定义.
                 if (arr == null || i >= arr.Length) return "自定义";
                 var item = arr.GetValue(i);
-                var nf = item.GetType().GetField("Name");
+                var nf = item.GetType().GetField("Name", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 return nf != null ? ((nf.GetValue(item) as string) ?? "自定义") : "自定义";
             }
             catch { return "自定义"; }

@@ -233,7 +233,7 @@ namespace FenreRen.UI
             System.Reflection.MethodInfo mi;
             if (!Methods.TryGetValue("FeeTag", out mi))
             {
-                try { mi = PanelType.GetMethod("FeeTag", System.Reflection.BindingFlags.Instance
+                try { mi = PanelType.GetMethod("FeeTag", System.Reflection.BindingFlags.Static
                     | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic); }
                 catch { mi = null; }
                 Methods["FeeTag"] = mi;
@@ -265,7 +265,7 @@ namespace FenreRen.UI
             System.Reflection.MethodInfo mi;
             if (!Methods.TryGetValue("BrandColor", out mi))
             {
-                try { mi = PanelType.GetMethod("BrandColor", System.Reflection.BindingFlags.Instance
+                try { mi = PanelType.GetMethod("BrandColor", System.Reflection.BindingFlags.Static
                     | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic); }
                 catch { mi = null; }
                 Methods["BrandColor"] = mi;
