@@ -69,7 +69,7 @@ namespace FenreRen
             }
             FillLines(_lines, _lrcRaw);
             FillLines(_trans, translated);
-            if (_world != null) _world.SetLyrics(song != null ? song.Key : "", _lines);
+            if (_world != null) _world.SetLyrics(song != null ? song.Key : "", _lines, _trans);
             // Bridge failures are swallowed so local display and the log line still happen.
             try
             {
@@ -158,7 +158,7 @@ namespace FenreRen
             if (_extKey.Length > 0)     // 刚从端口回收：清掉缓存，换回本机歌词
             {
                 _extKey = ""; _extLines.Clear();
-                _world.SetLyrics(_song != null ? _song.Key : "", _lines);
+                _world.SetLyrics(_song != null ? _song.Key : "", _lines, _trans);
             }
             if (_player == null) return;
             // A song change clears the lyrics, and nothing shows until SetLyrics supplies the new

@@ -776,7 +776,7 @@ namespace FenreRen
         {
             // Any source text containing "qq", in any case, maps to QQ Music. Everything else,
             // including empty or null, maps to Netease.
-            if (!string.IsNullOrEmpty(source) && source.IndexOf("qq", StringComparison.OrdinalIgnoreCase) >= 0) return Platform.QqMusic;
+            if (!string.IsNullOrEmpty(source) && source.IndexOf("qq", StringComparison.OrdinalIgnoreCase) >= 0) return Platform.QQ;
             return Platform.Netease;
         }
 
@@ -906,16 +906,15 @@ namespace FenreRen
             TickLocalBroadcast();  // 面板关着也要发
             PollRemoteResolve();
             TickRemoteCatchUp();
+            PollTask();            // 面板关着也要收：自动切歌取到的下一首要立刻播
 
-            // Layout, input and task polling run only while the panel is open. A finished request
-            // is applied the next time the panel is open.
+            // Layout and input run only while the panel is open.
             if (!_open) return;
 
             ComputeLayout();
             UpdateMouse();
             HandleMouse();
             HandleKeyboard();
-            PollTask();
         }
 
         void LateUpdate()
@@ -1179,13 +1178,13 @@ namespace FenreRen
         {
             get
             {
-                return _platform == Platform.QqMusic ? Client.QQ.HasLogin : Client.Netease.HasLogin;
+                return _platform == Platform.QQ ? Client.QQ.HasLogin : Client.Netease.HasLogin;
             }
         }
 
         void LogoutCurrent()
         {
-            if (_platform == Platform.QqMusic)
+            if (_platform == Platform.QQ)
             {
                 Client.QQ.Logout();
                 Log.LogInfo(Tag + " 已退出 QQ 音乐登录");
@@ -1204,7 +1203,7 @@ namespace FenreRen
         {
             _loginOpen = true;
             _loginState = 1;
-            _isQqLogin = _platform == Platform.QqMusic;
+            _isQqLogin = _platform == Platform.QQ;
             _loginMsg = _isQqLogin ? "正在向 QQ 音乐要二维码…" : "正在向网易云要二维码…";
             _qrText = "";
             _qrKey = "";
@@ -1560,10 +1559,11 @@ namespace FenreRen
                 Color32[] px = new Color32[img.Width * img.Height];
                 for (int i = 0; i < px.Length; i++)
                 {
-                    // The decoder output is read as 4 bytes per pixel, RGBA. Pixels must hold at
-                    // least Width × Height × 4 bytes, or the catch returns null.
-                    int o = i * 4;
-                    px[i] = new Color32(img.Pixels[o], img.Pixels[o + 1], img.Pixels[o + 2], img.Pixels[o + 3]);
+                    // The decoder output is read as 4 bytes per pixel, BGRA, top row first; Unity's
+                    // row 0 is the bottom, so rows are flipped. Pixels must hold at least
+                    // Width × Height × 4 bytes, or the catch returns null.
+                    int o = ((img.Height - 1 - i / img.Width) * img.Width + i % img.Width) * 4;
+                    px[i] = new Color32(img.Pixels[o + 2], img.Pixels[o + 1], img.Pixels[o], img.Pixels[o + 3]);
                 }
                 tex.SetPixels32(px);
                 tex.Apply(false, false);
@@ -1719,7 +1719,7 @@ namespace FenreRen
                 return;
             }
 
-            if (!_clicked) return;
+            if (!_clicked && _pendingScroll == 0) return;   // 滚轮不需要点击：Ctrl+滚轮缩放、列表滚轮翻页在下面
 
             if (Hit(_rClose)) { Toggle(); return; }
             if (Hit(_rCollapse))
@@ -1768,7 +1768,7 @@ namespace FenreRen
                 TurnPage(dir);
                 return;
             }
-            if (_player == null) return;
+            if (_player == null || !_clicked) return;
             if (StylePickerOpen) return;
 
             if (_rSearch.Contains(_lm)) { StartTyping(); return; }
@@ -1779,7 +1779,7 @@ namespace FenreRen
             if (Hit(_rLyricSize)) { CycleLyricSize(); return; }
             if (Hit(_rLyricDist)) { CycleLyricDistance(); return; }
             if (Hit(_rLyricEdge)) { CycleLyricEdge(); return; }
-            if (Hit(_rLyricColor)) { StylePickerOpen = !StylePickerOpen; return; }
+            if (Hit(_rLyricColor)) { if (UiPage < 0) CycleLyricColor(); else StylePickerOpen = !StylePickerOpen; return; }
             if (Hit(_rLyricBright)) { CycleLyricBright(); return; }
             if (Hit(_rLyricFont)) { CycleLyricFont(); return; }
             if (Hit(_rLyricDepth)) { CycleLyricDepth(); return; }
@@ -2239,7 +2239,7 @@ namespace FenreRen
             if (r.Code == -110)
             {
                 // A -110 is explained by whether the song's own platform is logged in.
-                bool logged = song != null && song.Platform == Platform.QqMusic ? HasQqLogin() : HasNeteaseLogin();
+                bool logged = song != null && song.Platform == Platform.QQ ? HasQqLogin() : HasNeteaseLogin();
                 if (!logged) return "-110 无权限：还没登录（扫码登录有权限的账号再试）";
                 return "-110 无权限：已登录，但这首是会员曲/付费曲/无版权（当前账号没有这首歌的权限）";
             }
@@ -3630,7 +3630,7 @@ namespace FenreRen
             // The no-rights tag wins over the fee tags. Fee 1 shows the member or VIP tag
             // depending on platform, and Fee 4 the paid tag.
             if (s.PrivilegeSt < 0) return " <color=#4B5163>无版权</color>";
-            if (s.Fee == 1) return s.Platform == Platform.QqMusic ? " <color=#31C27C>会员</color>" : " <color=#EC4141>VIP</color>";
+            if (s.Fee == 1) return s.Platform == Platform.QQ ? " <color=#31C27C>会员</color>" : " <color=#EC4141>VIP</color>";
             if (s.Fee == 4) return " <color=#F9C26A>付费</color>";
             return "";
         }

@@ -600,7 +600,7 @@ namespace FenreRen
         {
             // Null or any unknown name maps to NetEase, so older or garbled platform names still
             // produce a song.
-            return string.Equals(p, "QQ", StringComparison.OrdinalIgnoreCase) ? Platform.QQ : Platform.NetEase;
+            return string.Equals(p, "QQ", StringComparison.OrdinalIgnoreCase) ? Platform.QQ : Platform.Netease;
         }
     }
 }

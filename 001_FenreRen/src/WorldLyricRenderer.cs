@@ -52,6 +52,7 @@ namespace FenreRen
         private static bool _wallMaskTried;
 
         private List<LrcLine> _lines = new List<LrcLine>();
+        private List<LrcLine> _trans = new List<LrcLine>();
         private string _songKey = "";
 
         internal string RenderStatus
@@ -66,10 +67,11 @@ namespace FenreRen
         /// <summary>
         /// A null list counts as empty, so the next Tick hides everything.
         /// </summary>
-        internal void SetLyrics(string songKey, List<LrcLine> lines)
+        internal void SetLyrics(string songKey, List<LrcLine> lines, List<LrcLine> trans = null)
         {
             _songKey = songKey ?? "";
             _lines = lines ?? new List<LrcLine>();
+            _trans = trans ?? new List<LrcLine>();
             _renderIndex = -1;
             ClearEntries();
         }
@@ -298,6 +300,15 @@ namespace FenreRen
             UnityEngine.Object.Destroy(asset);
         }
 
+        // 翻译：时间戳与原文这句相同（差不到 0.3s）的那行；[歌词] Translation 关掉时为空
+        private string TransFor(LrcLine line)
+        {
+            if (Plugin.LyricTranslation == null || !Plugin.LyricTranslation.Value) return "";
+            foreach (LrcLine t in _trans)
+                if (Math.Abs((t.Time - line.Time).TotalMilliseconds) < 300) return t.Text ?? "";
+            return "";
+        }
+
         private Entry Spawn(LrcLine line, double endMs, Camera camera)
         {
             if (_root == null || _font == null) return null;
@@ -314,7 +325,7 @@ namespace FenreRen
             };
             e.Root.transform.SetParent(_root.transform, false);
             e.Main = MakeText(e.Root, "Original", text, 36f);
-            e.Translation = MakeText(e.Root, "Translation", "", 36f * 0.72f);
+            e.Translation = MakeText(e.Root, "Translation", TransFor(line), 36f * 0.72f);
             e.Mat = e.Main.fontSharedMaterial;
             e.TransMat = e.Translation.fontSharedMaterial;
             if (e.Mat != null && e.Mat.HasProperty("_GlowColor"))
@@ -464,12 +475,12 @@ namespace FenreRen
             float y = Mathf.Clamp(LyricY, 0.1f, 0.9f);
             int pinned = LyricSide;
             float side;
-            // Side 0 alternates per line. Side 1 pins -1, which takes x = 1 − edge. Side 2 pins
-            // +1, which takes x = edge. With edge 0.25 that gives 0.75 then 0.67, or 0.25 then
-            // 0.33.
+            // Side 0 alternates per line. Side 1 (left) pins +1, which takes x = edge. Side 2
+            // (right) pins -1, which takes x = 1 − edge. With edge 0.25 that gives 0.25 then
+            // 0.33, or 0.75 then 0.67.
             if (pinned == 0) side = serial % 2 == 0 ? -1f : 1f;
-            else if (pinned == 1) side = -1f;
-            else side = 1f;
+            else if (pinned == 1) side = 1f;
+            else side = -1f;
             float xa = 1f - edge;
             float xb = edge;
             float[] xs = side < 0f ? new[] { xa, xa - 0.08f } : new[] { xb, xb + 0.08f };
@@ -1076,7 +1087,7 @@ namespace FenreRen
         }
         private static float Distance => Plugin.LyricDistance != null ? Plugin.LyricDistance.Value : 14f;
         private static float LyricEdge => Plugin.LyricEdge != null ? Plugin.LyricEdge.Value : 0.25f;
-        private static int FxMode { get { return 0; } }
+        private static int FxMode { get { try { return Plugin.LyricFxMode != null ? Plugin.LyricFxMode.Value : 0; } catch { return 0; } } }
         private static int LyricLayout { get { try { return Plugin.LyricLayout != null ? Plugin.LyricLayout.Value : 0; } catch { return 0; } } }
         private static float LyricY => Plugin.LyricY != null ? Plugin.LyricY.Value : 0.5f;
         private static int LyricSide => Plugin.LyricSide != null ? Plugin.LyricSide.Value : 0;
