@@ -17,14 +17,14 @@ namespace FenreRen.NowPlaying {
         /// Lowercase substring match on the AppUserModelId. PlatformOf must recognise the same
         /// substrings, or a music session gets the "other" platform tag.
         /// </summary>
-        private static bool IsMusicApp(string app) {
+        internal static bool IsMusicApp(string app) {
             if (string.IsNullOrEmpty(app)) return false;
             string a = app.ToLowerInvariant();
             return a.Contains("cloudmusic") || a.Contains("netease")
                 || a.Contains("qqmusic") || a.Contains("kugou") || a.Contains("kgmusic");
         }
 
-        private static string PlatformOf(string app) {
+        internal static string PlatformOf(string app) {
             if (string.IsNullOrEmpty(app)) return "other";
             string a = app.ToLowerInvariant();
             if (a.Contains("cloudmusic") || a.Contains("netease")) return "netease";
