@@ -90,11 +90,11 @@ sealed class QqService
     };
 
     // ---- musicu.fcg: every top-level key but "comm" is one module call ----
-    public async Task<IResult> Musicu(HttpContext ctx)
+    public async Task<IResult> Musicu(HttpRequest req, HttpResponse resp)
     {
-        var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject ?? new JsonObject();
-        long uin = Uin(ctx.Request, body["comm"]?["authst"]?.ToString());
-        var resp = new JsonObject { ["code"] = 0, ["ts"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+        var body = await JsonNode.ParseAsync(req.Body) as JsonObject ?? new JsonObject();
+        long uin = Uin(req, body["comm"]?["authst"]?.ToString());
+        var res = new JsonObject { ["code"] = 0, ["ts"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
         foreach (var (name, call) in body.ToList())
         {
             if (name == "comm") continue;
@@ -102,14 +102,14 @@ sealed class QqService
             JsonNode data = (call?["module"] + "." + call?["method"]) switch
             {
                 "music.search.SearchCgiService.DoSearchForQQMusicDesktop" => Search(p),
-                "vkey.GetVkeyServer.CgiGetVkey" => Vkey(ctx.Request, p, uin),
-                "QQConnectLogin.LoginServer.QQLogin" => QqLogin(ctx.Response, p),
+                "vkey.GetVkeyServer.CgiGetVkey" => Vkey(req, p, uin),
+                "QQConnectLogin.LoginServer.QQLogin" => QqLogin(resp, p),
                 "music.login.LoginServer.CreateQRCode" => Broker.CreateQr(),
                 _ => null,
             };
-            resp[name] = data == null ? new JsonObject { ["code"] = 1000 } : new JsonObject { ["code"] = 0, ["data"] = data };
+            res[name] = data == null ? new JsonObject { ["code"] = 1000 } : new JsonObject { ["code"] = 0, ["data"] = data };
         }
-        return Json(resp);
+        return Json(res);
     }
 
     JsonNode Search(JsonObject p)

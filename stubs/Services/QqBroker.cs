@@ -99,7 +99,8 @@ sealed class QqBroker
                             int pos = 1; Varint(p, ref pos);
                             byte hi = p[pos], lo = p[pos + 1];
                             pos += 2;
-                            pos += Varint(p, ref pos);
+                            int plen = Varint(p, ref pos);
+                            pos += plen;
                             string topic = Encoding.UTF8.GetString(p, pos + 2, (p[pos] << 8) | p[pos + 1]);
                             bool known = topic.StartsWith(TopicPrefix) && _qrs.ContainsKey(topic.Substring(TopicPrefix.Length));
                             if (known) _subs[conn] = topic;

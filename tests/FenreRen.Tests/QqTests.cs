@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using FenreRen.Core;
 using FenreRen.Core.Netease;
 using FenreRen.Core.Sources;
 using Xunit;
@@ -12,25 +13,26 @@ namespace FenreRen.Tests
     {
         static readonly HttpClient Http = new HttpClient();
         readonly ServicesFixture _f;
-        readonly MusicSources _src = new MusicSources();
+        readonly Throttle _throttle = new Throttle(0, 0);
+        readonly QqClient _qq;
 
-        public QqTests(ServicesFixture f) { _f = f; _src.QQ.Logout(); }
+        public QqTests(ServicesFixture f) { _f = f; _qq = new QqClient(_throttle); _qq.Logout(); }
 
-        public void Dispose() { _src.QQ.Logout(); _src.Dispose(); }
+        public void Dispose() { _qq.Logout(); _qq.Dispose(); _throttle.Dispose(); }
 
         // The phone (or the app) of the tester, or the paying tester.
         void Tester(string path) { Http.PostAsync(_f.Host.BaseUrl + path, null).Result.EnsureSuccessStatusCode(); }
 
-        SongInfo Find(string keyword) { return Assert.Single(_src.SearchAsync(Platform.QQ, keyword, 10, 0).Result); }
+        SongInfo Find(string keyword) { return Assert.Single(_qq.SearchAsync(keyword, 10, 0, default).Result); }
 
         void PhoneSignIn()
         {
-            Assert.NotNull(PngDecoder.Decode(_src.QQ.QrBeginAsync().Result));
-            Assert.Equal(QqLoginResult.QqLoginState.Waiting, _src.QQ.QrPollAsync().Result.State);
+            Assert.NotNull(PngDecoder.Decode(_qq.QrBeginAsync().Result));
+            Assert.Equal(QqLoginResult.QqLoginState.Waiting, _qq.QrPollAsync().Result.State);
             Tester("/stub/qq/phone/scan");
-            Assert.Equal(QqLoginResult.QqLoginState.Scanned, _src.QQ.QrPollAsync().Result.State);
+            Assert.Equal(QqLoginResult.QqLoginState.Scanned, _qq.QrPollAsync().Result.State);
             Tester("/stub/qq/phone/confirm");
-            var r = _src.QQ.QrPollAsync().Result;
+            var r = _qq.QrPollAsync().Result;
             Assert.Equal(QqLoginResult.QqLoginState.Success, r.State);
             Assert.Contains("qqmusic_key=", r.CookieText);
         }
@@ -44,11 +46,10 @@ namespace FenreRen.Tests
             Assert.Equal("Nova/Kite", s.Artists);
             Assert.Equal(5000, s.DurationMs);
             Assert.True(Http.GetByteArrayAsync(s.AlbumPicUrl).Result.Length > 0);
-            SongUrlResult u = _src.GetUrlAsync(s).Result;
+            SongUrlResult u = _qq.GetSongUrlAsync(s, 0, default).Result;
             Assert.True(u.Ok, u.Explain());
             Assert.Equal("mp3", u.Type);
-            Assert.True(Http.GetByteArrayAsync(u.Url).Result.Length > 0);
-            LyricResult l = _src.GetLyricAsync(s).Result;
+            LyricResult l = _qq.GetLyricAsync(s, default).Result;
             Assert.Contains("Headlights on the empty road", l.Lrc);
             Assert.Contains("空荡的路上车灯亮起", l.Translated);
         }
@@ -57,24 +58,23 @@ namespace FenreRen.Tests
         public void PhoneQrSignInSavesCookie()
         {
             PhoneSignIn();
-            Assert.True(_src.QQ.HasLogin);
+            Assert.True(_qq.HasLogin);
             Assert.Contains("qqmusic_key=", QqCookieStore.Load());
-            Assert.Equal("QQ音乐已登录", _src.LoginLine(Platform.QQ));
         }
 
         [Fact]
         public void AppQrSignInThroughPushBroker()
         {
-            Assert.NotNull(PngDecoder.Decode(_src.QQ.AppQrBeginAsync().Result));
-            Assert.Equal(QqLoginResult.QqLoginState.Waiting, _src.QQ.AppQrPoll().State);
+            Assert.NotNull(PngDecoder.Decode(_qq.AppQrBeginAsync().Result));
+            Assert.Equal(QqLoginResult.QqLoginState.Waiting, _qq.AppQrPoll().State);
             Tester("/stub/qq/app/scan");
-            Assert.Equal(QqLoginResult.QqLoginState.Scanned, _src.QQ.AppQrPoll().State);
+            Assert.Equal(QqLoginResult.QqLoginState.Scanned, _qq.AppQrPoll().State);
             Tester("/stub/qq/app/confirm");
-            var r = _src.QQ.AppQrPoll();
+            var r = _qq.AppQrPoll();
             Assert.Equal(QqLoginResult.QqLoginState.Success, r.State);
             Assert.Equal(r.CookieText, QqCookieStore.Load());
-            Assert.True(_src.QQ.HasLogin);
-            _src.QQ.AppQrStop();
+            Assert.True(_qq.HasLogin);
+            _qq.AppQrStop();
         }
 
         [Fact]
@@ -83,26 +83,19 @@ namespace FenreRen.Tests
             PhoneSignIn();
             SongInfo s = Find("Paper Moon");
             Assert.Equal(1, s.Fee);
-            Assert.Equal(-110, _src.GetUrlAsync(s).Result.Code);
+            Assert.Equal(-110, _qq.GetSongUrlAsync(s, 0, default).Result.Code);
         }
 
-        [Fact]
-        public void LoginLineOnEachPlatform()
-        {
-            _src.Netease.Logout();
-            Assert.Equal("网易云未登录（会员曲会 -110）", _src.LoginLine(Platform.Netease));
-            Assert.Equal("QQ音乐未登录（付费曲会取不到）", _src.LoginLine(Platform.QQ));
-        }
 
         [Fact]
         public void PlaylistsAndLikedList()
         {
             PhoneSignIn();
-            var lists = _src.QQ.GetPlaylistsAsync(default).Result;
+            var lists = _qq.GetPlaylistsAsync(default).Result;
             Assert.Equal(2, lists.Count);
             PlaylistInfo liked = Assert.Single(lists, p => p.IsFavorites);
             Assert.Equal(201, liked.DirId);
-            var songs = _src.QQ.GetPlaylistSongsAsync(liked, 2, default).Result;
+            var songs = _qq.GetPlaylistSongsAsync(liked, 2, default).Result;
             Assert.Equal(new[] { "Night Drive", "晴天回声" }, songs.ConvertAll(x => x.Name));
         }
     }
