@@ -16,7 +16,7 @@ namespace FenreRen.Core.Sources
         public QqClient QQ { get; private set; }
         private readonly Throttle _throttle;
 
-        // 0=标准 1=极高 2=无损 3=Hi-Res；QQ/网易共用标准化档位
+        // 0=自动 1=标准128k 2=较高192k 3=极高320k 4=无损FLAC 5=Hi-Res；QQ/网易共用标准化档位
         public int QualityLevel;
 
         public MusicSources()
