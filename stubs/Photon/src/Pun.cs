@@ -28,6 +28,10 @@ namespace Photon.Pun
         }
 
         /// <summary>Round-trip time to the room relay in milliseconds (0 before any was measured).</summary>
-        public static int GetPing() { return 0; }
+        public static int GetPing() { return NetworkingClient.RoundTripTime; }
+
+        public static bool JoinOrCreateRoom(string roomName) { return NetworkingClient.OpJoinOrCreateRoom(roomName); }
+
+        public static void Disconnect() { NetworkingClient.Disconnect(); }
     }
 }
