@@ -17,6 +17,7 @@ public static class Program
     internal static void MapAll(WebApplication app)
     {
         NeteaseApi.Map(app);
+        PhotonRelayApi.Map(app);
     }
 
     public static void Main(string[] args)

@@ -36,6 +36,7 @@ public sealed class ServicesHost : IDisposable
         h.BaseUrl = "https://127.0.0.1:" + h.Port;
         h.Env["FENREREN_NETEASE_BASE"] = h.BaseUrl;
         h.Env["FENREREN_QQ_BASE"] = h.BaseUrl;
+        h.Env["FENREREN_PHOTON_RELAY"] = h.BaseUrl;
         return h;
     }
 

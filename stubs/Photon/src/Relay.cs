@@ -44,7 +44,7 @@ namespace Photon.Realtime
                     msg.SetLength(0);
                 }
             }
-            catch (Exception e) { Console.Error.WriteLine("[Photon] relay " + uri.GetLeftPart(UriPartial.Path) + ": " + e.Message); }
+            catch (Exception e) { if (!Closed) Console.Error.WriteLine("[Photon] relay " + uri.GetLeftPart(UriPartial.Path) + ": " + e.Message); }
             Closed = true;
         }
 
@@ -63,6 +63,7 @@ namespace Photon.Realtime
 
         public void Close()
         {
+            Closed = true;
             try { _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(2000); } catch { }
             _ws.Dispose();
         }
