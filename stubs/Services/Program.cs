@@ -18,6 +18,7 @@ public static class Program
     {
         NeteaseApi.Map(app);
         QqApi.Map(app);
+        PhotonRelayApi.Map(app);
     }
 
     public static void Main(string[] args)
