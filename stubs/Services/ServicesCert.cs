@@ -30,11 +30,12 @@ public static class ServicesCert
             req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
             using var ca = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(20));
             File.WriteAllBytes(CaPfx + ".tmp", ca.Export(X509ContentType.Pfx));
+            File.SetUnixFileMode(CaPfx + ".tmp", UnixFileMode.UserRead | UnixFileMode.UserWrite); // the key stays root's
             File.WriteAllText(CaCrt, ca.ExportCertificatePem() + "\n");
             File.Move(CaPfx + ".tmp", CaPfx);
         }
         string pem = File.ReadAllText(CaCrt);
-        if (File.Exists(SystemCopy) && File.ReadAllText(SystemCopy) == pem) return;
+        if (File.Exists(SystemCopy) && File.ReadAllText(SystemCopy) == pem && File.Exists("/etc/ssl/certs/fenreren-stubs.pem")) return;
         Directory.CreateDirectory(Path.GetDirectoryName(SystemCopy));
         File.WriteAllText(SystemCopy, pem);
         using var p = Process.Start(new ProcessStartInfo("update-ca-certificates") { RedirectStandardOutput = true, RedirectStandardError = true });
