@@ -144,6 +144,7 @@ namespace FenreRen
             {
                 // 端口探出来过，但这一轮连不上了 → 端口可能换了；置为待探
                 _port = -1;
+                MarkDead();
                 return;
             }
 
