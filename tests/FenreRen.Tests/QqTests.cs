@@ -65,7 +65,12 @@ namespace FenreRen.Tests
         [Fact]
         public void AppQrSignInThroughPushBroker()
         {
-            Assert.NotNull(PngDecoder.Decode(_qq.AppQrBeginAsync().Result));
+            var log = new System.Collections.Generic.List<string>();
+            PluginHooks.LogInfo = m => { lock (log) log.Add(m); };
+            try { Assert.NotNull(PngDecoder.Decode(_qq.AppQrBeginAsync().Result)); }
+            finally { PluginHooks.LogInfo = null; }
+            // The broker sent the first CONNECT on to a node (0x9C + Server Reference).
+            Assert.Contains(log, m => m.Contains("/ws/handshake/127.0.0.1:"));
             Assert.Equal(QqLoginResult.QqLoginState.Waiting, _qq.AppQrPoll().State);
             Tester("/stub/qq/app/scan");
             Assert.Equal(QqLoginResult.QqLoginState.Scanned, _qq.AppQrPoll().State);
