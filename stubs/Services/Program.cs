@@ -10,6 +10,8 @@
 //
 // Run: dotnet run --project stubs/Services -- [--port N]   (0 or none = a free port; the first line
 // printed is the settings to export, e.g. FENREREN_NETEASE_BASE=https://127.0.0.1:PORT ...)
+using System.Runtime.InteropServices;
+
 namespace FenreRen.Stubs.Services;
 
 public static class Program
@@ -29,8 +31,8 @@ public static class Program
         Console.WriteLine(string.Join(" ", host.Env.Select(kv => kv.Key + "=" + kv.Value)));
         Console.Out.Flush();
         var quit = new ManualResetEventSlim();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit.Set(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => quit.Set();
+        using var onInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; quit.Set(); });
+        using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; quit.Set(); });
         quit.Wait();
     }
 }

@@ -22,6 +22,7 @@ public sealed class ServicesHost : IDisposable
         var cert = ServicesCert.MakeServerCert();
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, NoSignals>();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
         var cat = Catalogue.Load(Path.Combine(AppContext.BaseDirectory, "catalogue.json"));
         builder.Services.AddSingleton(cat);
@@ -50,4 +51,11 @@ public sealed class ServicesHost : IDisposable
     }
 
     public void Dispose() { Stop(); }
+
+    // In-process (tests) the host must not take the process's Ctrl+C / SIGTERM; Program.Main handles them.
+    sealed class NoSignals : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
+    }
 }
