@@ -19,6 +19,7 @@ public static class Program
     internal static void MapAll(WebApplication app)
     {
         NeteaseApi.Map(app);
+        QqApi.Map(app);
         PhotonRelayApi.Map(app);
     }
 
