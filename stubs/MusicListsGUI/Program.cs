@@ -7,12 +7,16 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.IO.Pipes;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 static class Program
@@ -93,6 +97,41 @@ static class Program
             LyricKey = key;
             LyricLines = new List<object>();
         }
+        ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                var lines = FetchLyric(title, artist);
+                lock (Gate) if (key == LyricKey) LyricLines = lines;
+            }
+            catch (Exception ex) { Console.Error.WriteLine("lyric " + key + ": " + ex.Message); }
+        });
+    }
+
+    static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+    static readonly Regex LrcTag = new Regex(@"\[(\d+):(\d+(?:\.\d+)?)\]");
+
+    /// <summary>Netease search by title (the song whose artists the player names wins), then its LRC as lines.</summary>
+    static List<object> FetchLyric(string title, string artist)
+    {
+        string api = Environment.GetEnvironmentVariable("FENREREN_NETEASE_BASE");
+        if (string.IsNullOrEmpty(api)) api = "https://music.163.com";
+        var songs = JsonDocument.Parse(Http.GetStringAsync(api + "/api/cloudsearch/pc?type=1&limit=10&s=" + Uri.EscapeDataString(title)).Result)
+            .RootElement.GetProperty("result").GetProperty("songs").EnumerateArray().ToList();
+        var song = songs.FirstOrDefault(x => Str(x, "name") == title && x.GetProperty("ar").EnumerateArray().All(a => artist.Contains(Str(a, "name"))));
+        if (song.ValueKind == JsonValueKind.Undefined) return new List<object>();
+        string lrc = JsonDocument.Parse(Http.GetStringAsync(api + "/api/song/lyric?lv=-1&tv=-1&id=" + song.GetProperty("id").GetInt64()).Result)
+            .RootElement.GetProperty("lrc").GetProperty("lyric").GetString() ?? "";
+        var lines = new List<(double timeMs, string text)>();
+        foreach (var raw in lrc.Split('\n'))
+        {
+            var tags = LrcTag.Matches(raw);
+            if (tags.Count == 0) continue;
+            string text = raw.Substring(tags[^1].Index + tags[^1].Length).Trim();
+            foreach (Match m in tags)
+                lines.Add((int.Parse(m.Groups[1].Value) * 60000 + Math.Round(double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) * 1000), text));
+        }
+        return lines.OrderBy(l => l.timeMs).Select(l => (object)new { l.timeMs, l.text }).ToList();
     }
 
     static string Progress()
