@@ -22,6 +22,7 @@ public sealed class ServicesHost : IDisposable
         var cert = ServicesCert.MakeServerCert();
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, NoSignals>();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
         var cat = Catalogue.Load(Path.Combine(AppContext.BaseDirectory, "catalogue.json"));
         builder.Services.AddSingleton(cat);
@@ -36,6 +37,7 @@ public sealed class ServicesHost : IDisposable
         h.BaseUrl = "https://127.0.0.1:" + h.Port;
         h.Env["FENREREN_NETEASE_BASE"] = h.BaseUrl;
         h.Env["FENREREN_QQ_BASE"] = h.BaseUrl;
+        h.Env["FENREREN_QQ_MQTT"] = "127.0.0.1:" + h.Port;
         h.Env["FENREREN_PHOTON_RELAY"] = h.BaseUrl;
         return h;
     }
@@ -50,4 +52,11 @@ public sealed class ServicesHost : IDisposable
     }
 
     public void Dispose() { Stop(); }
+
+    // In-process (tests) the host must not take the process's Ctrl+C / SIGTERM; Program.Main handles them.
+    sealed class NoSignals : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
+    }
 }
