@@ -94,7 +94,8 @@ namespace FenreRen.NowPlaying {
             string last = null;
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end) {
-                Now n = await Pick(mgr, false);
+                Now n;
+                try { n = await Pick(mgr, false); } catch (Exception e) { n = null; Console.WriteLine("读取失败：" + e.Message); }
                 string line = n == null ? "（没有在放的）"
                     : "[" + n.Status + "] " + n.Title + (n.Artist.Length > 0 ? " - " + n.Artist : "") + "  (" + n.Platform + ", " + n.App + ")";
                 if (line != last) { Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + "  " + line); last = line; }

@@ -41,6 +41,7 @@ namespace FenreRen.NowPlaying {
                 string kw = (title + " " + artist).Trim();
                 Log("搜索 " + p + "「" + kw + "」 时长 " + durMs + "ms");
                 List<SongInfo> list = await Sources.Value.SearchAsync(p, kw, 12, 0);
+                Log("结果 " + (list?.Count ?? 0) + " 首");
                 if (Debug && list != null)
                     foreach (SongInfo s in list) Log("  候选 " + s.Key + " " + s + " " + s.DurationMs + "ms");
                 SongInfo best = PickBest(list, title, artist, durMs);

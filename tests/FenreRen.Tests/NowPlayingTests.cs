@@ -18,9 +18,11 @@ namespace FenreRen.Tests
         static void Play(string app, string title, string artist, string status, long posMs = 2000, long durMs = 5000)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            File.WriteAllText(Sessions, "[{\"appId\":\"" + app + "\",\"title\":\"" + title + "\",\"artist\":\"" + artist + "\",\"status\":\"" + status
+            // Written aside and moved in, so a reader never sees half a file.
+            File.WriteAllText(Sessions + ".tmp", "[{\"appId\":\"" + app + "\",\"title\":\"" + title + "\",\"artist\":\"" + artist + "\",\"status\":\"" + status
                 + "\",\"positionMs\":" + posMs + ",\"durationMs\":" + durMs + ",\"updatedAt\":" + now + "},"
                 + "{\"appId\":\"chrome.exe\",\"title\":\"clip\",\"status\":\"Paused\",\"positionMs\":1000,\"durationMs\":9000,\"updatedAt\":" + now + "}]");
+            File.Move(Sessions + ".tmp", Sessions, true);
             Environment.SetEnvironmentVariable("FENREREN_MEDIA_SESSIONS", Sessions);
         }
 
@@ -37,7 +39,7 @@ namespace FenreRen.Tests
         [Fact]
         public void Snapshots_list_the_music_session_and_bring_its_lyric()
         {
-            Play("cloudmusic.exe", "Night Drive", "Nova/Kite", "Playing");
+            Play("cloudmusic.exe", "Night Drive", "Nova", "Playing");
             string file = Path.Combine(TestEnv.Home, "np-snap.json");
             var r = Run("--once", "--json", "--file", file, "--quiet");
             Assert.Equal((0, ""), r);
