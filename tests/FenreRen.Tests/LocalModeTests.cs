@@ -79,5 +79,51 @@ namespace FenreRen.Tests
             }
             finally { p.Kill(); p.WaitForExit(); }
         }
+        /// <summary>Reads the reader's pipe lines until one matches, for at most 30 s.</summary>
+        static JsonElement Until(StreamReader r, Func<JsonElement, bool> match)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                var line = JsonDocument.Parse(r.ReadLine()).RootElement;
+                if (match(line)) return line;
+            }
+            throw new TimeoutException("no such line");
+        }
+
+        [Fact]
+        public void Reader_locks_onto_the_players_position_in_memory_reports_a_seek_and_unlocks_when_the_session_disagrees()
+        {
+            var dir = NewDir();
+            string sess = Path.Combine(dir, "sessions.json"), pipe = "fenreren-test-" + Guid.NewGuid().ToString("N");
+            var psi = new ProcessStartInfo(Path.Combine(Bin, "QQMusic"), "\"Night Drive\" Nova/Kite 200000 40000") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.Environment["FENREREN_MEDIA_SESSIONS"] = sess;
+            using var player = Process.Start(psi);
+            using var reader = Start("MusicProgressReader", sess, "--pipe " + pipe + " --verify-sec 1");
+            try
+            {
+                string at = player.StandardOutput.ReadLine().Split(' ')[^1];
+                using var c = new NamedPipeClientStream(".", pipe, PipeDirection.In);
+                c.Connect(10000);
+                using var r = new StreamReader(c);
+                var locked = Until(r, l => l.GetProperty("source").GetString() == "memory");
+                Assert.True(locked.GetProperty("locked").GetBoolean());
+                Assert.Equal(at, locked.GetProperty("addr").GetString(), ignoreCase: true);
+
+                player.StandardInput.WriteLine("seek 100000");
+                var seek = Until(r, l => l.GetProperty("seek").GetBoolean());
+                Assert.InRange(seek.GetProperty("pos").GetDouble(), 100000, 101000);
+
+                player.StandardInput.WriteLine("song 星河|白羽|300000");
+                Until(r, l => l.GetProperty("title").GetString() == "星河");
+                var unlocked = Until(r, l => !l.GetProperty("locked").GetBoolean());
+                Assert.Equal("smtc", unlocked.GetProperty("source").GetString());
+            }
+            finally
+            {
+                reader.Kill(); player.Kill();
+                reader.WaitForExit(); player.WaitForExit();
+            }
+        }
     }
 }
