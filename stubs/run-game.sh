@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Starts the game stand-in: builds the plug-ins and the stand-ins, starts stubs/Services (its settings are
+# exported for the game), lays out the game folder (game/ at the root, or $GAME_DIR) with each built plug-in
+# under BepInEx/plugins, and runs stubs/GameHost reading commands from the terminal.
+#   stubs/run-game.sh [--script FILE]        (other arguments go to GameHost; `help` lists its commands)
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+game="${GAME_DIR:-$root/game}"
+out() { echo "$root/$1/bin/Debug/$2"; }
+
+projects=(stubs/GameHost/GameHost.csproj stubs/Services/Services.csproj stubs/MusicListsGUI/MusicListsGUI.csproj
+          002_MusicListsGUILauncher/MusicListsGUILauncher.csproj 001_FenreRen/FenreRen.csproj 004_FenreRenUI/FenreRen.UI.csproj)
+built=()
+for p in "${projects[@]}"; do
+  grep -q "\"$p\"" "$root/FenreRen.slnx" || continue   # only parts that are in the build
+  dotnet build "$root/$p" -nologo -v q >/tmp/run-game-build.$$ || { cat /tmp/run-game-build.$$ >&2; exit 1; }
+  built+=("$p")
+done
+has() { [[ " ${built[*]} " == *" $1 "* ]]; }
+
+# Each plug-in's build output goes to its own folder; MusicListsGUI.exe sits beside the launcher's dll.
+plugins=(--plugin "MusicListsGUILauncher=$(out 002_MusicListsGUILauncher netstandard2.1)")
+for f in MusicListsGUI.exe MusicListsGUI MusicListsGUI.dll MusicListsGUI.runtimeconfig.json MusicListsGUI.deps.json; do
+  plugins+=(--plugin "MusicListsGUILauncher=$(out stubs/MusicListsGUI net10.0)/$f")
+done
+has 001_FenreRen/FenreRen.csproj && plugins+=(--plugin "FenreRen=$(out 001_FenreRen netstandard2.1)")
+has 001_FenreRen/FenreRen.csproj &&
+  plugins+=(--plugin "FenreRen=$root/stubs/MusicListsGUI/bin/Debug/MusicListsGUI.runtime.zip")
+has 004_FenreRenUI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen.UI=$(out 004_FenreRenUI netstandard2.1)")
+
+# The services stand-in: its first line is the settings that point the clients at it.
+rm -f /tmp/run-game-build.$$
+log="$(mktemp)"
+dotnet "$(out stubs/Services net10.0)/FenreRen.Stubs.Services.dll" --port 0 >"$log" 2>&1 &
+services=$!
+trap 'kill $services 2>/dev/null; rm -f "$log"' EXIT
+for _ in $(seq 100); do [ -s "$log" ] && break; sleep 0.2; done
+settings="$(head -n1 "$log")"
+echo "services: $settings" >&2
+for kv in $settings; do export "$kv"; done
+
+dotnet "$(out stubs/GameHost net10.0)/GameHost.dll" --game "$game" "${plugins[@]}" "$@"
