@@ -24,6 +24,8 @@ namespace GameHost
             "  clip [TEXT]           set the clipboard (no text: print it)\n" +
             "  wait SECONDS | frames N\n" +
             "  screen                the IMGUI texts and boxes of the last frame, in reading order\n" +
+            "  world                 the 3D texts: viewport position (x, y, depth) and each visible character's alpha (0-9)\n" +
+            "  audio                 each AudioSource: clip, time, length, volume, playing\n" +
             "  echo TEXT | help | quit";
 
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -97,6 +99,10 @@ namespace GameHost
                 case "wait": _waitUntil = _clock.Elapsed.TotalSeconds + F(a[0]); WaitFrames(1); break;
                 case "frames": WaitFrames(int.Parse(a[0])); break;
                 case "screen": Out(Screen()); break;
+                case "world": Out(World()); break;
+                case "audio":
+                    Out("== audio ==\n" + string.Concat(UnityEngine.Object.FindObjectsOfType<AudioSource>().Select(a => a + "\n")) + "== end ==");
+                    break;
                 default: Out("unknown command: " + verb + " (help lists them)"); break;
             }
         }
@@ -118,6 +124,21 @@ namespace GameHost
             HostInput.Button(0, true);
             At(1, () => HostInput.Button(0, false));
             WaitFrames(2);
+        }
+
+        private static string World()
+        {
+            var sb = new StringBuilder($"== world (frame {Time.frameCount}) ==\n");
+            var cam = Camera.main;
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.isActiveAndEnabled && t.text.Length > 0))
+            {
+                Vector3 v = cam != null ? cam.WorldToViewportPoint(t.transform.position) : t.transform.position;
+                var alpha = t.textInfo.characterInfo.Where(c => c.isVisible && c.vertexIndex < t.textInfo.meshInfo[0].colors32.Length)
+                             .Select(c => (char)('0' + t.textInfo.meshInfo[0].colors32[c.vertexIndex].a * 9 / 255));
+                string path = t.transform.parent != null ? t.transform.parent.name + "/" + t.name : t.name;
+                sb.Append($"{path,-28} ({v.x:0.000}, {v.y:0.000}, {v.z:0.00}) \"{t.text.Replace("\n", "\\n")}\" alpha {string.Concat(alpha)}\n");
+            }
+            return sb.Append("== end ==").ToString();
         }
 
         private static string Screen()

@@ -36,6 +36,11 @@ namespace GameHost
                 else { Console.Error.WriteLine("unknown argument " + args[i]); return 2; }
             }
             Layout(game, adds);
+            // The scene's main camera, as the game has one before the plug-ins start.
+            var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+            cam.AddComponent<AudioListener>();
+            cam.transform.position = new Vector3(0f, 1.6f, 0f);
             var loaded = LoadPlugins();
             Log.LogInfo($"Chainloader startup complete. {loaded} plugins loaded.");
             var reader = new Thread(() => Read(script)) { IsBackground = true };

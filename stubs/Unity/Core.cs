@@ -63,7 +63,7 @@ namespace UnityEngine
             EngineHost.Objects.Add(this);
             foreach (var t in components) AddComponent(t);
         }
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -77,9 +77,21 @@ namespace UnityEngine
         }
 
         private void Attach(Component c) { c.gameObject = this; Components.Add(c); }
+
+        // A UI graphic needs a RectTransform in place of the plain one: same place, parent and children.
+        private void UseRectTransform()
+        {
+            var old = transform;
+            var rt = new RectTransform { gameObject = this, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            old.MoveTo(rt);
+            Components[Components.IndexOf(old)] = rt;
+            transform = rt;
+            old.Destroyed = true;
+        }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type t)
         {
+            if (typeof(UI.Graphic).IsAssignableFrom(t) && !(transform is RectTransform)) UseRectTransform();
             var c = (Component)Activator.CreateInstance(t, true);
             Attach(c);
             if (c is MonoBehaviour mb) mb.Created();
@@ -123,6 +135,13 @@ namespace UnityEngine
             _parent = p;
             p?.Children.Add(this);
             if (worldPositionStays) { position = wp; rotation = wr; }
+        }
+        internal void MoveTo(Transform t)
+        {
+            t._parent = _parent;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(this)] = t;
+            foreach (var ch in Children) { ch._parent = t; t.Children.Add(ch); }
+            Children.Clear(); _parent = null;
         }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
@@ -376,6 +395,10 @@ namespace UnityEngine
 
         internal static void Log(string level, object m) => LogSink(level, m);
 
+        private static readonly System.Collections.Concurrent.ConcurrentQueue<Action> Posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        /// <summary>Runs work from another thread on the main thread, at the start of the next frame.</summary>
+        internal static void Post(Action a) => Posted.Enqueue(a);
+
         internal static object Call(MonoBehaviour mb, string method)
         {
             var key = (mb.GetType(), method);
@@ -435,11 +458,13 @@ namespace UnityEngine
             Time.unscaledDeltaTime = dt; Time.unscaledTime += dt;
             Time.deltaTime = dt * Time.timeScale; Time.time += Time.deltaTime;
 
+            while (Posted.TryDequeue(out var a)) { try { a(); } catch (Exception e) { Log("Error", e); } }
             HostInput.Apply();
             foreach (var b in Live()) if (!b.Started && !b.Destroyed) { b.Started = true; if (EngineHost.Call(b, "Start") is IEnumerator e) b.StartCoroutine(e); }
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "Update");
             foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (!b.Destroyed && !c.AtEndOfFrame && c.LastFrame != Time.frameCount) c.Step();
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "LateUpdate");
+            TMPro.TMP_Text.UpdateDirty();
             GUI.RunFrame();
             foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (c.AtEndOfFrame) { c.AtEndOfFrame = false; c.Step(); }
             EndOfFrame?.Invoke();

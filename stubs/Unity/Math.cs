@@ -1,6 +1,7 @@
 // Stands in for Unity's maths types (Vector2/3/4, Quaternion, Matrix4x4, Color, Color32, Rect, RectOffset,
 // Mathf, Random): left-handed, degrees, Euler order Z, X, Y as the engine documents them.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -353,6 +354,37 @@ namespace UnityEngine
             float sx = fx * fx * (3 - 2 * fx), sy = fy * fy * (3 - 2 * fy);
             return LerpUnclamped(LerpUnclamped(H(ix, iy), H(ix + 1, iy), sx), LerpUnclamped(H(ix, iy + 1), H(ix + 1, iy + 1), sx), sy);
         }
+    }
+
+    public static class ColorUtility
+    {
+        /// <summary>#RGB, #RGBA, #RRGGBB or #RRGGBBAA (the # may be left out only for none), or a basic colour name.</summary>
+        public static bool TryParseHtmlString(string s, out Color color)
+        {
+            color = default;
+            if (string.IsNullOrEmpty(s)) return false;
+            switch (s.ToLowerInvariant())
+            {
+                case "white": color = Color.white; return true;
+                case "black": color = Color.black; return true;
+                case "red": color = Color.red; return true;
+                case "green": color = new Color(0, 0.5f, 0); return true;
+                case "blue": color = Color.blue; return true;
+                case "yellow": color = new Color(1, 1, 0); return true;
+                case "cyan": case "aqua": color = Color.cyan; return true;
+                case "magenta": case "fuchsia": color = Color.magenta; return true;
+                case "grey": case "gray": color = new Color(0.5f, 0.5f, 0.5f); return true;
+            }
+            if (s[0] != '#') return false;
+            string h = s.Substring(1);
+            if (h.Length == 3 || h.Length == 4) h = string.Concat(h.Select(c => new string(c, 2)));
+            if ((h.Length != 6 && h.Length != 8) || !uint.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
+            if (h.Length == 6) v = v << 8 | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
+        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     }
 
     public static class Random
