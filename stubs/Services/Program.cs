@@ -21,6 +21,7 @@ public static class Program
         NeteaseApi.Map(app);
         QqApi.Map(app);
         PhotonRelayApi.Map(app);
+        StageApi.Map(app);
     }
 
     public static void Main(string[] args)

@@ -39,6 +39,7 @@ public sealed class ServicesHost : IDisposable
         h.Env["FENREREN_QQ_BASE"] = h.BaseUrl;
         h.Env["FENREREN_QQ_MQTT"] = "127.0.0.1:" + h.Port;
         h.Env["FENREREN_PHOTON_RELAY"] = h.BaseUrl;
+        h.Env["FENREREN_STAGE_API"] = h.BaseUrl + "/stage";
         return h;
     }
 
