@@ -21,6 +21,12 @@ namespace FenreRen.Tests
                 .Select(s => "MusicListsGUILauncher=" + s).ToArray();
         }
 
+        // The launcher reuses any process named MusicListsGUI: a first start waits until none is left (another test's).
+        private static void NoCollector()
+        {
+            for (int i = 0; i < 150 && Process.GetProcessesByName("MusicListsGUI").Length > 0; i++) System.Threading.Thread.Sleep(200);
+        }
+
         private static GameHostRun Start(string startup) => new GameHostRun(g => g.Cfg("com.peak.musiclistsgui.launcher.cfg", "[Startup]\n" + startup), null, Plugins());
 
         private static int Pid(string line) => int.Parse(Regex.Match(line, @"pid=(\d+)").Groups[1].Value);
@@ -34,6 +40,7 @@ namespace FenreRen.Tests
         [Fact]
         public void Starts_the_collector_after_the_delay_a_second_game_reuses_it_and_quitting_closes_it()
         {
+            NoCollector();
             using var game = Start("StartDelaySec = 1\n");
             var loaded = DateTime.UtcNow;
             game.WaitFor("Chainloader startup complete");
@@ -59,6 +66,7 @@ namespace FenreRen.Tests
         public void With_CloseWithGame_false_the_collector_outlives_the_game()
         {
             int pid;
+            NoCollector();
             using (var game = Start("CloseWithGame = false\n"))
             {
                 pid = Pid(game.WaitFor("panel started, pid="));
