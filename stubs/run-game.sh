@@ -2,7 +2,7 @@
 # Starts the game stand-in: builds the plug-ins and the stand-ins, starts stubs/Services (its settings are
 # exported for the game), lays out the game folder (game/ at the root, or $GAME_DIR) with each built plug-in
 # under BepInEx/plugins, and runs stubs/GameHost reading commands from the terminal.
-#   stubs/run-game.sh [--script FILE]        (other arguments go to GameHost; `help` lists its commands)
+#   stubs/run-game.sh [--script FILE] [--room NAME --nick NAME]   (other arguments go to GameHost; `help` lists its commands)
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 game="${GAME_DIR:-$root/game}"
@@ -28,8 +28,10 @@ has 001_FenreRen/FenreRen.csproj &&
   plugins+=(--plugin "FenreRen=$root/stubs/MusicListsGUI/bin/Debug/MusicListsGUI.runtime.zip")
 has 004_FenreRenUI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen.UI=$(out 004_FenreRenUI netstandard2.1)")
 
-# The services stand-in: its first line is the settings that point the clients at it.
+# The services stand-in: its first line is the settings that point the clients at it. A second player
+# (listen together) exports the first one's settings line and shares its services and room relay.
 rm -f /tmp/run-game-build.$$
+if [ -z "${FENREREN_PHOTON_RELAY:-}" ]; then
 log="$(mktemp)"
 dotnet "$(out stubs/Services net10.0)/FenreRen.Stubs.Services.dll" --port 0 >"$log" 2>&1 &
 services=$!
@@ -38,5 +40,6 @@ for _ in $(seq 100); do [ -s "$log" ] && break; sleep 0.2; done
 settings="$(head -n1 "$log")"
 echo "services: $settings" >&2
 for kv in $settings; do export "$kv"; done
+fi
 
 dotnet "$(out stubs/GameHost net10.0)/GameHost.dll" --game "$game" "${plugins[@]}" "$@"

@@ -24,6 +24,7 @@ namespace GameHost
             "  clip [TEXT]           set the clipboard (no text: print it)\n" +
             "  wait SECONDS | frames N\n" +
             "  screen                the IMGUI texts and boxes of the last frame, in reading order\n" +
+            "  room                  the Photon room: players (actor, nick, properties), master, ping\n" +
             "  echo TEXT | help | quit";
 
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -44,6 +45,7 @@ namespace GameHost
                     catch (Exception e) { Out("error: " + e.Message); }
                 }
                 if (_quit || EngineHost.QuitRequested) break;
+                Photon.Pun.PhotonNetwork.NetworkingClient.Service();   // PUN's handler: room events on the main thread
                 EngineHost.Frame();
                 next += frameSec;
                 double sleep = next - _clock.Elapsed.TotalSeconds;
@@ -97,8 +99,18 @@ namespace GameHost
                 case "wait": _waitUntil = _clock.Elapsed.TotalSeconds + F(a[0]); WaitFrames(1); break;
                 case "frames": WaitFrames(int.Parse(a[0])); break;
                 case "screen": Out(Screen()); break;
+                case "room": Out(Room()); break;
                 default: Out("unknown command: " + verb + " (help lists them)"); break;
             }
+        }
+
+        private static string Room()
+        {
+            var r = Photon.Pun.PhotonNetwork.CurrentRoom;
+            if (!Photon.Pun.PhotonNetwork.InRoom) return "room: not in a room (" + Photon.Pun.PhotonNetwork.NetworkingClient.State + ")";
+            var players = Photon.Pun.PhotonNetwork.PlayerList.Select(p => $"  {p.ActorNumber} {p.NickName}{(p.IsLocal ? " (me)" : "")}" +
+                (p.ActorNumber == r.MasterClientId ? " (master)" : "") + " {" + string.Join(", ", p.CustomProperties.Select(kv => kv.Key + "=" + kv.Value)) + "}");
+            return $"room {r.Name}: {r.PlayerCount} players, ping {Photon.Pun.PhotonNetwork.GetPing()} ms\n" + string.Join("\n", players);
         }
 
         private void Click(string[] a, string rest)

@@ -2,7 +2,8 @@
 // loads the plug-in assemblies under BepInEx/plugins, creates each BepInPlugin class on its own GameObject in
 // dependency order, makes the main camera, runs frames at 60 fps and takes commands from the terminal or a
 // script file (see `help`).
-//   GameHost [--game DIR] [--plugin NAME=FILE_OR_DIR]... [--script FILE]
+// With --room it joins that Photon room (the relay at FENREREN_PHOTON_RELAY) under the nick name, as a player would.
+//   GameHost [--game DIR] [--plugin NAME=FILE_OR_DIR]... [--script FILE] [--room NAME [--nick NAME]]
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,18 +27,25 @@ namespace GameHost
 
         public static int Main(string[] args)
         {
-            string game = "game", script = null;
+            string game = "game", script = null, room = null, nick = "Player";
             var adds = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--game") game = args[++i];
                 else if (args[i] == "--plugin") adds.Add(args[++i]);
                 else if (args[i] == "--script") script = args[++i];
+                else if (args[i] == "--room") room = args[++i];
+                else if (args[i] == "--nick") nick = args[++i];
                 else { Console.Error.WriteLine("unknown argument " + args[i]); return 2; }
             }
             Layout(game, adds);
             var loaded = LoadPlugins();
             Log.LogInfo($"Chainloader startup complete. {loaded} plugins loaded.");
+            if (room != null)
+            {
+                Photon.Pun.PhotonNetwork.NickName = nick;
+                if (!Photon.Pun.PhotonNetwork.JoinOrCreateRoom(room)) Log.LogError("Cannot join room " + room + ": FENREREN_PHOTON_RELAY is not set");
+            }
             var reader = new Thread(() => Read(script)) { IsBackground = true };
             reader.Start();
             Commands.Add("__frame");
