@@ -57,7 +57,7 @@ namespace FenreRen.UI
                 Log.LogError("[UI] 找不到 FenreRen.MusicPanel —— 原插件没装或版本不匹配，新界面不启用");
                 return;
             }
-            // The Harmony id is the plugin Guid, so UnpatchSelf in OnDestroy removes only patches
+            // The Harmony id is the plugin Guid, so UnpatchAll(Guid) in OnDestroy removes only patches
             // made under this id.
             _harmony = new Harmony(Guid);
             var onGui = AccessTools.Method(panel, "OnGUI");
@@ -74,7 +74,7 @@ namespace FenreRen.UI
             _harmony.Patch(onGui, prefix: new HarmonyMethod(pre));
             _harmony.Patch(layout, postfix: new HarmonyMethod(post));
             // LyricDepth gets the same Harmony instance, so any patches it makes through it are
-            // removed by the same UnpatchSelf.
+            // removed by the same UnpatchAll(Guid).
             LyricDepth.Mount(_harmony);
             Log.LogInfo("[UI] 新界面已挂载 v" + Version + "（NewPanel=" + NewUi.Value + "）");
             Log.LogInfo("[UI] 想回退：把 BepInEx/config/peak.music.ui.cfg 里 NewPanel 改成 false，或删掉 FenreRen.UI.dll");
@@ -84,7 +84,7 @@ namespace FenreRen.UI
         {
             // Each cleanup step has its own try, so a failed unpatch does not stop Skin.Clear from
             // running.
-            try { if (_harmony != null) _harmony.UnpatchSelf(); } catch { }
+            try { if (_harmony != null) _harmony.UnpatchAll(Guid); } catch { }
             try { Skin.Clear(); } catch { }
         }
     }
