@@ -19,6 +19,8 @@ namespace FenreRen.Tests
         public static string Out(string project, string tfm) => Path.Combine(Root, project, "bin", Config, tfm);
 
         public readonly string Game = Path.Combine(TestEnv.Home, "game-" + Guid.NewGuid().ToString("N"));
+        /// <summary>More GameHost arguments (e.g. --room R --nick N), set before start.</summary>
+        public readonly List<string> Args = new List<string>();
         private readonly Process _p;
         private readonly List<string> _lines = new List<string>();
 
@@ -46,6 +48,7 @@ namespace FenreRen.Tests
             psi.ArgumentList.Add(Path.Combine(Out("stubs/GameHost", "net10.0"), "GameHost.dll"));
             psi.ArgumentList.Add("--game"); psi.ArgumentList.Add(Game);
             foreach (var p in plugins) { psi.ArgumentList.Add("--plugin"); psi.ArgumentList.Add(p); }
+            foreach (var a in Args) psi.ArgumentList.Add(a);
             if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
             _p = Process.Start(psi);
             _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
