@@ -26,19 +26,15 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -46,7 +42,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be larger than minValue");
             MinValue = minValue; MaxValue = maxValue;
@@ -57,18 +53,8 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             $"# Acceptable value range: From {ConfigFile.Write(MinValue)} to {ConfigFile.Write(MaxValue)}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T t && AcceptableValues.Any(v => v.Equals(t));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => ConfigFile.Write(v)));
     }
 
     public abstract class ConfigEntryBase
@@ -90,13 +76,11 @@ namespace BepInEx.Configuration
             try { BoxedValue = ConfigFile.Read(value, SettingType); }
             catch (Exception e) { Logging.Logger.Write(Logging.LogLevel.Warning, "Config", $"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
         }
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription desc)
             : base(file, def, typeof(T), defaultValue, desc)
         {
@@ -110,17 +94,10 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changed) { ChangedSetting = changed; }
     }
 
     public class ConfigFile
@@ -129,12 +106,9 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin _owner;
         private readonly object _gate = new object();
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
+        private string ConfigFilePath { get; }
+        private bool SaveOnConfigSet => true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -143,17 +117,8 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count => _entries.Count;
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
         /// <summary>True for a bound key and for one the file holds that nothing has bound yet.</summary>
         public bool ContainsKey(ConfigDefinition key) { lock (_gate) return _entries.ContainsKey(key) || _orphans.ContainsKey(key); }
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (_gate) { entry = _entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null; return entry != null; }
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -173,15 +138,9 @@ namespace BepInEx.Configuration
             return _entries[def] as ConfigEntry<T>;
         }
 
-        public bool Remove(ConfigDefinition key) { lock (_gate) return _entries.Remove(key) | _orphans.Remove(key); }
+        internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
-
-        public void Reload()
+        private void Reload()
         {
             lock (_gate)
             {
@@ -199,7 +158,6 @@ namespace BepInEx.Configuration
                     else _orphans[def] = value;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

@@ -30,15 +30,12 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        private readonly string _name;
+        public ManualLogSource(string sourceName) { _name = sourceName; }
+        public void Log(LogLevel level, object data) => Logger.Write(level, _name, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void Dispose() { }
     }
 }

@@ -47,7 +47,6 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
         /// <summary>Set by the game host before any plug-in is created.</summary>
         public static void SetGameRoot(string root) { GameRootPath = Path.GetFullPath(root); }
     }

@@ -46,7 +46,7 @@ namespace GameHost
                     try { Execute(cmd.Trim()); }
                     catch (Exception e) { Out("error: " + e.Message); }
                 }
-                if (_quit || EngineHost.QuitRequested) break;
+                if (_quit) break;
                 Photon.Pun.PhotonNetwork.NetworkingClient.Service();   // PUN's handler: room events on the main thread
                 EngineHost.Frame();
                 next += frameSec;

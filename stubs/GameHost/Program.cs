@@ -62,7 +62,6 @@ namespace GameHost
         {
             Directory.CreateDirectory(game);
             Paths.SetGameRoot(game);
-            EngineHost.GameRoot = Paths.GameRootPath;
             _plugins = Paths.PluginPath;
             Directory.CreateDirectory(_plugins);
             Directory.CreateDirectory(Paths.ConfigPath);

@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
 
     public sealed class AudioClip : Object
     {
@@ -18,8 +17,6 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
 
         private AudioClip(string name, int samples, int channels, int frequency)
         {
@@ -47,9 +44,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
-
         /// <summary>Decodes MPEG audio; null when the bytes hold no frame.</summary>
         internal static (float[] data, int channels, int rate) DecodeMp3(byte[] bytes)
         {
@@ -74,26 +68,19 @@ namespace UnityEngine
         }
     }
 
-    public class AudioBehaviour : Behaviour { }
-
-    public sealed class AudioSource : AudioBehaviour
+    public sealed class AudioSource : Behaviour
     {
         private AudioClip _clip;
         private double _pos, _since;
         private bool _playing, _paused;
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
 
-        private static double Now => Time.realtimeSinceStartupAsDouble;
+        private static double Now => EngineHost.Clock.Elapsed.TotalSeconds;
 
         public AudioClip clip
         {
@@ -106,7 +93,7 @@ namespace UnityEngine
         {
             if (_clip == null || _clip.length <= 0) { _playing = false; return 0; }
             if (!_playing) return _pos;
-            double p = _pos + (Now - _since) * pitch;
+            double p = _pos + (Now - _since);
             if (p < _clip.length) return p;
             if (loop) return p % _clip.length;
             _playing = false; _pos = 0;
@@ -118,24 +105,16 @@ namespace UnityEngine
             get => (float)Position();
             set { _pos = _clip == null ? 0 : Mathf.Clamp(value, 0f, _clip.length); _since = Now; }
         }
-        public int timeSamples { get => _clip == null ? 0 : (int)(time * _clip.frequency); set => time = _clip == null ? 0 : (float)value / _clip.frequency; }
         public bool isPlaying { get { Position(); return _playing; } }
 
         public void Play() { if (isPlaying) _pos = 0; _since = Now; _paused = false; _playing = _clip != null; }
-        public void Play(ulong delay) => Play();
         public void Pause() { if (!_playing) return; _pos = Position(); _playing = false; _paused = true; }
         public void UnPause() { if (!_paused) return; _paused = false; _since = Now; _playing = _clip != null; }
         public void Stop() { _playing = _paused = false; _pos = 0; }
-        public void PlayOneShot(AudioClip c) { }
-        public void PlayOneShot(AudioClip c, float volumeScale) { }
 
         public override string ToString() =>
             $"{gameObject?.name}: clip={(_clip == null ? "-" : _clip.name)} time={time:0.00} length={(_clip == null ? 0 : _clip.length):0.00} volume={volume:0.00} playing={isPlaying}";
     }
 
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
+    public sealed class AudioListener : Behaviour { }
 }

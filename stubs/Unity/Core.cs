@@ -1,6 +1,6 @@
 // Stands in for Unity's object model and player loop: Object, GameObject, Component, Transform, Behaviour,
 // MonoBehaviour (Awake on AddComponent, Start before the first Update, Update, coroutines, LateUpdate, OnGUI,
-// OnApplicationQuit, OnDestroy), yield instructions, Time, Screen, Application, Debug, Resources, Cursor.
+// OnApplicationQuit, OnDestroy), yield instructions, Time, Screen, Resources, Cursor.
 // EngineHost is the part the game host drives: one call runs one frame.
 using System;
 using System.Collections;
@@ -18,7 +18,6 @@ namespace UnityEngine
         private string _name;
         public virtual string name { get => _name ?? ""; set => _name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         // Like the engine, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
@@ -39,16 +38,13 @@ namespace UnityEngine
             if (o is null || o.Destroyed) return;
             EngineHost.DestroyAt(o, t <= 0 ? -1 : Time.time + t);
         }
-        public static void DestroyImmediate(Object o) { if (!(o is null)) EngineHost.DestroyNow(o); }
-        public static void DestroyImmediate(Object o, bool allowAssets) => DestroyImmediate(o);
         public static void DontDestroyOnLoad(Object o) { }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => EngineHost.AllComponents().OfType<T>().ToArray();
         public static Object FindObjectOfType(Type t) => EngineHost.AllComponents().FirstOrDefault(t.IsInstanceOfType);
-        public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
+        public static T[] FindObjectsOfType<T>() where T : Object => EngineHost.AllComponents().OfType<T>().ToArray();
     }
 
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    [Flags] public enum HideFlags { None = 0, DontSave = 52 }
 
     public sealed class GameObject : Object
     {
@@ -65,7 +61,6 @@ namespace UnityEngine
         }
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
-        public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -99,11 +94,6 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => Components.Where(c => !c.Destroyed).OfType<T>().FirstOrDefault();
         public Component GetComponent(Type t) => Components.FirstOrDefault(c => !c.Destroyed && t.IsInstanceOfType(c));
-        public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-            GetComponents<T>().Concat(transform.Children.SelectMany(ch => ch.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
-        public static GameObject Find(string name) => EngineHost.Objects.FirstOrDefault(g => !g.Destroyed && g.name == name);
     }
 
     public class Component : Object
@@ -111,15 +101,10 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
@@ -143,9 +128,6 @@ namespace UnityEngine
             foreach (var ch in Children) { ch._parent = t; t.Children.Add(ch); }
             Children.Clear(); _parent = null;
         }
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
         public Matrix4x4 localToWorldMatrix => (_parent == null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Vector3 position
         {
@@ -157,24 +139,17 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 l = _parent == null ? p : _parent.InverseTransformPoint(p);
             Vector3 v = Quaternion.Inverse(localRotation) * (l - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
     public class Behaviour : Component
@@ -214,19 +189,12 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)EngineHost.Call(this, method));
         public void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; Routines.Remove(c); } }
         public void StopCoroutine(IEnumerator e) { foreach (var c in Routines.Where(c => c.Root == e).ToList()) StopCoroutine(c); }
-        public void StopAllCoroutines() { foreach (var c in Routines) c.Done = true; Routines.Clear(); }
-        public void Invoke(string method, float delay) => StartCoroutine(Delayed(method, delay));
-        private IEnumerator Delayed(string method, float delay) { yield return new WaitForSeconds(delay); EngineHost.Call(this, method); }
-        public static void print(object m) => Debug.Log(m);
     }
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float s) { Seconds = s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -240,27 +208,12 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float s) { _until = Time.realtimeSinceStartup + s; }
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _p;
-        public WaitUntil(Func<bool> p) { _p = p; }
-        public override bool keepWaiting => !_p();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _p;
-        public WaitWhile(Func<bool> p) { _p = p; }
-        public override bool keepWaiting => _p();
-    }
 
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
         public virtual float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Finish() { isDone = true; completed?.Invoke(this); }
+        internal void Finish() { isDone = true; }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -270,7 +223,7 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private object _wait;
         private float _until;
-        internal bool Done, AtEndOfFrame;
+        internal bool Done;
         internal int LastFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; Root = root; if (root != null) _stack.Push(root); else Done = true; }
@@ -292,18 +245,17 @@ namespace UnityEngine
         {
             if (Done || Waiting()) return;
             LastFrame = Time.frameCount;
-            _wait = null; AtEndOfFrame = false;
+            _wait = null;
             while (_stack.Count > 0)
             {
                 var top = _stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); Finish(); return; }
+                catch (Exception e) { EngineHost.Log("Error", e); Finish(); return; }
                 if (!more) { _stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 if (y is WaitForSeconds w) { _until = Time.time + w.Seconds; _wait = w; return; }
-                if (y is WaitForEndOfFrame) { AtEndOfFrame = true; return; }
                 _wait = y;
                 return;
             }
@@ -320,19 +272,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
-        public static float realtimeSinceStartup => (float)EngineHost.Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => EngineHost.Clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
+        internal static float realtimeSinceStartup => (float)EngineHost.Clock.Elapsed.TotalSeconds;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -342,39 +288,14 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = 60;
-        public static string version => "1.0";
-        public static string unityVersion => "2022.3.0f1";
-        public static string productName => "Game";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static string dataPath => System.IO.Path.Combine(EngineHost.GameRoot, "Game_Data");
-        public static string persistentDataPath => System.IO.Path.Combine(EngineHost.GameRoot, "persistent");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static void Quit() => EngineHost.QuitRequested = true;
-        public static void OpenURL(string url) => Debug.Log("[OpenURL] " + url);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object m) => EngineHost.Log("Info", m);
-        public static void LogWarning(object m) => EngineHost.Log("Warning", m);
-        public static void LogError(object m) => EngineHost.Log("Error", m);
-        public static void LogException(Exception e) => EngineHost.Log("Error", e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-    }
+    /// <summary>Only named (AudioProbe aliases it against System.Diagnostics.Debug); nothing calls it.</summary>
+    public static class Debug { }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => EngineHost.Assets.OfType<T>().Where(o => !o.Destroyed)
             .Concat(EngineHost.AllComponents().OfType<T>()).Distinct().ToArray();
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Finish(); return op; }
-        public static T Load<T>(string path) where T : Object => null;
     }
 
     /// <summary>The engine side the game host drives: frames, quit, and the hooks the other stand-in files use.</summary>
@@ -386,12 +307,8 @@ namespace UnityEngine
         private static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
         private static float _lastReal;
-        public static string GameRoot { get; set; } = Environment.CurrentDirectory;
-        public static bool QuitRequested { get; set; }
         /// <summary>Where engine logs (Debug.Log, exceptions in callbacks) go; the host may replace it.</summary>
         public static Action<string, object> LogSink = (level, m) => Console.WriteLine($"[{level,-7}:   Unity] {m}");
-        /// <summary>Work other stand-in files do once a frame after the scripts (audio clocks, finished requests).</summary>
-        internal static event Action EndOfFrame;
 
         internal static void Log(string level, object m) => LogSink(level, m);
 
@@ -421,7 +338,7 @@ namespace UnityEngine
                    .Where(b => !b.Destroyed && b.isActiveAndEnabled).ToList();
 
         /// <summary>Calls a message on every live behaviour (OnGUI, OnApplicationQuit, ...).</summary>
-        public static void Broadcast(string method) { foreach (var b in Live()) if (!b.Destroyed) Call(b, method); }
+        internal static void Broadcast(string method) { foreach (var b in Live()) if (!b.Destroyed) Call(b, method); }
 
         internal static void DestroyAt(Object o, float at) { if (!Doomed.Any(d => ReferenceEquals(d.obj, o))) Doomed.Add((o, at)); }
 
@@ -462,12 +379,10 @@ namespace UnityEngine
             HostInput.Apply();
             foreach (var b in Live()) if (!b.Started && !b.Destroyed) { b.Started = true; if (EngineHost.Call(b, "Start") is IEnumerator e) b.StartCoroutine(e); }
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "Update");
-            foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (!b.Destroyed && !c.AtEndOfFrame && c.LastFrame != Time.frameCount) c.Step();
+            foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (!b.Destroyed && c.LastFrame != Time.frameCount) c.Step();
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "LateUpdate");
             TMPro.TMP_Text.UpdateDirty();
             GUI.RunFrame();
-            foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (c.AtEndOfFrame) { c.AtEndOfFrame = false; c.Step(); }
-            EndOfFrame?.Invoke();
             foreach (var d in Doomed.ToList())
                 if (d.at < 0 || Time.time >= d.at) { Doomed.Remove(d); DestroyNow(d.obj); }
         }

@@ -27,24 +27,17 @@ namespace UnityEngine
     public static class Input
     {
         public static Vector3 mousePosition => new Vector3(HostInput.MouseX, Screen.height - HostInput.MouseY, 0);
-        public static Vector2 mouseScrollDelta => new Vector2(0, HostInput.FrameScroll);
         public static bool GetKeyDown(KeyCode k) => HostInput.Pressed.Contains(HostInput.ToKey(k));
-        public static bool GetKey(KeyCode k) => HostInput.Down.Contains(HostInput.ToKey(k));
-        public static bool GetKeyUp(KeyCode k) => HostInput.Released.Contains(HostInput.ToKey(k));
         public static bool GetMouseButtonDown(int b) => HostInput.ButtonPressed(b);
         public static bool GetMouseButton(int b) => HostInput.Buttons[b];
-        public static bool GetMouseButtonUp(int b) => HostInput.ButtonReleased(b);
-        public static bool anyKeyDown => HostInput.Pressed.Count > 0;
-        public static string inputString { get; internal set; } = "";
         public static IMECompositionMode imeCompositionMode { get; set; }
-        public static string compositionString => "";
     }
 
     /// <summary>What the game host feeds (between frames) and what each frame makes of it.</summary>
     public static class HostInput
     {
         private static readonly HashSet<Key> HostDown = new HashSet<Key>(), Tapped = new HashSet<Key>();
-        internal static HashSet<Key> Down = new HashSet<Key>(), Pressed = new HashSet<Key>(), Released = new HashSet<Key>();
+        internal static HashSet<Key> Down = new HashSet<Key>(), Pressed = new HashSet<Key>();
         private static readonly bool[] HostButtons = new bool[3], TappedButtons = new bool[3];
         internal static bool[] Buttons = new bool[3], PrevButtons = new bool[3];
         private static float _scroll;
@@ -103,20 +96,19 @@ namespace UnityEngine
             lock (Typed)
             {
                 var now = new HashSet<Key>(HostDown); now.UnionWith(Tapped); Tapped.Clear();
-                Pressed = new HashSet<Key>(now.Except(Down)); Released = new HashSet<Key>(Down.Except(now)); Down = now;
+                Pressed = new HashSet<Key>(now.Except(Down)); Down = now;
                 PrevButtons = Buttons; Buttons = new bool[3];
                 for (int i = 0; i < 3; i++) { Buttons[i] = HostButtons[i] || TappedButtons[i]; TappedButtons[i] = false; }
                 MouseX = _hostX; MouseY = _hostY; FrameScroll = _scroll; _scroll = 0;
                 typed = Typed.ToArray(); Typed.Clear();
             }
-            Input.inputString = new string(typed);
             FrameEvents.Clear();
             var pos = new Vector2(MouseX, MouseY);
             EventModifiers mods = (Down.Contains(Key.LeftCtrl) || Down.Contains(Key.RightCtrl) ? EventModifiers.Control : 0)
                                 | (Down.Contains(Key.LeftShift) || Down.Contains(Key.RightShift) ? EventModifiers.Shift : 0);
             for (int i = 0; i < 3; i++)
             {
-                if (ButtonPressed(i)) FrameEvents.Add(new Event { type = EventType.MouseDown, button = i, mousePosition = pos, modifiers = mods, clickCount = 1 });
+                if (ButtonPressed(i)) FrameEvents.Add(new Event { type = EventType.MouseDown, button = i, mousePosition = pos, modifiers = mods });
                 if (ButtonReleased(i)) FrameEvents.Add(new Event { type = EventType.MouseUp, button = i, mousePosition = pos, modifiers = mods });
             }
             if (FrameScroll != 0) FrameEvents.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, FrameScroll * 3f), mousePosition = pos, modifiers = mods });
@@ -143,13 +135,7 @@ namespace UnityEngine.InputSystem
         Numpad9, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
-    public class InputDevice
-    {
-        public bool added => true;
-        public string displayName => GetType().Name;
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; } = new Keyboard();
         private readonly Dictionary<Key, KeyControl> _keys = new Dictionary<Key, KeyControl>();
@@ -157,13 +143,6 @@ namespace UnityEngine.InputSystem
         internal void Typed(char c) => onTextInput?.Invoke(c);
         public KeyControl this[Key k] { get { if (!_keys.TryGetValue(k, out var c)) _keys[k] = c = new KeyControl(k); return c; } }
         public ButtonControl ctrlKey => new AnyKey(Key.LeftCtrl, Key.RightCtrl);
-        public ButtonControl shiftKey => new AnyKey(Key.LeftShift, Key.RightShift);
-        public ButtonControl altKey => new AnyKey(Key.LeftAlt, Key.RightAlt);
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl spaceKey => this[Key.Space];
 
         private sealed class AnyKey : ButtonControl
         {
@@ -171,11 +150,10 @@ namespace UnityEngine.InputSystem
             public AnyKey(params Key[] k) { _k = k; }
             public override bool isPressed => _k.Any(HostInput.Down.Contains);
             public override bool wasPressedThisFrame => _k.Any(HostInput.Pressed.Contains);
-            public override bool wasReleasedThisFrame => _k.Any(HostInput.Released.Contains);
         }
     }
 
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current { get; } = new Mouse();
         /// <summary>Bottom-left origin, as the Input System reports it.</summary>
@@ -183,8 +161,6 @@ namespace UnityEngine.InputSystem
         /// <summary>120 per notch, positive away from the user.</summary>
         public Vector2Control scroll { get; } = new Vector2Control(() => new Vector2(0, -HostInput.FrameScroll * 120f));
         public ButtonControl leftButton { get; } = new MouseButton(0);
-        public ButtonControl rightButton { get; } = new MouseButton(1);
-        public ButtonControl middleButton { get; } = new MouseButton(2);
 
         private sealed class MouseButton : ButtonControl
         {
@@ -192,7 +168,6 @@ namespace UnityEngine.InputSystem
             public MouseButton(int b) { _b = b; }
             public override bool isPressed => HostInput.Buttons[_b];
             public override bool wasPressedThisFrame => HostInput.ButtonPressed(_b);
-            public override bool wasReleasedThisFrame => HostInput.ButtonReleased(_b);
         }
     }
 }
@@ -204,12 +179,10 @@ namespace UnityEngine.InputSystem.Controls
         public abstract T ReadValue();
     }
 
-    public abstract class ButtonControl : InputControl<float>
+    public abstract class ButtonControl
     {
         public abstract bool isPressed { get; }
         public abstract bool wasPressedThisFrame { get; }
-        public abstract bool wasReleasedThisFrame { get; }
-        public override float ReadValue() => isPressed ? 1f : 0f;
     }
 
     public class KeyControl : ButtonControl
@@ -218,7 +191,6 @@ namespace UnityEngine.InputSystem.Controls
         public KeyControl(Key k) { keyCode = k; }
         public override bool isPressed => HostInput.Down.Contains(keyCode);
         public override bool wasPressedThisFrame => HostInput.Pressed.Contains(keyCode);
-        public override bool wasReleasedThisFrame => HostInput.Released.Contains(keyCode);
     }
 
     public class Vector2Control : InputControl<Vector2>
@@ -226,14 +198,5 @@ namespace UnityEngine.InputSystem.Controls
         private readonly Func<Vector2> _read;
         public Vector2Control(Func<Vector2> read) { _read = read; }
         public override Vector2 ReadValue() => _read();
-        public AxisControl y => new AxisControl(() => _read().y);
-        public AxisControl x => new AxisControl(() => _read().x);
-    }
-
-    public class AxisControl : InputControl<float>
-    {
-        private readonly Func<float> _read;
-        public AxisControl(Func<float> read) { _read = read; }
-        public override float ReadValue() => _read();
     }
 }

@@ -12,78 +12,53 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-        public override float progress => isDone ? 1f : Math.Max(0f, webRequest.downloadProgress) * 0.99f;
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbHEAD = "HEAD";
+        private const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
 
         private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, string> _responseHeaders;
         private CancellationTokenSource _cts;
         private long _received, _total = -1;
         private UnityWebRequestAsyncOperation _op;
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.ToString(); }
         public string method { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public CertificateHandler certificateHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref _received);
         public float downloadProgress
         {
             get { if (isDone) return 1f; long t = Interlocked.Read(ref _total); return t > 0 ? Math.Min(1f, (float)Interlocked.Read(ref _received) / t) : -1f; }
         }
-        public float uploadProgress => isDone || uploadHandler == null ? 1f : 0f;
 
-        public UnityWebRequest() : this(null, kHttpVerbGET) { }
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET) { }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
         }
 
         public static UnityWebRequest Get(string url) => new UnityWebRequest(url, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Head(string url) => new UnityWebRequest(url, kHttpVerbHEAD);
-        public static UnityWebRequest Delete(string url) => new UnityWebRequest(url, "DELETE");
-        public static UnityWebRequest Put(string url, byte[] body) => new UnityWebRequest(url, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(body));
-        public static UnityWebRequest Put(string url, string body) => Put(url, Encoding.UTF8.GetBytes(body));
         public static UnityWebRequest Post(string url, string postData, string contentType) =>
             new UnityWebRequest(url, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s ?? "");
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
-        public string GetRequestHeader(string name) => _headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => _responseHeaders != null && _responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => _responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (_op != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its method cannot be changed");
-            _op = new UnityWebRequestAsyncOperation { webRequest = this };
+            _op = new UnityWebRequestAsyncOperation();
             _cts = new CancellationTokenSource();
             if (timeout > 0) _cts.CancelAfter(TimeSpan.FromSeconds(timeout));
             Uri target;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out target)) { Finish(Result.ConnectionError, "Cannot resolve destination host", 0, null, null); return _op; }
+            if (!Uri.TryCreate(url, UriKind.Absolute, out target)) { Finish(Result.ConnectionError, "Cannot resolve destination host", 0, null); return _op; }
             var token = _cts.Token;
             Task.Run(() => Run(target, token));
             return _op;
@@ -102,8 +77,6 @@ namespace UnityEngine.Networking
                 foreach (var h in _headers)
                     if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value)) msg.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 using var resp = await Http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, token);
-                var headers = resp.Headers.Concat(resp.Content.Headers).GroupBy(h => h.Key, StringComparer.OrdinalIgnoreCase)
-                                  .ToDictionary(g => g.Key, g => string.Join(", ", g.SelectMany(x => x.Value)), StringComparer.OrdinalIgnoreCase);
                 if (resp.Content.Headers.ContentLength is long len) Interlocked.Exchange(ref _total, len);
                 var body = new MemoryStream();
                 using (var s = await resp.Content.ReadAsStreamAsync())
@@ -115,26 +88,25 @@ namespace UnityEngine.Networking
                 byte[] bytes = body.ToArray();
                 int code = (int)resp.StatusCode;
                 // Decoding (audio, images) runs here, off the main thread; objects are made on the main thread.
-                Action make = downloadHandler?.Receive(bytes, headers.TryGetValue("Content-Type", out var ct) ? ct : null);
-                if (code >= 400) Finish(Result.ProtocolError, $"HTTP/1.1 {code} {resp.ReasonPhrase}", code, headers, make);
-                else if (downloadHandler?.error != null) Finish(Result.DataProcessingError, downloadHandler.error, code, headers, make);
-                else Finish(Result.Success, null, code, headers, make);
+                Action make = downloadHandler?.Receive(bytes);
+                if (code >= 400) Finish(Result.ProtocolError, $"HTTP/1.1 {code} {resp.ReasonPhrase}", code, make);
+                else if (downloadHandler?.error != null) Finish(Result.DataProcessingError, downloadHandler.error, code, make);
+                else Finish(Result.Success, null, code, make);
             }
-            catch (OperationCanceledException) { Finish(Result.ConnectionError, _aborted ? "Request aborted" : "Request timeout", 0, null, null); }
-            catch (HttpRequestException e) { Finish(Result.ConnectionError, e.InnerException?.Message ?? e.Message, 0, null, null); }
-            catch (Exception e) { Finish(Result.ConnectionError, e.Message, 0, null, null); }
+            catch (OperationCanceledException) { Finish(Result.ConnectionError, _aborted ? "Request aborted" : "Request timeout", 0, null); }
+            catch (HttpRequestException e) { Finish(Result.ConnectionError, e.InnerException?.Message ?? e.Message, 0, null); }
+            catch (Exception e) { Finish(Result.ConnectionError, e.Message, 0, null); }
         }
 
         private volatile bool _aborted;
 
-        private void Finish(Result r, string err, long code, Dictionary<string, string> headers, Action make)
+        private void Finish(Result r, string err, long code, Action make)
         {
             EngineHost.Post(() =>
             {
                 if (isDone) return;
                 try { make?.Invoke(); } catch (Exception e) { r = Result.DataProcessingError; err = e.Message; }
-                result = r; error = err; responseCode = code; _responseHeaders = headers; isDone = true;
-                if (downloadHandler != null) downloadHandler.isDone = true;
+                result = r; error = err; responseCode = code; isDone = true;
                 _op.Finish();
             });
         }
@@ -146,21 +118,13 @@ namespace UnityEngine.Networking
             _cts?.Cancel();
         }
 
-        public void Dispose()
-        {
-            Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
-        }
+        public void Dispose() => Abort();
     }
 
-    public class CertificateHandler : IDisposable { public void Dispose() { } }
-
-    public abstract class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -168,40 +132,32 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 
-    public abstract class DownloadHandler : IDisposable
+    public abstract class DownloadHandler
     {
         private byte[] _data;
         public byte[] data => _data;
         public string text => _data == null ? null : Encoding.UTF8.GetString(_data);
-        public bool isDone { get; internal set; }
         public string error { get; protected set; }
         /// <summary>Takes the body on the worker thread; returns what to do on the main thread, if anything.</summary>
-        internal virtual Action Receive(byte[] bytes, string contentType) { _data = bytes; return null; }
-        public virtual void Dispose() { }
+        internal virtual Action Receive(byte[] bytes) { _data = bytes; return null; }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
-    }
+    public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
-        private readonly bool _readable;
-        public Texture2D texture { get; private set; }
-        public DownloadHandlerTexture() : this(true) { }
-        public DownloadHandlerTexture(bool readable) { _readable = readable; }
-        internal override Action Receive(byte[] bytes, string contentType)
+        private Texture2D _texture;
+        internal override Action Receive(byte[] bytes)
         {
-            base.Receive(bytes, contentType);
+            base.Receive(bytes);
             return () =>
             {
                 var t = new Texture2D(2, 2);
-                if (t.LoadImage(bytes)) texture = t; else { Object.Destroy(t); error = "Failed to decode the texture"; }
+                if (t.LoadImage(bytes)) _texture = t; else { Object.Destroy(t); error = "Failed to decode the texture"; }
             };
         }
         public static Texture2D GetContent(UnityWebRequest www) =>
-            (www.downloadHandler as DownloadHandlerTexture ?? throw new InvalidOperationException("not a texture request")).texture;
+            (www.downloadHandler as DownloadHandlerTexture ?? throw new InvalidOperationException("not a texture request"))._texture;
     }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
@@ -209,33 +165,30 @@ namespace UnityEngine.Networking
         private readonly string _url;
         private readonly AudioType _type;
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
-        public AudioClip audioClip { get; private set; }
-        public DownloadHandlerAudioClip(string url, AudioType audioType) { _url = url; _type = audioType; }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri.ToString(), audioType) { }
-        internal override Action Receive(byte[] bytes, string contentType)
+        private AudioClip _clip;
+        internal DownloadHandlerAudioClip(string url, AudioType audioType) { _url = url; _type = audioType; }
+        internal override Action Receive(byte[] bytes)
         {
-            base.Receive(bytes, contentType);
+            base.Receive(bytes);
             if (_type != AudioType.MPEG) { error = "Unsupported audio type " + _type; return null; }
             var (data, ch, rate) = AudioClip.DecodeMp3(bytes);
             if (data == null) return null;
             string name = Path.GetFileNameWithoutExtension(new Uri(_url, UriKind.RelativeOrAbsolute).IsAbsoluteUri ? new Uri(_url).AbsolutePath : _url);
-            return () => audioClip = AudioClip.FromSamples(name, data, ch, rate);
+            return () => _clip = AudioClip.FromSamples(name, data, ch, rate);
         }
         public static AudioClip GetContent(UnityWebRequest www) =>
-            (www.downloadHandler as DownloadHandlerAudioClip ?? throw new InvalidOperationException("not an audio request")).audioClip;
+            (www.downloadHandler as DownloadHandlerAudioClip ?? throw new InvalidOperationException("not an audio request"))._clip;
     }
 
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
+            new UnityWebRequest(uri, "GET", new DownloadHandlerAudioClip(uri, audioType), null);
     }
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
         public static UnityWebRequest GetTexture(string uri, bool nonReadable) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
+            new UnityWebRequest(uri, "GET", new DownloadHandlerTexture(), null);
     }
 }

@@ -14,11 +14,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(20f, 5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 }
 
@@ -52,7 +47,6 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     [Flags] public enum TMP_VertexDataUpdateFlags { None = 0, Vertices = 1, Uv0 = 2, Uv2 = 4, Uv4 = 8, Colors32 = 16, All = 255 }
     public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
     public struct TMP_CharacterInfo
     {
@@ -61,28 +55,22 @@ namespace TMPro
         public bool isVisible;
         public int materialReferenceIndex;
         public int vertexIndex;
-        public int lineNumber;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight;
-        public float baseLine, ascender, descender, pointSize;
-        public Color32 color;
     }
 
     public struct TMP_MeshInfo
     {
         public Vector3[] vertices;
         public Color32[] colors32;
-        public Vector4[] uvs0;
-        public int vertexCount;
     }
 
     public class TMP_TextInfo
     {
-        public int characterCount, lineCount, spaceCount, wordCount;
+        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
-        public TMP_MeshInfo[] meshInfo = { new TMP_MeshInfo { vertices = new Vector3[0], colors32 = new Color32[0], uvs0 = new Vector4[0] } };
+        public TMP_MeshInfo[] meshInfo = { new TMP_MeshInfo { vertices = new Vector3[0], colors32 = new Color32[0] } };
         public TMP_MeshInfo[] CopyMeshInfoVertexData() => meshInfo.Select(m => new TMP_MeshInfo
         {
-            vertices = (Vector3[])m.vertices.Clone(), colors32 = (Color32[])m.colors32.Clone(), uvs0 = (Vector4[])m.uvs0.Clone(), vertexCount = m.vertexCount
+            vertices = (Vector3[])m.vertices.Clone(), colors32 = (Color32[])m.colors32.Clone()
         }).ToArray();
     }
 
@@ -93,7 +81,6 @@ namespace TMPro
         public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
         public bool isMultiAtlasTexturesEnabled { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
-        public string sourceFontFile { get; private set; }
 
         /// <summary>A dynamic SDF font asset over a TrueType/OpenType file (or collection); null if the file is not one.</summary>
         public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
@@ -105,10 +92,8 @@ namespace TMPro
             var atlas = new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false) { name = Path.GetFileNameWithoutExtension(fontFilePath) + " Atlas" };
             var mat = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = atlas.name + " Material" };
             mat.mainTexture = atlas;
-            return new TMP_FontAsset { name = Path.GetFileNameWithoutExtension(fontFilePath) + " SDF", sourceFontFile = fontFilePath, material = mat, atlasTextures = new[] { atlas } };
+            return new TMP_FontAsset { name = Path.GetFileNameWithoutExtension(fontFilePath) + " SDF", material = mat, atlasTextures = new[] { atlas } };
         }
-        public static TMP_FontAsset CreateFontAsset(Font font) =>
-            new TMP_FontAsset { name = font.name + " SDF", material = new Material(Shader.Find("TextMeshPro/Distance Field")), atlasTextures = new Texture2D[0] };
     }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -123,9 +108,7 @@ namespace TMPro
         public string text { get => _text; set { _text = value ?? ""; Dirty = true; } }
         public TMP_FontAsset font { get => _font; set { _font = value; Dirty = true; } }
         public Material fontSharedMaterial { get => _shared ?? _font?.material; set => _shared = value; }
-        public Material fontMaterial { get { if (_shared == null || ReferenceEquals(_shared, _font?.material)) _shared = fontSharedMaterial == null ? null : new Material(fontSharedMaterial); return _shared; } set => _shared = value; }
         public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public bool extraPadding { get; set; }
         public bool richText { get; set; } = true;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
@@ -133,16 +116,14 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
         public override Color color { get => _color; set { _color = value; Dirty = true; } }
         public float alpha { get => _color.a; set { _color.a = value; Dirty = true; } }
         public Bounds textBounds { get; private set; }
-        public virtual Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+        public Renderer renderer => GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
 
         public void UpdateMeshPadding() { }
         public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { Layout(); Dirty = false; }
-        public void UpdateVertexData() { }
         public void UpdateVertexData(TMP_VertexDataUpdateFlags flags) { }
 
         private struct G { public char c; public int index; public float x; }
@@ -174,7 +155,7 @@ namespace TMPro
                 lines[lines.Count - 1].Add(new G { c = c, index = i, x = x });
                 x += adv;
             }
-            float lineH = em * 1.2f + lineSpacing / 100f * em, top = lines.Count * lineH / 2f;
+            float lineH = em * 1.2f, top = lines.Count * lineH / 2f;
             bool center = alignment == TextAlignmentOptions.Center || alignment == TextAlignmentOptions.Top || alignment == TextAlignmentOptions.Bottom || alignment == TextAlignmentOptions.Midline;
             bool right = alignment == TextAlignmentOptions.Right || alignment == TextAlignmentOptions.TopRight || alignment == TextAlignmentOptions.BottomRight;
             var chars = new List<TMP_CharacterInfo>();
@@ -190,19 +171,15 @@ namespace TMPro
                 {
                     char c = g.c; int index = g.index; float cx = g.x;
                     bool visible = !char.IsWhiteSpace(c) && !char.IsControl(c) && l < maxVisibleLines;
-                    var ci = new TMP_CharacterInfo { character = c, index = index, lineNumber = l, pointSize = fontSize, color = col, baseLine = baseY, ascender = baseY + em * 0.8f, descender = baseY - em * 0.2f, isVisible = visible, vertexIndex = verts.Count };
-                    float w = Advance(c) * em;
-                    ci.bottomLeft = new Vector3(x0 + cx, ci.descender); ci.topLeft = new Vector3(x0 + cx, ci.ascender);
-                    ci.topRight = new Vector3(x0 + cx + w, ci.ascender); ci.bottomRight = new Vector3(x0 + cx + w, ci.descender);
-                    if (visible) verts.AddRange(new[] { ci.bottomLeft, ci.topLeft, ci.topRight, ci.bottomRight });
-                    chars.Add(ci);
+                    chars.Add(new TMP_CharacterInfo { character = c, index = index, isVisible = visible, vertexIndex = verts.Count });
+                    // The quad: bottom-left, top-left, top-right, bottom-right; ascender 0.8 em, descender 0.2 em.
+                    float w = Advance(c) * em, lo = baseY - em * 0.2f, hi = baseY + em * 0.8f;
+                    if (visible) verts.AddRange(new[] { new Vector3(x0 + cx, lo, 0), new Vector3(x0 + cx, hi, 0), new Vector3(x0 + cx + w, hi, 0), new Vector3(x0 + cx + w, lo, 0) });
                 }
             }
             textInfo.characterInfo = chars.ToArray();
             textInfo.characterCount = chars.Count;
-            textInfo.lineCount = lines.Count;
-            textInfo.spaceCount = chars.Count(c => c.character == ' ');
-            textInfo.meshInfo = new[] { new TMP_MeshInfo { vertices = verts.ToArray(), colors32 = Enumerable.Repeat(col, verts.Count).ToArray(), uvs0 = new Vector4[verts.Count], vertexCount = verts.Count } };
+            textInfo.meshInfo = new[] { new TMP_MeshInfo { vertices = verts.ToArray(), colors32 = Enumerable.Repeat(col, verts.Count).ToArray() } };
             textBounds = Bounds.Of(verts);
         }
 
@@ -213,10 +190,5 @@ namespace TMPro
         }
     }
 
-    public class TextMeshPro : TMP_Text
-    {
-        public override Renderer renderer => base.renderer;
-    }
-
-    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
 }

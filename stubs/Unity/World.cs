@@ -1,6 +1,6 @@
 // Stands in for Unity's 3D side: Camera (perspective viewport maths), meshes, renderers, materials and the
 // built-in shaders the plug-ins ask for by name, Physics queries (this scene has no colliders, so they hit
-// nothing), LayerMask, Bounds, Ray.
+// nothing), LayerMask, Bounds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,19 +10,9 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public float aspect => (float)pixelWidth / pixelHeight;
+        public float aspect => (float)Screen.width / Screen.height;
         /// <summary>The first enabled camera tagged MainCamera.</summary>
-        public static Camera main => EngineHost.AllComponents().OfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.activeInHierarchy && c.tag == "MainCamera");
-        public static Camera current => main;
-        public static Camera[] allCameras => EngineHost.AllComponents().OfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
+        public static Camera main => EngineHost.AllComponents().OfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera");
 
         private float TanHalf => Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
 
@@ -40,24 +30,6 @@ namespace UnityEngine
             var l = new Vector3((v.x * 2f - 1f) * h * aspect, (v.y * 2f - 1f) * h, v.z);
             return transform.position + transform.rotation * l;
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { Vector3 v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            Vector3 o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
-            return new Ray(o, o - transform.position);
-        }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get; set; }
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
     public struct Bounds
@@ -80,39 +52,23 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => null;
-        public Transform transform => null;
     }
-
-    public class Collider : Component { }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     /// <summary>The scene has no colliders: every query misses.</summary>
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { hit = default; return false; }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers) => false;
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { hit = default; return false; }
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => false;
     }
 
     public struct LayerMask
     {
         // The engine's built-in layers; a game adds its own, which this scene has none of.
         private static readonly string[] Builtin = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
-        public int value { get; set; }
-        public static int NameToLayer(string name) => Array.IndexOf(Builtin, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Builtin.Length ? Builtin[layer] ?? "" : "";
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+        public static int GetMask(params string[] names) => names.Select(n => Array.IndexOf(Builtin, n)).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public sealed class Shader : Object
@@ -133,7 +89,6 @@ namespace UnityEngine
         }.ToDictionary(s => s.name);
         public bool isSupported => true;
         public static Shader Find(string name) => name != null && Builtin.TryGetValue(name, out var s) ? s : null;
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -152,21 +107,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader != null && shader.Properties.Contains(name);
         private T Get<T>(string n, T d) => _values.TryGetValue(n, out var v) && v is T t ? t : d;
         public void SetFloat(string n, float v) => _values[n] = v;
-        public float GetFloat(string n) => Get(n, 0f);
-        public void SetInt(string n, int v) => _values[n] = (float)v;
-        public int GetInt(string n) => (int)Get(n, 0f);
         public void SetColor(string n, Color v) => _values[n] = v;
         public Color GetColor(string n) => Get(n, Color.white);
-        public void SetVector(string n, Vector4 v) => _values[n] = v;
-        public Vector4 GetVector(string n) => Get(n, new Vector4());
         public void SetTexture(string n, Texture t) => _values[n] = t;
-        public Texture GetTexture(string n) => Get<Texture>(n, null);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture { get => Get<Texture>("_MainTex", null); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
-        public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); _keywords.UnionWith(value); } }
     }
 
     public sealed class Mesh : Object
@@ -175,26 +121,20 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         public int[] triangles { get; set; } = new int[0];
-        public int vertexCount => vertices.Length;
         public Bounds bounds { get; set; }
         public void Clear() { vertices = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; triangles = new int[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void RecalculateBounds() => bounds = Bounds.Of(vertices);
         public void MarkDynamic() { }
     }
 
     public sealed class MeshFilter : Component
     {
-        private Mesh _mesh;
-        public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
-        public Mesh mesh { get => _mesh ?? (_mesh = new Mesh()); set => _mesh = value; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
@@ -205,7 +145,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => _shared; set { _shared = value; _instanced = false; } }
         /// <summary>The first read makes this renderer its own copy, as the engine does.</summary>
         public Material material
@@ -213,8 +152,7 @@ namespace UnityEngine
             get { if (!_instanced && _shared != null) { _shared = new Material(_shared); _instanced = true; } return _shared; }
             set { _shared = value; _instanced = true; }
         }
-        public Material[] sharedMaterials { get => _shared == null ? new Material[0] : new[] { _shared }; set => sharedMaterial = value.FirstOrDefault(); }
-        public Material[] materials { get => material == null ? new Material[0] : new[] { material }; set => material = value.FirstOrDefault(); }
+        public Material[] materials => material == null ? new Material[0] : new[] { material };
     }
 
     public sealed class MeshRenderer : Renderer { }
