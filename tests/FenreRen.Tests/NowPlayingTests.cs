@@ -97,6 +97,27 @@ namespace FenreRen.Tests
             finally { p.Kill(true); p.WaitForExit(); }
         }
 
+        [Fact]
+        public void Scan_mem_finds_the_players_position_and_peek_reads_it()
+        {
+            Play("chrome.exe", "clip", "", "Paused");
+            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "KuGou"), "旧城 林间 240000 60000") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            using var player = Process.Start(psi);
+            try
+            {
+                // The stand-in player's first line ends with the address of its position.
+                string at = player.StandardOutput.ReadLine().Split(' ')[^1];
+                var scan = Run("--scan-mem", "KuGou", player.Id.ToString());
+                Assert.Equal(0, scan.Rc);
+                Assert.Contains(at.ToUpperInvariant().Replace("0X", "0x") + "  ", scan.Out);
+                var peek = Run("--peek", "KuGou", at, "4");
+                Assert.Equal(0, peek.Rc);
+                Assert.InRange(int.Parse(peek.Out.Split("int32 = ")[1].Trim()), 60000, 120000);
+                Assert.Equal(1, Run("--peek", "KuGou", "0x10").Rc);
+            }
+            finally { player.Kill(true); player.WaitForExit(); }
+        }
+
         static string WaitFor(string file, string part)
         {
             for (int i = 0; i < 100; i++)
