@@ -179,7 +179,8 @@ namespace UnityEngine
             if (on == WasEnabled) return;
             WasEnabled = on;
             EngineHost.Call(this, on ? "OnEnable" : "OnDisable");
-            if (!on) Routines.Clear();
+            // Coroutines end with the object's deactivation, not with the behaviour's own enabled flag.
+            if (!gameObject.activeInHierarchy) Routines.Clear();
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -333,9 +334,9 @@ namespace UnityEngine
         internal static IEnumerable<Component> AllComponents() =>
             Objects.Where(g => !g.Destroyed).SelectMany(g => g.Components).Where(c => !c.Destroyed).ToList();
 
-        internal static List<MonoBehaviour> Live() =>
+        internal static List<MonoBehaviour> Live(bool enabledOnly = true) =>
             Objects.Where(g => !g.Destroyed && g.activeInHierarchy).SelectMany(g => g.Components).OfType<MonoBehaviour>()
-                   .Where(b => !b.Destroyed && b.isActiveAndEnabled).ToList();
+                   .Where(b => !b.Destroyed && (!enabledOnly || b.enabled)).ToList();
 
         /// <summary>Calls a message on every live behaviour (OnGUI, OnApplicationQuit, ...).</summary>
         internal static void Broadcast(string method) { foreach (var b in Live()) if (!b.Destroyed) Call(b, method); }
@@ -362,6 +363,7 @@ namespace UnityEngine
             }
             if (o is Transform t && !t.gameObject.Destroyed) { DestroyNow(t.gameObject); return; }
             o.Destroyed = true;
+            Assets.Remove(o);
             (o as Component)?.gameObject?.Components.Remove((Component)o);
         }
 
@@ -379,7 +381,7 @@ namespace UnityEngine
             HostInput.Apply();
             foreach (var b in Live()) if (!b.Started && !b.Destroyed) { b.Started = true; if (EngineHost.Call(b, "Start") is IEnumerator e) b.StartCoroutine(e); }
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "Update");
-            foreach (var b in Live()) foreach (var c in b.Routines.ToList()) if (!b.Destroyed && c.LastFrame != Time.frameCount) c.Step();
+            foreach (var b in Live(false)) foreach (var c in b.Routines.ToList()) if (!b.Destroyed && c.LastFrame != Time.frameCount) c.Step();
             foreach (var b in Live()) if (b.Started && !b.Destroyed) Call(b, "LateUpdate");
             TMPro.TMP_Text.UpdateDirty();
             GUI.RunFrame();

@@ -100,14 +100,14 @@ namespace TMPro
     {
         private string _text = "";
         private TMP_FontAsset _font;
-        private Material _shared;
         private Color _color = Color.white;
         internal bool Dirty = true;
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
 
         public string text { get => _text; set { _text = value ?? ""; Dirty = true; } }
         public TMP_FontAsset font { get => _font; set { _font = value; Dirty = true; } }
-        public Material fontSharedMaterial { get => _shared ?? _font?.material; set => _shared = value; }
+        /// <summary>The renderer's material, as the engine keeps them one; the font's until one is set.</summary>
+        public Material fontSharedMaterial { get => renderer.sharedMaterial ?? _font?.material; set => renderer.sharedMaterial = value; }
         public float fontSize { get; set; } = 36f;
         public bool extraPadding { get; set; }
         public bool richText { get; set; } = true;
