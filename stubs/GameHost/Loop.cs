@@ -76,7 +76,7 @@ namespace GameHost
                 case "help": Out(Help); break;
                 case "echo": Out(rest); break;
                 case "quit": _quit = true; break;
-                case "press": foreach (var k in a) HostInput.Press(HostInput.ParseKey(k)); WaitFrames(1); break;
+                case "press": foreach (var k in a) HostInput.Press(HostInput.ParseKey(k)); WaitFrames(2); break;   // down one frame, up the next
                 case "hold": HostInput.Hold(HostInput.ParseKey(a[0]), true); WaitFrames(1); break;
                 case "release": HostInput.Hold(HostInput.ParseKey(a[0]), false); WaitFrames(1); break;
                 case "type": HostInput.Type(rest); WaitFrames(1); break;
