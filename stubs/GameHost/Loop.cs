@@ -113,10 +113,10 @@ namespace GameHost
         private static string Room()
         {
             var r = Photon.Pun.PhotonNetwork.CurrentRoom;
-            if (!Photon.Pun.PhotonNetwork.InRoom) return "room: not in a room (" + Photon.Pun.PhotonNetwork.NetworkingClient.State + ")";
+            if (!Photon.Pun.PhotonNetwork.InRoom) return "== room: not in a room (" + Photon.Pun.PhotonNetwork.NetworkingClient.State + ") ==\n== end ==";
             var players = Photon.Pun.PhotonNetwork.PlayerList.Select(p => $"  {p.ActorNumber} {p.NickName}{(p.IsLocal ? " (me)" : "")}" +
                 (p.ActorNumber == r.MasterClientId ? " (master)" : "") + " {" + string.Join(", ", p.CustomProperties.Select(kv => kv.Key + "=" + kv.Value)) + "}");
-            return $"room {r.Name}: {r.PlayerCount} players, ping {Photon.Pun.PhotonNetwork.GetPing()} ms\n" + string.Join("\n", players);
+            return $"== room {r.Name}: {r.PlayerCount} players, ping {Photon.Pun.PhotonNetwork.GetPing()} ms ==\n" + string.Join("\n", players) + "\n== end ==";
         }
 
         private void Click(string[] a, string rest)
