@@ -33,12 +33,14 @@ namespace GameHost
             {
                 if (args[i] == "--game") game = args[++i];
                 else if (args[i] == "--plugin") adds.Add(args[++i]);
-                else if (args[i] == "--script") script = args[++i];
+                else if (args[i] == "--script") script = Path.GetFullPath(args[++i]);
                 else if (args[i] == "--room") room = args[++i];
                 else if (args[i] == "--nick") nick = args[++i];
                 else { Console.Error.WriteLine("unknown argument " + args[i]); return 2; }
             }
             Layout(game, adds);
+            // Like the game's process, this one runs in the game folder (plug-ins keep files relative to it).
+            Directory.SetCurrentDirectory(Paths.GameRootPath);
             // The scene's main camera, as the game has one before the plug-ins start.
             var cam = new GameObject("Main Camera") { tag = "MainCamera" };
             cam.AddComponent<Camera>();
