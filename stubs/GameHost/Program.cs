@@ -66,6 +66,11 @@ namespace GameHost
             Directory.CreateDirectory(_plugins);
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
+            // The OS fonts folder (SpecialFolder.Fonts, ~/.fonts here) holds Windows' Microsoft YaHei, which 001's 3D
+            // lyrics look up by file name: this machine's DejaVu Sans (Debian fonts-dejavu-core) stands in for it.
+            string yahei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create), "msyh.ttc");
+            try { if (!File.Exists(yahei)) File.CreateSymbolicLink(yahei, "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"); }
+            catch (IOException e) { Log.LogWarning("No system font for the lyrics: " + e.Message); }
             EngineHost.LogSink = (level, m) => new ManualLogSource("Unity Log").Log(level == "Error" ? LogLevel.Error : level == "Warning" ? LogLevel.Warning : LogLevel.Info, m);
             // The host's own assemblies (the engine and BepInEx stand-ins and theirs) are never copied beside a plug-in.
             var own = new HashSet<string>(Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
