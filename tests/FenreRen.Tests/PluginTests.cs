@@ -72,7 +72,7 @@ namespace FenreRen.Tests
             // The line 回声落在你身旁 (2.0-3.5 s): its characters light up one after another.
             string Alpha() => Regex.Match(Ask(g, "world"), "Original .*\"回声落在你身旁\" alpha (\\d+)").Groups[1].Value;
             string a1 = "";
-            for (int i = 0; i < 60 && a1.Length == 0; i++) a1 = Alpha();
+            for (var until = DateTime.UtcNow.AddSeconds(10); a1.Length == 0 && DateTime.UtcNow < until; ) a1 = Alpha();
             g.Send("wait 0.5");
             string a2 = Alpha();
             Assert.Equal(7, a1.Length);
