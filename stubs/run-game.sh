@@ -18,10 +18,11 @@ for p in "${projects[@]}"; do
 done
 has() { [[ " ${built[*]} " == *" $1 "* ]]; }
 
-# Each plug-in's build output goes to its own folder; MusicListsGUI.exe sits beside the launcher's dll.
+# Each plug-in's build output goes to its own folder; MusicListsGUI.exe sits beside the launcher's dll,
+# with the rest of the collector's runtime (the MusicProgressReader it starts).
 plugins=(--plugin "MusicListsGUILauncher=$(out 002_MusicListsGUILauncher netstandard2.1)")
-for f in MusicListsGUI.exe MusicListsGUI MusicListsGUI.dll MusicListsGUI.runtimeconfig.json MusicListsGUI.deps.json; do
-  plugins+=(--plugin "MusicListsGUILauncher=$(out stubs/MusicListsGUI net10.0)/$f")
+for f in "$(out stubs/MusicListsGUI net10.0)"/*; do
+  [[ "$f" == *.pdb ]] || plugins+=(--plugin "MusicListsGUILauncher=$f")
 done
 has 001_FenreRen/FenreRen.csproj && plugins+=(--plugin "FenreRen=$(out 001_FenreRen netstandard2.1)")
 has 001_FenreRen/FenreRen.csproj &&

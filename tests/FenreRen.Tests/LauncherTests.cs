@@ -22,7 +22,7 @@ namespace FenreRen.Tests
         }
 
         // The launcher reuses any process named MusicListsGUI: a first start waits until none is left (another test's).
-        private static void NoCollector()
+        internal static void NoCollector()
         {
             for (int i = 0; i < 150 && Process.GetProcessesByName("MusicListsGUI").Length > 0; i++) System.Threading.Thread.Sleep(200);
         }
