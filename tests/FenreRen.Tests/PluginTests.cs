@@ -25,7 +25,7 @@ namespace FenreRen.Tests
             }, "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"));
 
         /// <summary>Runs a printing command (screen, world, audio) and returns its block.</summary>
-        static string Ask(GameHostRun g, string cmd)
+        internal static string Ask(GameHostRun g, string cmd)
         {
             int from = g.LineCount;
             g.Send("frames 1");
@@ -37,7 +37,7 @@ namespace FenreRen.Tests
         }
 
         /// <summary>F1 opens the panel; unsigned, it opens the sign-in window, which Esc closes.</summary>
-        static void Open(GameHostRun g)
+        internal static void Open(GameHostRun g)
         {
             int from = g.LineCount;
             g.Send("press F1");
@@ -45,7 +45,7 @@ namespace FenreRen.Tests
             g.Send("press Escape");
         }
 
-        static void Search(GameHostRun g, string words)
+        internal static void Search(GameHostRun g, string words)
         {
             int from = g.LineCount;
             g.Send("press T");
