@@ -95,6 +95,7 @@ namespace FenreRen.Tests
             string list = PluginTests.Ask(g, "screen");
             Assert.Contains("\"晴天回声\"", list);
             Assert.Contains("\"第 1 / 1 页　·　共 3 首\"", list);
+            Assert.Contains("\" 无版权\"", list);   // 001's static FeeTag on 旧城
             g.Send("click ♡");
             Assert.Equal(2, Regex.Matches(Until(g, "\"1\""), "\"♥\"").Count);   // the row's and the sidebar's
             int from = g.LineCount;
