@@ -27,7 +27,7 @@ done
 has 001_FenreRen/FenreRen.csproj && plugins+=(--plugin "FenreRen=$(out 001_FenreRen netstandard2.1)")
 has 001_FenreRen/FenreRen.csproj &&
   plugins+=(--plugin "FenreRen=$root/stubs/MusicListsGUI/bin/Debug/MusicListsGUI.runtime.zip")
-has 004_FenreRenUI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen.UI=$(out 004_FenreRenUI netstandard2.1)")
+has 004_FenreRenUI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen=$(out 004_FenreRenUI netstandard2.1)/FenreRen.UI.dll")   # beside FenreRen.dll
 
 # The services stand-in: its first line is the settings that point the clients at it. A second player
 # (listen together) exports the first one's settings line and shares its services and room relay.

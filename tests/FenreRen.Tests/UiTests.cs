@@ -21,7 +21,7 @@ namespace FenreRen.Tests
             Directory.CreateDirectory(app);
             var g = new GameHostRun(g => g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n\n[本地]\nAutoStart = false\n")
                     .Cfg("peak.music.ui.cfg", uiCfg), new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = app },
-                "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"), "FenreRen.UI=" + GameHostRun.Out("004_FenreRenUI", "netstandard2.1"));
+                "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"), "FenreRen=" + Path.Combine(GameHostRun.Out("004_FenreRenUI", "netstandard2.1"), "FenreRen.UI.dll"));
             g.WaitFor("Chainloader startup complete");
             return g;
         }
