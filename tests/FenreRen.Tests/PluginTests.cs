@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -17,11 +18,11 @@ namespace FenreRen.Tests
         readonly ServicesFixture _svc;
         public PluginTests(ServicesFixture svc) { _svc = svc; }
 
-        /// <summary>The game with 001; appData is its own user folder (cookies, favourites, history).</summary>
+        /// <summary>The game with 001; appData is its own user folder (cookies, favourites, history), which must exist.</summary>
         static GameHostRun Game(string cfg = Quiet, string appData = null) =>
             new GameHostRun(g => g.Cfg(CfgFile, cfg), new Dictionary<string, string>
             {
-                ["XDG_CONFIG_HOME"] = appData ?? Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N")),
+                ["XDG_CONFIG_HOME"] = Directory.CreateDirectory(appData ?? Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N"))).FullName,
             }, "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"));
 
         /// <summary>Runs a printing command (screen, world, audio) and returns its block.</summary>
@@ -37,6 +38,12 @@ namespace FenreRen.Tests
         }
 
         /// <summary>F1 opens the panel; unsigned, it opens the sign-in window, which Esc closes.</summary>
+        static void Until(Func<bool> ok, int seconds = 10)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !ok();)
+                if (DateTime.UtcNow > end) throw new TimeoutException();
+        }
+
         static void Open(GameHostRun g)
         {
             int from = g.LineCount;
@@ -72,13 +79,149 @@ namespace FenreRen.Tests
             // The line 回声落在你身旁 (2.0-3.5 s): its characters light up one after another.
             string Alpha() => Regex.Match(Ask(g, "world"), "Original .*\"回声落在你身旁\" alpha (\\d+)").Groups[1].Value;
             string a1 = "";
-            for (var until = DateTime.UtcNow.AddSeconds(10); a1.Length == 0 && DateTime.UtcNow < until; ) a1 = Alpha();
+            Until(() => (a1 = Alpha()).Length > 0);
             g.Send("wait 0.5");
             string a2 = Alpha();
             Assert.Equal(7, a1.Length);
             Assert.NotEqual(a1, a2);
             g.Send("press F4");
             Assert.DoesNotContain("FenreRen lyric", Ask(g, "world"));
+        }
+
+        static string Audio(GameHostRun g) => Ask(g, "audio").Split('\n')[1];
+
+        [Fact]
+        public void Pause_play_volume_and_stop_act_on_the_playing_song()
+        {
+            using var g = Game();
+            Open(g);
+            Search(g, "白羽");
+            g.Send("click 海风");
+            g.WaitFor("[播放器] 起播 海风");
+            g.Send("click 暂停");
+            Assert.Contains("playing=False", Audio(g));
+            g.Send("click 播放");
+            Assert.Contains("playing=True", Audio(g));
+            g.Send("click +");
+            Assert.Contains("volume=0.75", Audio(g));   // 0.85 ^ 1.8
+            Assert.Contains("\"85%\"", Ask(g, "screen"));
+            g.Send("click 停止");
+            Until(() => Audio(g).Contains("clip=-"));
+        }
+
+        [Fact]
+        public void With_the_panel_closed_the_end_of_a_song_plays_the_next_one()
+        {
+            using var g = Game();
+            Open(g);
+            Search(g, "白羽");                          // 星河 (VIP), 海风, 雪落无声
+            g.Send("click 海风");
+            g.WaitFor("[播放器] 起播 海风");
+            g.Send("press F1");
+            g.WaitFor("[播放器] 起播 雪落无声", 15000);
+            Assert.Matches("clip=s8 .*playing=True", Audio(g));
+        }
+
+        /// <summary>The tester's phone and the tester's own calls on the stand-in; returns the answer (and its cookies).</summary>
+        HttpResponseMessage Tester(string path, string cookie = null)
+        {
+            using var http = new HttpClient(new HttpClientHandler { UseCookies = false });
+            var req = new HttpRequestMessage(HttpMethod.Post, _svc.Host.BaseUrl + path);
+            if (cookie != null) req.Headers.Add("Cookie", cookie);
+            var resp = http.Send(req);
+            resp.Content.LoadIntoBufferAsync().Wait();
+            return resp;
+        }
+
+        [Fact]
+        public void Netease_QR_sign_in_through_the_phone_gives_the_account_line_and_logout_clears_it()
+        {
+            using var g = Game();
+            g.Send("press F1");
+            string key = Regex.Match(g.WaitFor("二维码已生成"), "codekey=(\\w+)").Groups[1].Value;
+            Assert.Contains("\"code\":200", Tester("/stub/netease/phone/scan?key=" + key).Content.ReadAsStringAsync().Result);
+            Until(() => Ask(g, "screen").Contains("已扫码，请在手机上点「确认登录」"));
+            Tester("/stub/netease/phone/confirm?key=" + key);
+            g.WaitFor("网易云登录成功", 10000);
+            g.Send("press Escape");
+            Until(() => Ask(g, "screen").Contains("\"网易云已登录 · 非会员（会员曲只能试听）"));
+            int from = g.LineCount;
+            g.Send("click 网易云");                      // the current platform: the sign-in window
+            g.WaitFor("二维码已生成", 10000, from);
+            g.Send("click 退出登录");
+            g.WaitFor("已退出网易云登录", 10000);
+            Until(() => Ask(g, "screen").Contains("\"网易云未登录（会员曲会 -110）"));
+        }
+
+        [Fact]
+        public void An_imported_VIP_cookie_plays_FLAC_lossless_and_a_track_over_the_length_cap_falls_back_to_320k()
+        {
+            var resp = Tester("/api/login/qrcode/unikey");
+            string key = Regex.Match(resp.Content.ReadAsStringAsync().Result, "\"unikey\":\"(\\w+)").Groups[1].Value;
+            Tester("/stub/netease/phone/scan?key=" + key);
+            Tester("/stub/netease/phone/confirm?key=" + key);
+            string cookie = Tester("/api/login/qrcode/client/login?key=" + key).Headers.GetValues("Set-Cookie").First(c => c.StartsWith("MUSIC_U=")).Split(';')[0];
+            Tester("/stub/netease/vip?vipType=11", cookie);
+
+            using var g = Game(Quiet + "[音质]\nQualityLevel = 4\n");
+            g.Send("clip " + cookie);
+            g.Send("press F1");
+            g.WaitFor("二维码已生成");
+            g.Send("click 从剪贴板导入");
+            g.WaitFor("从剪贴板导入登录态：成功", 10000);
+            g.Send("press Escape");
+            Until(() => Ask(g, "screen").Contains("\"网易云已登录 · 黑胶VIP"));
+            Search(g, "海风");
+            g.Send("click 海风");
+            g.WaitFor("起播音质：900kbps · lossless · 海风", 15000);
+            g.WaitFor("[无损] 解码完成 8000Hz 16bit ch=1 5.0s", 15000);
+            Until(() => Audio(g).Contains("clip=flac"));
+            Assert.Matches("clip=flac time=[0-9.]+ length=5.00 .*playing=True", Audio(g));
+            g.Send("click 清空");
+            Search(g, "长夜");
+            g.Send("click 长夜 (Live)");
+            g.WaitFor("无损加载失败：时长 905s 超过无损上限 900s", 15000);
+            g.WaitFor("[播放器] 起播 长夜", 15000);
+            Assert.Matches("clip=s7 .*playing=True", Audio(g));
+        }
+
+        [Fact]
+        public void With_SendToFolia_on_the_Stage_API_gets_the_lyrics_and_the_progress()
+        {
+            while (FenreRen.Stubs.Services.StageApi.Received.TryDequeue(out _)) { }
+            using var g = Game(Quiet + "[歌词]\nSendToFolia = true\n");
+            Open(g);
+            Search(g, "晴天");
+            g.Send("click 晴天回声");
+            g.WaitFor("[播放器] 起播 晴天回声");
+            g.Send("click 暂停");
+            var got = FenreRen.Stubs.Services.StageApi.Received;
+            Until(() => got.Any(r => r.Kind == "lyrics") && got.Any(r => r.Kind == "progress" && r.Json.Contains("\"paused\":true")));
+            var lyrics = got.First(r => r.Kind == "lyrics").Json;
+            Assert.Contains("\"title\":\"晴天回声\"", lyrics);
+            Assert.Contains("[00:02.00]回声落在你身旁", lyrics);
+            Assert.Contains(got, r => r.Kind == "progress" && r.Json.Contains("\"paused\":false") && r.Json.Contains("\"duration\":5.0"));
+        }
+
+        static string Value(string cfg, string section, string key) =>
+            Regex.Match(cfg.Substring(cfg.IndexOf("[" + section + "]")), "(?m)^" + key + " = (.*)$").Groups[1].Value.Trim();
+
+        [Fact]
+        public void The_one_time_migrations_change_an_old_config_once_and_later_hand_edits_stay()
+        {
+            string Run(string cfg)
+            {
+                using var g = Game(cfg);
+                g.WaitFor("Chainloader startup complete");
+                Assert.True(g.Quit());
+                return File.ReadAllText(Path.Combine(g.Game, "BepInEx", "config", CfgFile));
+            }
+            string first = Run(Quiet.Replace("[界面]\n", "[界面]\nPanelScale = 0.86\n") + "[歌词]\nEnabled = false\nSize = 40\n");
+            Assert.Equal(("true", "84", "1"), (Value(first, "歌词", "Enabled"), Value(first, "歌词", "Size"), Value(first, "界面", "PanelScale")));
+            string edited = Regex.Replace(Regex.Replace(Regex.Replace(first, "(?m)^Enabled = true", "Enabled = false"),
+                "(?m)^Size = 84", "Size = 40"), "(?m)^PanelScale = 1$", "PanelScale = 0.86");
+            string second = Run(edited);
+            Assert.Equal(("false", "40", "0.86"), (Value(second, "歌词", "Enabled"), Value(second, "歌词", "Size"), Value(second, "界面", "PanelScale")));
         }
     }
 }
