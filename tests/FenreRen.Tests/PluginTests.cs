@@ -26,7 +26,7 @@ namespace FenreRen.Tests
             }, "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"));
 
         /// <summary>Runs a printing command (screen, world, audio) and returns its block.</summary>
-        static string Ask(GameHostRun g, string cmd)
+        internal static string Ask(GameHostRun g, string cmd)
         {
             int from = g.LineCount;
             g.Send("frames 1");
@@ -37,14 +37,14 @@ namespace FenreRen.Tests
             return string.Join("\n", lines.Skip(s).Take(e - s + 1));
         }
 
-        /// <summary>F1 opens the panel; unsigned, it opens the sign-in window, which Esc closes.</summary>
         static void Until(Func<bool> ok, int seconds = 10)
         {
             for (var end = DateTime.UtcNow.AddSeconds(seconds); !ok();)
                 if (DateTime.UtcNow > end) throw new TimeoutException();
         }
 
-        static void Open(GameHostRun g)
+        /// <summary>F1 opens the panel; unsigned, it opens the sign-in window, which Esc closes.</summary>
+        internal static void Open(GameHostRun g)
         {
             int from = g.LineCount;
             g.Send("press F1");
@@ -52,7 +52,7 @@ namespace FenreRen.Tests
             g.Send("press Escape");
         }
 
-        static void Search(GameHostRun g, string words)
+        internal static void Search(GameHostRun g, string words)
         {
             int from = g.LineCount;
             g.Send("press T");
