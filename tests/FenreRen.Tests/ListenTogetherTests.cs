@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FenreRen.Tests
@@ -10,7 +13,8 @@ namespace FenreRen.Tests
     [Collection(ServicesCollection.Name)]
     public class ListenTogetherTests
     {
-        public ListenTogetherTests(ServicesFixture svc) { }
+        readonly ServicesFixture _svc;
+        public ListenTogetherTests(ServicesFixture svc) { _svc = svc; }
 
         /// <summary>A game with 001 that joins the room; the host joins first and is the master.</summary>
         static GameHostRun Player(string room, string nick)
@@ -42,12 +46,21 @@ namespace FenreRen.Tests
             return string.Join("\n", g.Output.Split('\n').Skip(from));
         }
 
-        /// <summary>F1 opens the panel (unsigned, with the sign-in window, which Esc closes) and searches.</summary>
-        static void Search(GameHostRun g, string words)
+        /// <summary>
+        /// F1 opens the panel (unsigned, with the sign-in window, which Esc closes; with a cookie, it is
+        /// imported from the clipboard there first) and searches.
+        /// </summary>
+        static void Search(GameHostRun g, string words, string cookie = null)
         {
             int from = g.LineCount;
             g.Send("press F1");
             g.WaitFor("二维码已生成", 30000, from);
+            if (cookie != null)
+            {
+                g.Send("clip " + cookie);
+                g.Send("click 从剪贴板导入");
+                g.WaitFor("从剪贴板导入登录态：成功", 30000, from);
+            }
             g.Send("press Escape");
             g.Send("press T");
             g.Send("type " + words);
@@ -55,11 +68,12 @@ namespace FenreRen.Tests
             g.WaitFor("搜索结果", 30000, from);
         }
 
-        static void Then(GameHostRun g, string click, string waitFor, GameHostRun on)
+        /// <summary>Clicks on a drawn text in one game and waits for a line in (maybe) the other.</summary>
+        static string Then(GameHostRun g, string click, string waitFor, GameHostRun on)
         {
             int from = on.LineCount;
             g.Send("click " + click);
-            on.WaitFor(waitFor, 30000, from);
+            return on.WaitFor(waitFor, 30000, from);
         }
 
         [Fact]
@@ -117,6 +131,28 @@ namespace FenreRen.Tests
                 Then(host, "海风", "一起听：同步播放 海风 - 白羽", guest);
                 Assert.Contains("批准点歌：海风", host.Output);
                 guest.WaitFor("[播放器] 起播 海风");
+            });
+        }
+
+        [Fact]
+        public void When_the_host_cannot_fetch_the_approved_song_it_plays_the_requesters_URL()
+        {
+            // The guest signs in to Netease on the stand-in's phone and is made VIP; the host stays unpaid.
+            using var web = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(_svc.Host.BaseUrl) };
+            string key = Regex.Match(web.GetStringAsync("/api/login/qrcode/unikey").Result, "\"unikey\":\"(\\w+)").Groups[1].Value;
+            foreach (var step in new[] { "scan", "confirm" }) web.PostAsync("/stub/netease/phone/" + step + "?key=" + key, null).Wait();
+            var login = web.GetAsync("/api/login/qrcode/client/login?key=" + key).Result;
+            string cookie = login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("MUSIC_U=")).Split(';')[0];
+            web.PostAsync("/stub/netease/vip?vipType=11", null).Wait();
+            Together((host, guest) =>
+            {
+                Search(host, "Paper");
+                Search(guest, "Paper", cookie);
+                Assert.EndsWith("〔带点歌人直链〕", Then(guest, "Paper Moon", "点歌入队：Paper Moon（Guest）", host));
+                host.Send("click ♪ 一起听");
+                Then(host, "Paper Moon", "一起听：同步播放 Paper Moon - Kite", guest);
+                host.WaitFor("改用点歌人直链：Paper Moon");
+                host.WaitFor("[播放器] 起播 Paper Moon");
             });
         }
     }
