@@ -223,5 +223,71 @@ namespace FenreRen.Tests
             string second = Run(edited);
             Assert.Equal(("false", "40", "0.86"), (Value(second, "歌词", "Enabled"), Value(second, "歌词", "Size"), Value(second, "界面", "PanelScale")));
         }
+
+        [Fact]
+        public void The_list_wheel_pages_Ctrl_wheel_zooms_and_zoom_drag_collapse_and_theme_survive_a_restart_in_the_cfg()
+        {
+            string cfg;
+            using (var g = Game())
+            {
+                Open(g);
+                g.Send("wheel 1 900 500");                  // over the (empty) list
+                Assert.Contains("\"还没有结果，先搜索\"", Ask(g, "screen"));
+                g.Send("hold LeftCtrl");
+                g.Send("wheel -1 900 500");
+                g.Send("release LeftCtrl");
+                Assert.Contains("Ctrl+滚轮缩放　106%\"", Ask(g, "screen"));
+                g.Send("click 丝绒玫瑰");
+                g.Send("drag 700 190 800 240");
+                g.Send("click ▾");
+                g.WaitFor("面板已折叠");
+                Assert.True(g.Quit());
+                cfg = File.ReadAllText(Path.Combine(g.Game, "BepInEx", "config", CfgFile));
+            }
+            using (var g = Game(cfg))
+            {
+                Open(g);
+                string s = "";
+                Until(() => (s = Ask(g, "screen")).Contains("\"FenreRen　未播放\""));
+                Assert.Contains("label      661   231   731x23   \"FenreRen　未播放\"", s);   // moved by 100, 50 and 106% big
+                g.Send("click ▸");
+                Until(() => (s = Ask(g, "screen")).Contains("\"午夜石墨\""));
+                Assert.Contains("Ctrl+滚轮缩放　106%\"", s);
+            }
+        }
+
+        [Fact]
+        public void A_history_chip_searches_again_and_a_heart_puts_the_song_in_the_favourites_view()
+        {
+            string app = Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(app, "FenreRen"));
+            File.WriteAllText(Path.Combine(app, "FenreRen", "history.txt"), "海风\n");
+            using var g = Game(Quiet, app);
+            Open(g);
+            int from = g.LineCount;
+            g.Send("click 海风");                           // the history chip
+            g.WaitFor("搜索结果 1 首", 10000, from);
+            g.Send("click ♡");
+            g.Send("click ♥ 收藏");
+            string s = "";
+            Until(() => (s = Ask(g, "screen")).Contains("\"已切到「收藏」\""));
+            Assert.Contains("\"♥\"", s);
+            Assert.Contains("海风", File.ReadAllText(Path.Combine(app, "FenreRen", "favorites.txt")));
+        }
+
+        [Fact]
+        public void Lyrics_pinned_left_carry_the_translation_and_the_edge_row_moves_them()
+        {
+            using var g = Game(Quiet + "[歌词]\nSide = 1\n");
+            Open(g);
+            Search(g, "night");
+            g.Send("click Night Drive");
+            string w = "";
+            Until(() => (w = Ask(g, "world")).Contains("Translation"));
+            Assert.Matches("Original +\\(0\\.400, .*\"Headlights on", w);
+            Assert.Matches("Translation +\\(0\\.400, .*\"空荡的路上车灯亮起\"", w);
+            g.Send("click 左右 40%");
+            Until(() => Regex.IsMatch(Ask(g, "world"), "Original +\\(0\\.180, "));
+        }
     }
 }
