@@ -289,5 +289,49 @@ namespace FenreRen.Tests
             g.Send("click 左右 40%");
             Until(() => Regex.IsMatch(Ask(g, "world"), "Original +\\(0\\.180, "));
         }
+
+        [Fact]
+        public void The_QQ_platform_signs_in_by_the_app_push_and_by_phone_QQ_then_searches_and_plays_there()
+        {
+            using var g = Game();
+            Open(g);
+            int from = g.LineCount;
+            g.Send("click QQ音乐");                         // not signed in there: its sign-in window (app push first)
+            g.WaitFor("App 推送通道已订阅", 15000, from);
+            Tester("/stub/qq/app/scan");
+            Tester("/stub/qq/app/confirm");
+            g.WaitFor("QQ 登录成功", 10000, from);
+            g.Send("press Escape");
+            Until(() => Ask(g, "screen").Contains("\"QQ音乐已登录　·"));
+            from = g.LineCount;
+            g.Send("click QQ音乐");                         // the current platform again: the window, with logout
+            g.WaitFor("QQ 二维码已生成", 15000, from);
+            g.Send("click 退出登录");
+            g.WaitFor("已退出 QQ 音乐登录", 10000, from);
+            g.Send("click 改用手机QQ扫码");
+            g.WaitFor("手机 QQ 二维码", 15000, from);
+            Tester("/stub/qq/phone/scan");
+            Tester("/stub/qq/phone/confirm");
+            g.WaitFor("QQ 登录成功，cookie=uin=***; p_uin=", 15000, from);
+            g.Send("press Escape");
+            Search(g, "晴天");
+            g.Send("click 晴天回声");
+            g.WaitFor("取播放地址[QQ音乐] QQ:001FrA1xQ01Zt", 10000, from);
+            g.WaitFor("[播放器] 起播 晴天回声", 10000, from);
+        }
+
+        [Fact]
+        public void With_RepeatOne_the_song_starts_again_when_it_ends()
+        {
+            using var g = Game(Quiet + "[播放]\nRepeatOne = true\n");
+            Open(g);
+            Search(g, "白羽");
+            g.Send("click 雪落无声");
+            int from = g.LineCount;
+            g.WaitFor("[播放器] 起播 雪落无声", 10000, from);
+            g.WaitFor("播放结束", 15000, from);
+            from = g.LineCount;
+            g.WaitFor("[播放器] 起播 雪落无声", 10000, from);
+        }
     }
 }
