@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -16,56 +17,47 @@ namespace FenreRen.Tests
         readonly ServicesFixture _svc;
         public ListenTogetherTests(ServicesFixture svc) { _svc = svc; }
 
-        /// <summary>A game with 001 that joins the room; the host joins first and is the master.</summary>
-        static GameHostRun Player(string room, string nick)
+        /// <summary>
+        /// A game with 001 (and more plug-ins: then local mode starts its collector) that joins the room;
+        /// the host joins first and is the master.
+        /// </summary>
+        static GameHostRun Player(string room, string nick, Dictionary<string, string> env, string[] more)
         {
+            env = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { ["XDG_CONFIG_HOME"] = Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N")) };
             var g = new GameHostRun(g =>
             {
-                g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n\n[本地]\nAutoStart = false\n");
+                g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n" + (more.Length > 0 ? "" : "\n[本地]\nAutoStart = false\n"));
                 g.Args.AddRange(new[] { "--room", room, "--nick", nick });
-            }, new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N")) },
-                "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"));
+            }, env, more.Prepend("FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1")).ToArray());
             g.WaitFor(nick == "Host" ? "房主=True" : "房主=False");
             return g;
         }
 
-        static void Together(Action<GameHostRun, GameHostRun> test)
+        static void Together(Action<GameHostRun, GameHostRun> test, Dictionary<string, string> hostEnv = null, params string[] hostPlugins)
         {
             string room = "r" + Guid.NewGuid().ToString("N");
-            using var host = Player(room, "Host");
-            using var guest = Player(room, "Guest");
+            using var host = Player(room, "Host", hostEnv, hostPlugins);
+            using var guest = Player(room, "Guest", null, new string[0]);
             test(host, guest);
         }
 
-        /// <summary>Runs a printing command and returns what it printed (with any log lines between).</summary>
-        static string Ask(GameHostRun g, string cmd)
-        {
-            int from = g.LineCount;
-            g.Send(cmd);
-            g.WaitFor("== end ==", 10000, from);
-            return string.Join("\n", g.Output.Split('\n').Skip(from));
-        }
+        static string Ask(GameHostRun g, string cmd) => PluginTests.Ask(g, cmd);
 
-        /// <summary>
-        /// F1 opens the panel (unsigned, with the sign-in window, which Esc closes; with a cookie, it is
-        /// imported from the clipboard there first) and searches.
-        /// </summary>
+        /// <summary>Opens the panel (with a cookie, imported from the clipboard in the sign-in window first) and searches.</summary>
         static void Search(GameHostRun g, string words, string cookie = null)
         {
-            int from = g.LineCount;
-            g.Send("press F1");
-            g.WaitFor("二维码已生成", 30000, from);
-            if (cookie != null)
+            if (cookie == null) PluginTests.Open(g);
+            else
             {
+                int from = g.LineCount;
+                g.Send("press F1");
+                g.WaitFor("二维码已生成", 30000, from);
                 g.Send("clip " + cookie);
                 g.Send("click 从剪贴板导入");
                 g.WaitFor("从剪贴板导入登录态：成功", 30000, from);
+                g.Send("press Escape");
             }
-            g.Send("press Escape");
-            g.Send("press T");
-            g.Send("type " + words);
-            g.Send("press Enter");
-            g.WaitFor("搜索结果", 30000, from);
+            PluginTests.Search(g, words);
         }
 
         /// <summary>Clicks on a drawn text in one game and waits for a line in (maybe) the other.</summary>
@@ -154,6 +146,51 @@ namespace FenreRen.Tests
                 host.WaitFor("改用点歌人直链：Paper Moon");
                 host.WaitFor("[播放器] 起播 Paper Moon");
             });
+        }
+
+        [Fact]
+        public void A_local_mode_song_the_host_has_no_URL_for_is_found_by_the_guest_who_then_follows_its_pause()
+        {
+            LauncherTests.NoCollector();
+            string sess = Path.Combine(LocalModeTests.NewDir(), "sessions.json");
+            var psi = new ProcessStartInfo(Path.Combine(LocalModeTests.Bin, "QQMusic"), "\"Paper Moon\" Kite 4000") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.Environment["FENREREN_MEDIA_SESSIONS"] = sess;
+            using var player = Process.Start(psi);
+            using var web = new HttpClient { BaseAddress = new Uri(_svc.Host.BaseUrl) };
+            Process collector = null;
+            try
+            {
+                Together((host, guest) =>
+                {
+                    collector = Process.GetProcessById(int.Parse(Regex.Match(host.WaitFor("[本地] 已启动 MusicListsGUI"), @"pid (\d+)").Groups[1].Value));
+                    // The guest signs in to QQ Music through the app push and is made VIP; the host stays unpaid.
+                    PluginTests.Open(guest);
+                    int from = guest.LineCount;
+                    guest.Send("click QQ音乐");
+                    guest.WaitFor("QQ 二维码已生成", 30000, from);
+                    foreach (var step in new[] { "scan", "confirm" }) web.PostAsync("/stub/qq/app/" + step, null).Wait();
+                    guest.WaitFor("QQ 登录成功", 30000, from);
+                    web.PostAsync("/stub/qq/vip", null).Wait();
+                    host.Send("press F1");
+                    host.Send("click 本地模式");
+                    host.Send("press F1");
+                    Assert.Contains("〔无直链，队友自行搜索〕", host.WaitFor("房主广播播放（本地模式）：Paper Moon"));
+                    guest.WaitFor("一起听：自行匹配到 Paper Moon - Kite");
+                    guest.WaitFor("[播放器] 起播 Paper Moon");
+                    from = guest.LineCount;
+                    player.StandardInput.WriteLine("pause");
+                    guest.WaitFor("code=91", 30000, from);
+                    Assert.Contains("playing=False", Ask(guest, "audio"));
+                }, new Dictionary<string, string> { ["FENREREN_MEDIA_SESSIONS"] = sess, ["FENREREN_PROGRESS_PIPE"] = "fenreren-test-" + Guid.NewGuid().ToString("N") },
+                    "FenreRen=" + Path.Combine(GameHostRun.Root, "stubs", "MusicListsGUI", "bin", GameHostRun.Config, "MusicListsGUI.runtime.zip"),
+                    "FenreRen.UI=" + GameHostRun.Out("004_FenreRenUI", "netstandard2.1"));
+            }
+            finally
+            {
+                web.PostAsync("/stub/qq/vip?on=false", null).Wait();
+                if (collector != null) { collector.Kill(true); collector.WaitForExit(); }
+                player.Kill(); player.WaitForExit();
+            }
         }
     }
 }
