@@ -22,6 +22,7 @@ public static class Program
         QqApi.Map(app);
         PhotonRelayApi.Map(app);
         StageApi.Map(app);
+        SlowMediaApi.Map(app);
     }
 
     public static void Main(string[] args)

@@ -333,5 +333,28 @@ namespace FenreRen.Tests
             from = g.LineCount;
             g.WaitFor("[播放器] 起播 雪落无声", 10000, from);
         }
+
+        [Fact]
+        public void The_probe_plays_seeks_pauses_stops_stresses_and_checks_the_slow_link_on_F5_to_F11()
+        {
+            string b = _svc.Host.BaseUrl;
+            using var g = Game(Quiet + $"[探针]\nEnableProbe = true\nSeekSeconds = 3\nUrlA = {b}/media/s2.mp3\nUrlB = {b}/media/s1.mp3\nUrlSlow = {b}/slow/s3.mp3\n");
+            g.Send("press F7");
+            g.WaitFor("[探针] 起播成功 [A]", 10000);
+            g.Send("press F8");
+            Assert.EndsWith("=> PASS", g.WaitFor("[探针] seek 测试", 10000));
+            g.Send("press F9");
+            g.WaitFor("[探针] 已暂停", 5000);
+            g.Send("press F9");
+            g.WaitFor("[探针] 已恢复", 5000);
+            g.Send("press F11");
+            Until(() => Ask(g, "audio").Split('\n').Count(l => l.Contains("clip=-")) == 2);   // the panel's player and the probe's
+            g.Send("press F10");
+            Assert.Contains("（正常）", g.WaitFor("[探针] 换歌压测结束：clips 0 → 1", 60000));
+            g.Send("press F5");
+            int net = int.Parse(Regex.Match(g.WaitFor("[探针] 起播成功 [慢链]", 20000), "网络=(\\d+)ms").Groups[1].Value);
+            Assert.True(net > 3000, "the slow link took " + net + " ms");
+            Assert.EndsWith("=> PASS", g.WaitFor("[探针] 慢链远距 seek", 15000));
+        }
     }
 }
