@@ -356,5 +356,34 @@ namespace FenreRen.Tests
             Assert.True(net > 3000, "the slow link took " + net + " ms");
             Assert.EndsWith("=> PASS", g.WaitFor("[探针] 慢链远距 seek", 15000));
         }
+
+        [Fact]
+        public void In_the_classic_panel_the_lyric_colour_row_cycles_the_styles_and_later_clicks_still_act()
+        {
+            using var g = Game();
+            Open(g);
+            int from = g.LineCount;
+            g.Send("click 暖白·常显");
+            string one = g.WaitFor("[面板] 歌词样式 → ", 5000, from);
+            from = g.LineCount;
+            g.Send("click 600 627");                        // the same row, now named after the next style
+            Assert.NotEqual(one.Split('→')[1], g.WaitFor("[面板] 歌词样式 → ", 5000, from).Split('→')[1]);
+            g.Send("click 丝绒玫瑰");
+            g.WaitFor("[面板] 配色 → 午夜石墨", 5000, from);
+        }
+
+        [Fact]
+        public void The_sign_in_QR_texture_keeps_the_PNG_colours_and_puts_its_top_row_on_top()
+        {
+            // 2x2 RGBA, top row red then green, bottom row blue then white, written by a reference encoder.
+            byte[] rgba = { 255, 0, 0, 255, 0, 255, 0, 255, 0, 0, 255, 255, 255, 255, 255, 255 };
+            var ms = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(rgba, 2, 2, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
+            var tex = (UnityEngine.Texture2D)typeof(MusicPanel).GetMethod("PngToTexture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { ms.ToArray() });
+            // Texture rows start at the bottom.
+            var px = tex.GetPixels32().Select(c => (c.r, c.g, c.b)).ToArray();
+            Assert.Equal(new (byte, byte, byte)[] { (0, 0, 255), (255, 255, 255), (255, 0, 0), (0, 255, 0) }, px);
+        }
     }
 }
