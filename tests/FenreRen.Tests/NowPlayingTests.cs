@@ -68,8 +68,8 @@ namespace FenreRen.Tests
         {
             Play("QQMusic.exe", "旧城", "林间", "Playing");
             Assert.Contains("★ 音乐 qq  QQMusic.exe  [Playing]  旧城 - 林间", Run("--diag").Out);
-            var watch = Task.Run(() => Run("--watch", "3"));
-            Thread.Sleep(1500);
+            var watch = Task.Run(() => Run("--watch", "5"));
+            Thread.Sleep(2500);
             Play("QQMusic.exe", "旧城", "林间", "Paused");
             var r = watch.Result;
             Assert.Contains("[Playing] 旧城 - 林间  (qq, QQMusic.exe)", r.Out);
