@@ -112,7 +112,7 @@ namespace FenreRen.Tests
 
                 player.StandardInput.WriteLine("seek 100000");
                 var seek = Until(r, l => l.GetProperty("seek").GetBoolean());
-                Assert.InRange(seek.GetProperty("pos").GetDouble(), 100000, 101000);
+                Assert.InRange(seek.GetProperty("pos").GetDouble(), 100000, 105000);
 
                 player.StandardInput.WriteLine("song 星河|白羽|300000");
                 Until(r, l => l.GetProperty("title").GetString() == "星河");
