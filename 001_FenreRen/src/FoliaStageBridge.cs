@@ -66,16 +66,7 @@ namespace FenreRen
                  .Append(",\"paused\":").Append(paused ? "true" : "false");
 
         private static StringBuilder Field(StringBuilder sb, string name, string value)
-        {
-            sb.Append('"').Append(name).Append("\":\"");
-            foreach (char c in value ?? "")
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"');
-        }
+            => sb.Append('"').Append(name).Append("\":").Append(MiniJson.Quote(value));
 
         // 进度包一次只飞一条（在途就跳过这一拍）；歌词包和暂停切换（force）不跳过。
         private static bool Post(string path, string json, bool force)

@@ -26,6 +26,19 @@ namespace FenreRen.Core.Netease
             catch (IndexOutOfRangeException) { return null; }
         }
 
+        /// <summary>s 写成 JSON 字符串字面量（null 写成 ""）。</summary>
+        public static string Quote(string s)
+        {
+            var sb = new StringBuilder("\"");
+            foreach (char c in s ?? "")
+            {
+                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
+                else if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.Append('"').ToString();
+        }
+
         public static Dictionary<string, object> AsObject(object o) { return o as Dictionary<string, object>; }
 
         public static Dictionary<string, object> Dict(Dictionary<string, object> o, string key)
