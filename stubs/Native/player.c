@@ -102,6 +102,7 @@ int main(int argc, char **argv)
     signal(SIGTERM, on_term);
     signal(SIGINT, on_term);
     setvbuf(stdout, NULL, _IOLBF, 0);
+    setvbuf(stdin, NULL, _IONBF, 0); /* fgets takes one line, the rest stays for poll */
     printf("%s playing at %p\n", app, (void *)counter);
     int64_t next_pub = 0;
     int in_open = 1;

@@ -62,7 +62,7 @@ public sealed class Catalogue
     /// <summary>Songs whose name, artist or album contains every word of the keyword.</summary>
     public List<Song> Search(string keyword)
     {
-        var words = (keyword ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var words = (keyword ?? "").Split(new[] { ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
         return Songs.Where(s => words.All(w => (s.Name + " " + string.Join(" ", s.Artists) + " " + s.Album)
             .Contains(w, StringComparison.OrdinalIgnoreCase))).ToList();
     }
