@@ -15,19 +15,10 @@ namespace FenreRen.Tests
     {
         public LocalBridgeTests(ServicesFixture services) { }
 
-        /// <summary>The texts of the last frame (GameHost `screen`).</summary>
-        static string Screen(GameHostRun game)
-        {
-            int from = game.LineCount;
-            game.Send("screen");
-            game.WaitFor("== end ==", from: from);
-            return string.Join("\n", game.Output.Split('\n').Skip(from).SkipWhile(l => !l.StartsWith("== screen")).TakeWhile(l => l != "== end =="));
-        }
-
         static string ScreenUntil(GameHostRun game, Func<string, bool> match)
         {
             string s = "";
-            for (int i = 0; i < 50 && !match(s = Screen(game)); i++) Thread.Sleep(200);
+            for (int i = 0; i < 50 && !match(s = PluginTests.Ask(game, "screen")); i++) Thread.Sleep(200);
             return s;
         }
 
