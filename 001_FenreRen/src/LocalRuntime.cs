@@ -75,10 +75,10 @@ namespace FenreRen
         {
             try
             {
-                // Once an exe exists at either location the zip is not consulted, so the stamp
-                // check in Extract only runs when no exe was found.
+                // Once an exe exists at the legacy location the zip is not consulted. An extracted
+                // exe goes through Extract's stamp check, so a changed zip is unpacked again.
                 string exe = FindExe();
-                if (exe == null)
+                if (exe == null || exe == ExePath && File.Exists(RuntimeZipPath))
                 {
                     string zip = RuntimeZipPath;
                     if (zip == null || !File.Exists(zip))

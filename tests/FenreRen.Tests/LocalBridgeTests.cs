@@ -32,7 +32,14 @@ namespace FenreRen.Tests
             using var player = Process.Start(psi);
             var env = new Dictionary<string, string> { ["FENREREN_MEDIA_SESSIONS"] = sess, ["FENREREN_PROGRESS_PIPE"] = "fenreren-test-" + Guid.NewGuid().ToString("N") };
             Process collector = null;
-            using var game = new GameHostRun(g => g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n"), env,
+            // An older runtime is already unpacked: the new zip replaces it.
+            using var game = new GameHostRun(g =>
+            {
+                g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n");
+                string old = Directory.CreateDirectory(Path.Combine(g.Game, "BepInEx", "FenreRen", "Local", "MusicListsGUI")).FullName;
+                File.WriteAllText(Path.Combine(old, "MusicListsGUI.exe"), "old");
+                File.WriteAllText(old + ".installed", "1:1");
+            }, env,
                 "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"),
                 "FenreRen=" + Path.Combine(GameHostRun.Root, "stubs", "MusicListsGUI", "bin", GameHostRun.Config, "MusicListsGUI.runtime.zip"),
                 "FenreRen.UI=" + GameHostRun.Out("004_FenreRenUI", "netstandard2.1"));
