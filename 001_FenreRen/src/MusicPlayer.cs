@@ -250,6 +250,7 @@ namespace FenreRen
             AudioType audioType = AudioType.MPEG;   // 网易云 mp3
 
             UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(url, audioType);
+            _req = req;   // 缓冲中被 Play/Stop 打断时，由 StopCore 中止并释放
             if (req.downloadHandler is DownloadHandlerAudioClip dh)
             {
                 dh.streamAudio = !needFull;   // needFull 时关闭流式，只在下载完成后才能 GetContent
