@@ -50,7 +50,8 @@ namespace FenreRen.Core.Sources
                         try { ws.Options.SetRequestHeader(kv.Key, kv.Value); }
                         catch { /* 个别头受保留字限制，忽略 */ }
 
-                await ws.ConnectAsync(new Uri("wss://" + host + ":" + port + curPath), ct).ConfigureAwait(false);
+                try { await ws.ConnectAsync(new Uri("wss://" + host + ":" + port + curPath), ct).ConfigureAwait(false); }
+                catch { ws.Dispose(); throw; }
 
                 // Each attempt gets a new queue, because Shutdown completes the previous one and a
                 // completed collection accepts no more items. Capacity is 64: when full, the
@@ -61,7 +62,8 @@ namespace FenreRen.Core.Sources
                 // would never be read.
                 StartRxLoop(ws);
 
-                await SendAsync(ws, BuildConnect(clientId, connectUserProps), ct).ConfigureAwait(false);
+                try { await SendAsync(ws, BuildConnect(clientId, connectUserProps), ct).ConfigureAwait(false); }
+                catch { Shutdown(ws); throw; }
                 // Waits up to 20 s and takes the first packet received as the CONNACK.
                 var ack = TakePacket(20000);
                 if (ack == null) { Shutdown(ws); throw new InvalidOperationException("MQTT CONNACK 超时"); }
@@ -204,8 +206,9 @@ namespace FenreRen.Core.Sources
         {
             // ClientWebSocket allows only one send in flight, so each whole packet is sent under
             // _sendLock. The lock is released even if the send fails.
-            return _sendLock.WaitAsync(ct).ContinueWith(async _ =>
+            return _sendLock.WaitAsync(ct).ContinueWith(async t =>
             {
+                await t.ConfigureAwait(false); // a cancelled wait took no lock: rethrow, release nothing
                 try { await ws.SendAsync(new ArraySegment<byte>(packet), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false); }
                 finally { try { _sendLock.Release(); } catch { } }
             }, CancellationToken.None).Unwrap();
