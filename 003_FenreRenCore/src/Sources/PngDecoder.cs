@@ -30,7 +30,7 @@ namespace FenreRen.Core.Sources
                 if (len < 0 || len > png.Length - body) return null;
                 if (tag == "IHDR")
                 {
-                    if (len < 13) return null;
+                    if (len < 13 || png[body + 12] != 0) return null;   // interlaced (Adam7) is not supported
                     w = ReadInt32(png, body); h = ReadInt32(png, body + 4); depth = png[body + 8]; type = png[body + 9];
                 }
                 else if (tag == "IDAT") idat = Append(idat, png, body, len);
