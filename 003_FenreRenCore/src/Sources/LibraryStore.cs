@@ -24,9 +24,10 @@ namespace FenreRen.Core.Sources
         const int MaxHistory = 20;
 
         // ---- 历史 ----
-        public static List<string> LoadHistory()
+        public static List<string> LoadHistory(bool nullOnError = false)
         {
-            // A missing or unreadable file gives an empty list. Blank lines and exact duplicates
+            // A missing or unreadable file gives an empty list (null for an unreadable one with
+            // nullOnError, so AddHistory does not save over it). Blank lines and exact duplicates
             // are dropped.
             var list = new List<string>();
             try
@@ -38,7 +39,7 @@ namespace FenreRen.Core.Sources
                     if (t.Length > 0 && !list.Contains(t)) list.Add(t);
                 }
             }
-            catch { }
+            catch { if (nullOnError) return null; }
             return list;
         }
 
@@ -46,7 +47,8 @@ namespace FenreRen.Core.Sources
         {
             if (string.IsNullOrEmpty(keyword)) return;
             var k = keyword.Trim(); if (k.Length == 0) return;
-            var list = LoadHistory();
+            var list = LoadHistory(true);
+            if (list == null) return;
             // Removal ignores case and the keyword is then put first, so searching "ABC" after
             // "abc" moves it to the top instead of adding a second entry.
             list.RemoveAll(x => string.Equals(x, k, StringComparison.OrdinalIgnoreCase));
@@ -62,7 +64,8 @@ namespace FenreRen.Core.Sources
         }
 
         // ---- 最爱歌单 ----
-        public static List<SongInfo> LoadFavorites()
+        // nullOnError: a file that exists but cannot be read gives null, so a change is not saved over it.
+        public static List<SongInfo> LoadFavorites(bool nullOnError = false)
         {
             var list = new List<SongInfo>();
             try
@@ -74,7 +77,7 @@ namespace FenreRen.Core.Sources
                     if (s != null) list.Add(s);
                 }
             }
-            catch { }
+            catch { if (nullOnError) return null; }
             return list;
         }
 
@@ -83,7 +86,8 @@ namespace FenreRen.Core.Sources
             if (song == null) return;
             // Every call re-reads the whole file. Nothing is cached in memory, so the file is the
             // only state.
-            var list = LoadFavorites();
+            var list = LoadFavorites(true);
+            if (list == null) return;
             list.RemoveAll(x => x.Key == song.Key);   // 去重
             list.Insert(0, song);                      // 新加的排最前
             SaveFavorites(list);
@@ -91,7 +95,8 @@ namespace FenreRen.Core.Sources
 
         public static void RemoveFavorite(string key)
         {
-            var list = LoadFavorites();
+            var list = LoadFavorites(true);
+            if (list == null) return;
             list.RemoveAll(x => x.Key == key);
             SaveFavorites(list);
         }
