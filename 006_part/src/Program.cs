@@ -867,7 +867,7 @@ class Program
                 // The pipe is output-only with at most 4 instances. With 4 clients connected, the
                 // constructor throws and this retries every 500 ms.
                 ps = new NamedPipeServerStream(PipeName, PipeDirection.Out, 4,
-                    PipeTransmissionMode.Byte, PipeOptions.None);
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 ps.WaitForConnection();
                 lock (Clients) Clients.Add(ps);
                 Log("client connected, total=" + Clients.Count);
@@ -890,11 +890,11 @@ class Program
         {
             if (Clients.Count == 0) return;
             byte[] b = Utf8.GetBytes(line + "\n");
-            // Iterating backwards keeps RemoveAt from skipping entries. A failed write disposes
-            // and drops that client.
+            // Iterating backwards keeps RemoveAt from skipping entries. A failed write, or one that
+            // a client that stopped reading holds up for over 1 s, disposes and drops that client.
             for (int i = Clients.Count - 1; i >= 0; i--)
             {
-                try { Clients[i].Write(b, 0, b.Length); Clients[i].Flush(); }
+                try { Clients[i].WriteAsync(b, 0, b.Length, new CancellationTokenSource(1000).Token).Wait(); Clients[i].Flush(); }
                 catch { try { Clients[i].Dispose(); } catch { } Clients.RemoveAt(i); }
             }
         }

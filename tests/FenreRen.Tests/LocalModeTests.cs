@@ -60,9 +60,11 @@ namespace FenreRen.Tests
             string sess = Path.Combine(dir, "sessions.json"), log = Path.Combine(dir, "reader.log");
             string pipe = "fenreren-test-" + Guid.NewGuid().ToString("N");
             WriteSession(sess, "Night Drive", "Nova/Kite", "Paused", 30000, 200000, DateTimeOffset.UtcNow.AddSeconds(-2));
-            using var p = Start("MusicProgressReader", sess, "--smtc-only --pipe " + pipe + " --log " + log);
+            using var p = Start("MusicProgressReader", sess, "--smtc-only --pipe " + pipe + " --log " + log + " --interval 20");
             try
             {
+                using var stalled = new NamedPipeClientStream(".", pipe, PipeDirection.In);   // connected, never reads
+                stalled.Connect(10000);
                 using var c = new NamedPipeClientStream(".", pipe, PipeDirection.In);
                 c.Connect(10000);
                 using var r = new StreamReader(c);
@@ -71,6 +73,8 @@ namespace FenreRen.Tests
                 while (line.GetProperty("title").ValueKind != JsonValueKind.String);
                 Assert.Equal("Paused", line.GetProperty("status").GetString());
                 Assert.Equal(30000, line.GetProperty("pos").GetDouble());
+                // Once the stalled client's pipe is full, the reading one still gets its lines.
+                for (int i = 0; i < 300; i++) Assert.True(r.ReadLineAsync().Wait(5000), "line " + i);
 
                 using var second = Start("MusicProgressReader", sess, "--pipe " + pipe);
                 Assert.True(second.WaitForExit(10000));
