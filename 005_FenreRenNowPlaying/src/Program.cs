@@ -34,11 +34,12 @@ namespace FenreRen.NowPlaying {
         }
 
         /// <summary>
-        /// Only an exact, case-insensitive match counts, so "--file=x" does not satisfy Has(args,
-        /// "--file").
+        /// A case-insensitive match counts, and so does the "--file=x" form that ValueOf reads, so
+        /// "--file=x" satisfies Has(args, "--file").
         /// </summary>
         private static bool Has(string[] args, string flag) {
-            foreach (string a in args) if (string.Equals(a, flag, StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (string a in args)
+                if (string.Equals(a, flag, StringComparison.OrdinalIgnoreCase) || a.StartsWith(flag + "=", StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
@@ -240,7 +241,7 @@ namespace FenreRen.NowPlaying {
             if (Has(args, "--watch")) {
                 int wsec = 60;
                 string wstr = ValueOf(args, "--watch");
-                if (!string.IsNullOrEmpty(wstr)) int.TryParse(wstr, out wsec);
+                if (!string.IsNullOrEmpty(wstr) && !int.TryParse(wstr, out wsec)) wsec = 60;
                 return await Compat.WatchAsync(wsec);
             }
 

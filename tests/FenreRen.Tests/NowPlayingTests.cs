@@ -47,6 +47,12 @@ namespace FenreRen.Tests
             Assert.Equal("netease", MiniJson.Str(now, "platform", ""));
             Assert.Contains("\"count\":2", Run("--once", "--json", "--all").Out);
             Assert.Contains("结论：能读到播放器", Run("--pretty", "--once").Out);
+            // --file=F is --file F: the snapshot repeats into the file (no resident mode).
+            string eq = Path.Combine(TestEnv.Home, "np-snap-eq.json");
+            var psi = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "FenreRen.NowPlaying.dll"), "--file=" + eq, "--quiet" } };
+            using (var p = Process.Start(psi))
+                try { Assert.Contains("\"now\"", WaitFor(eq, "\"now\"")); }
+                finally { p.Kill(true); p.WaitForExit(); }
             // The lyric fills in behind the snapshots; a later one carries it.
             string text = "";
             for (int i = 0; i < 50 && !text.Contains("\"tlyric\""); i++) { Thread.Sleep(200); text = Run("--once", "--json").Out; }
