@@ -51,6 +51,7 @@ namespace FenreRen.UI
         static FieldInfo _srcField;  // MusicPlayer._src（AudioSource）
         static bool _srcLooked;      // 是否已查找过 _src
         static string _posLoggedKey = ""; // 上次打印过的歌；换歌则重打
+        static string _errKey;            // 上次 Tick 失败时的歌词键；同一首只记一次
         internal static void Mount(Harmony harmony)
         {
             EnsureBound();
@@ -487,7 +488,7 @@ namespace FenreRen.UI
             }
             catch (Exception e)
             {
-                if (_lyricKey != "__err") { _lyricKey = "__err"; Plugin.Log.LogWarning("[跟随3D] Tick 失败：" + e.Message); }
+                if (_errKey != _lyricKey) { _errKey = _lyricKey; Plugin.Log.LogWarning("[跟随3D] Tick 失败：" + e.Message); }
             }
             finally
             {
@@ -537,6 +538,8 @@ namespace FenreRen.UI
             Read();
             if (!Active) { if (_owned) { Hide(); _owned = false; } return; } // 只有当初用它显示过，我们才收起来
 
+            // Paused for more than 5 s: stay hidden (Read above still runs, so Playing brings it back).
+            if (_pausedSince != DateTime.MinValue && (DateTime.UtcNow - _pausedSince).TotalSeconds > 5) return;
             // Ownership is claimed before the Tick, so a later stop, pause or yield knows to hide.
             _owned = true;
             TickWorld();
