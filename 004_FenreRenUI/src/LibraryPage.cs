@@ -21,6 +21,7 @@ namespace FenreRen.UI
         private static volatile List<SongInfo> _pendingSongs;
         private static List<PlaylistInfo> _lists = new List<PlaylistInfo>();
         private static string _pendingTitle = "";
+        private static volatile PlaylistInfo _loading;   // 最后点开的歌单；先点的慢结果不再盖掉它
         private static DateTime _next = DateTime.MinValue;
         /// <summary>
         /// Gate for the playlist fetch: 0 is idle and 1 is running. It is claimed with Interlocked
@@ -59,9 +60,9 @@ namespace FenreRen.UI
 
             if (DateTime.UtcNow < _next) return;
             if (Interlocked.CompareExchange(ref _running, 1, 0) != 0) return;
-            _next = DateTime.MaxValue;
             var client = R.G<MusicSources>("_client", null);
             if (client == null) { _running = 0; return; }
+            _next = DateTime.MaxValue;
             Task.Run(async () =>
             {
                 try
@@ -183,7 +184,7 @@ namespace FenreRen.UI
         }
 
         /// <summary>
-        /// Nothing gates this, so several loads can run at once and the last one to finish wins.
+        /// Nothing gates this, so several loads can run at once; only the last clicked is applied.
         /// Netease ids must parse as a positive long, or the load quietly does nothing. At most 300
         /// songs are requested.
         /// </summary>
@@ -191,6 +192,7 @@ namespace FenreRen.UI
         {
             var client = R.G<MusicSources>("_client", null);
             if (client == null || pl == null) return;
+            _loading = pl;
             _pendingTitle = pl.IsFavorites ? "我喜欢的音乐" : pl.Name;
             Plugin.Log.LogInfo("[UI] 打开歌单：" + _pendingTitle + " (" + pl.Id + ")");
             Task.Run(async () =>
@@ -202,7 +204,7 @@ namespace FenreRen.UI
                         s = await client.QQ.GetPlaylistSongsAsync(pl, 300, System.Threading.CancellationToken.None).ConfigureAwait(false);
                     else { long id; if (!long.TryParse(pl.Id, out id) || id <= 0) return; s = await client.Netease.GetPlaylistSongsAsync(id, 300, System.Threading.CancellationToken.None).ConfigureAwait(false); }
                     // An empty list is still applied here, unlike the sidebar fetch.
-                    if (s != null) _pendingSongs = s;
+                    if (s != null && _loading == pl) _pendingSongs = s;
                 }
                 catch (Exception ex) { Plugin.Log.LogWarning("[UI] 歌单曲目失败：" + ex.Message); }
             });
