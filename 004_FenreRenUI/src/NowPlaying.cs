@@ -51,7 +51,7 @@ namespace FenreRen.UI
             // A zero duration gives 0 instead of dividing by zero. Example: t 90, d 240 gives
             // 0.375.
             float frac = d > 0f ? Mathf.Clamp01(t / d) : 0f;
-            var track = new Rect(coverRect.x, panel.y + 330f, panel.width - coverRect.x * 2f, 6f);
+            var track = new Rect(coverRect.x, panel.y + 330f, panel.width - 120f, 6f);
             GUI.Box(track, GUIContent.none, Skin.Bar);
             // Skips the fill near zero. The 4 px minimum width keeps the knob from starting left
             // of the track.
