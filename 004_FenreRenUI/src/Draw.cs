@@ -208,7 +208,7 @@ namespace FenreRen.UI
                     Platform p = Platforms.All[i];
                     bool active = p == cur;
                     bool hover = Hover(items[i]);
-                    GUI.Box(items[i], GUIContent.none, active ? Skin.NavOn : (hover ? Skin.NavOff : Skin.NavOff));
+                    GUI.Box(items[i], GUIContent.none, active ? Skin.NavOn : (hover ? Skin.RowHi : Skin.NavOff));
                     if (active) Fill(new Rect(items[i].x, items[i].y + 9f, 3f, items[i].height - 18f), Skin.Accent);
                     // brand dot
                     Fill(new Rect(items[i].x + 16f, items[i].y + items[i].height * 0.5f - 4f, 8f, 8f), R.BrandColor(p));

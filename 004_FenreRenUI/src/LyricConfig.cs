@@ -57,7 +57,7 @@ namespace FenreRen.UI
                         // 0 maps to off and 2 to strong. Any other value maps to light.
                         case "Depth": _depth = v == "0" ? "关" : v == "2" ? "强" : "轻"; break;
                         case "Brightness":
-                            { float b = 1.3f; float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out b); _bright = b.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture); }
+                            { float b; if (!float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out b)) b = 1.3f; _bright = b.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture); }
                             break;
                     }
                 }

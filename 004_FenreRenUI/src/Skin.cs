@@ -93,6 +93,7 @@ namespace FenreRen.UI
             // Styles hold the textures they were built with, so both caches are emptied together.
             // Otherwise a style would keep drawing the old theme colours.
             DropStyles();
+            foreach (var kv in Tex) if (kv.Value != null) Object.Destroy(kv.Value);
             Tex.Clear();
         }
 
