@@ -254,6 +254,7 @@ class Program
             // 区分：QQ 音乐真的没在跑，还是在跑却没注册 SMTC
             bool running = IsQQMusicRunning();
             SetSmtcFailure(running ? "qq-running-no-smtc" : "qq-not-running");
+            if (!running) lock (Gate) Title = null;   // 播放器退出：不再报上一首的歌名
             return;
         }
 

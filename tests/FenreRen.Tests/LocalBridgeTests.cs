@@ -31,7 +31,7 @@ namespace FenreRen.Tests
             psi.Environment["FENREREN_MEDIA_SESSIONS"] = sess;
             using var player = Process.Start(psi);
             var env = new Dictionary<string, string> { ["FENREREN_MEDIA_SESSIONS"] = sess, ["FENREREN_PROGRESS_PIPE"] = "fenreren-test-" + Guid.NewGuid().ToString("N") };
-            Process collector = null;
+            Process collector = null, again = null;
             // An older runtime is already unpacked: the new zip replaces it.
             using var game = new GameHostRun(g =>
             {
@@ -61,6 +61,12 @@ namespace FenreRen.Tests
                 player.StandardInput.WriteLine("song 星河|白羽|6000");
                 Assert.Matches("抬头是一整条星河|低头是你", ScreenUntil(game, s => Regex.IsMatch(s, "抬头是一整条星河|低头是你")));
 
+                // The player quits: its song goes; a player that starts again brings it back.
+                player.StandardInput.WriteLine("quit");
+                Assert.DoesNotContain("本机跟随", ScreenUntil(game, s => !s.Contains("本机跟随")));
+                again = Process.Start(psi);
+                Assert.Contains("Night Drive　·　Nova/Kite　·　本机跟随", ScreenUntil(game, s => s.Contains("本机跟随")));
+
                 // The collector dies: the song and its lyric go.
                 collector.Kill(true);
                 Assert.DoesNotContain("本机跟随", ScreenUntil(game, s => !s.Contains("本机跟随")));
@@ -68,7 +74,7 @@ namespace FenreRen.Tests
             finally
             {
                 if (collector != null) { collector.Kill(true); collector.WaitForExit(); }
-                player.Kill(); player.WaitForExit();
+                foreach (var p in new[] { player, again }) if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(); }
             }
         }
     }
