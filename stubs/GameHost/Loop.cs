@@ -24,7 +24,8 @@ namespace GameHost
             "  clip [TEXT]           set the clipboard (no text: print it)\n" +
             "  wait SECONDS | frames N\n" +
             "  screen                the IMGUI texts and boxes of the last frame, in reading order\n" +
-            "  world                 the 3D texts: viewport position (x, y, depth) and each visible character's alpha (0-9)\n" +
+            "  world                 the live materials and textures, the 3D texts: viewport position (x, y, depth), each visible\n" +
+            "                        character's alpha (0-9), and ztest Always when the text's material draws through walls\n" +
             "  audio                 each AudioSource: clip, time, length, volume, playing\n" +
             "  room                  the Photon room: players (actor, nick, properties), master, ping\n" +
             "  echo TEXT | help | quit";
@@ -140,7 +141,7 @@ namespace GameHost
 
         private static string World()
         {
-            var sb = new StringBuilder($"== world (frame {Time.frameCount}) ==\n");
+            var sb = new StringBuilder($"== world (frame {Time.frameCount}, materials {Resources.FindObjectsOfTypeAll<Material>().Length}, textures {Resources.FindObjectsOfTypeAll<Texture>().Length}) ==\n");
             var cam = Camera.main;
             foreach (var t in UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.isActiveAndEnabled && t.text.Length > 0))
             {
@@ -148,7 +149,8 @@ namespace GameHost
                 var alpha = t.textInfo.characterInfo.Where(c => c.isVisible && c.vertexIndex < t.textInfo.meshInfo[0].colors32.Length)
                              .Select(c => (char)('0' + t.textInfo.meshInfo[0].colors32[c.vertexIndex].a * 9 / 255));
                 string path = t.transform.parent != null ? t.transform.parent.name + "/" + t.name : t.name;
-                sb.Append($"{path,-28} ({v.x:0.000}, {v.y:0.000}, {v.z:0.00}) \"{t.text.Replace("\n", "\\n")}\" alpha {string.Concat(alpha)}\n");
+                string ztest = t.fontSharedMaterial != null && t.fontSharedMaterial.GetFloat("_ZTest") == (float)UnityEngine.Rendering.CompareFunction.Always ? " ztest Always" : "";
+                sb.Append($"{path,-28} ({v.x:0.000}, {v.y:0.000}, {v.z:0.00}) \"{t.text.Replace("\n", "\\n")}\" alpha {string.Concat(alpha)}{ztest}\n");
             }
             return sb.Append("== end ==").ToString();
         }

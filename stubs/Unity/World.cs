@@ -107,6 +107,7 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader != null && shader.Properties.Contains(name);
         private T Get<T>(string n, T d) => _values.TryGetValue(n, out var v) && v is T t ? t : d;
         public void SetFloat(string n, float v) => _values[n] = v;
+        public float GetFloat(string n) => Get(n, 0f);
         public void SetColor(string n, Color v) => _values[n] = v;
         public Color GetColor(string n) => Get(n, Color.white);
         public void SetTexture(string n, Texture t) => _values[n] = t;
