@@ -168,7 +168,8 @@ namespace FenreRen
             if (_fontFailed) return false;
             try
             {
-                _root = new GameObject("FenreRen world lyrics");
+                // A rebuild after a revision change or a failure keeps the root it already has.
+                if (_root == null) _root = new GameObject("FenreRen world lyrics");
                 UnityEngine.Object.DontDestroyOnLoad(_root);
 
                 // The player's choice wins; otherwise walk the family list
@@ -579,7 +580,7 @@ namespace FenreRen
                 }
             }
             catch { }
-            if (material.HasProperty("_ZTest")) material.SetFloat("_ZTest", 8f);
+            if (ThroughWallOn && material.HasProperty("_ZTest")) material.SetFloat("_ZTest", 8f);
 
             int depth = DepthLevel;
             if (depth > 0)
@@ -1034,7 +1035,11 @@ namespace FenreRen
 
         private static void DestroyEntry(Entry e)
         {
-            // Destroying the root also destroys the Main, Translation and Glow children.
+            // Destroying the root also destroys the Main, Translation and Glow children. Their
+            // material copies from MakeText are not children, so they are destroyed here.
+            if (e.Mat != null) UnityEngine.Object.Destroy(e.Mat);
+            if (e.TransMat != null) UnityEngine.Object.Destroy(e.TransMat);
+            if (e.Glow != null && e.Glow.fontSharedMaterial != null) UnityEngine.Object.Destroy(e.Glow.fontSharedMaterial);
             if (e.Root != null) UnityEngine.Object.Destroy(e.Root);
         }
 
@@ -1053,7 +1058,14 @@ namespace FenreRen
         private void ReleaseFonts()
         {
             for (int i = 0; i < _fontAssets.Count; i++)
+            {
+                // A font asset's atlas textures are not tracked on their own, so they go with it.
+                TMP_FontAsset asset = _fontAssets[i] as TMP_FontAsset;
+                if (asset != null)
+                    foreach (Texture2D t in asset.atlasTextures)
+                        if (t != null) UnityEngine.Object.Destroy(t);
                 if (_fontAssets[i] != null) UnityEngine.Object.Destroy(_fontAssets[i]);
+            }
             _fontAssets.Clear();
             _font = null;
             _mainFontFile = "";

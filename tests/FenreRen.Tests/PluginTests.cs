@@ -84,8 +84,13 @@ namespace FenreRen.Tests
             string a2 = Alpha();
             Assert.Equal(7, a1.Length);
             Assert.NotEqual(a1, a2);
+            string shown = Ask(g, "world");
+            Assert.Matches("FenreRen lyric/Original .* alpha \\d+\\n", shown);   // ThroughWall is off: no ztest Always
             g.Send("press F4");
-            Assert.DoesNotContain("FenreRen lyric", Ask(g, "world"));
+            string hidden = Ask(g, "world");
+            Assert.DoesNotContain("FenreRen lyric", hidden);
+            int Materials(string w) => int.Parse(Regex.Match(w, "materials (\\d+)").Groups[1].Value);
+            Assert.True(Materials(hidden) < Materials(shown), hidden);   // the hidden lines' material copies go with them
         }
 
         static string Audio(GameHostRun g) => Ask(g, "audio").Split('\n')[1];
