@@ -192,6 +192,8 @@ namespace FenreRen
             var sw = Stopwatch.StartNew();
 
             var req = UnityWebRequestMultimedia.GetAudioClip(url, AudioType.MPEG);
+            // Stored at once, so OnDestroy can abort it while it downloads.
+            _activeRequest = req;
             // 流式：起播不必等整曲下完。代价是 AudioClip.length 可能在未知时 < 实际长度，
             // 且 clip.length=0 会让 seek 无法成功——这条风险必须在这里验证。
             var dh = req.downloadHandler as DownloadHandlerAudioClip;
@@ -202,12 +204,13 @@ namespace FenreRen
 
             var netMs = sw.ElapsedMilliseconds;
 
-            // A failed request is disposed here and never stored in _activeRequest.
+            // A failed request is disposed here and cleared from _activeRequest.
             if (req.result != UnityWebRequest.Result.Success)
             {
                 Log.LogError($"{Tag} 起播失败 [{tag}] code={req.responseCode} err={req.error} 耗时={netMs}ms");
                 _status = $"起播失败：{req.error}";
                 req.Dispose();
+                _activeRequest = null;
                 _busy = false;
                 yield break;
             }
@@ -218,14 +221,14 @@ namespace FenreRen
                 Log.LogError($"{Tag} GetContent 返回 null，但请求成功了。audioType 或编码可能不匹配。");
                 _status = "GetContent 为 null";
                 req.Dispose();
+                _activeRequest = null;
                 _busy = false;
                 yield break;
             }
 
             _clip = clip;
-            // Kept, not disposed, while the clip plays; StopCoroutineSafeCore or OnDestroy
-            // releases it.
-            _activeRequest = req;
+            // The request is kept, not disposed, while the clip plays; StopCoroutineSafeCore or
+            // OnDestroy releases it.
 
             _src.clip = clip;
             _src.volume = Plugin.Volume.Value;
@@ -315,6 +318,8 @@ namespace FenreRen
 
             // 先起一首慢链播放，给 seek 一个正在读的 stream
             yield return StartCoroutine(PlayCoroutine(Plugin.UrlSlow.Value, "慢链"));
+            // PlayCoroutine clears _busy when it ends; the waits below still need it.
+            _busy = true;
             // PlayCoroutine clears _clip before requesting, so null here means the start failed.
             if (_clip == null) { _status = "慢链起播失败"; _busy = false; yield break; }
 
@@ -374,6 +379,7 @@ namespace FenreRen
                 yield return StopCoroutineSafeCore();
 
                 var req = UnityWebRequestMultimedia.GetAudioClip(url, AudioType.MPEG);
+                _activeRequest = req;
                 var dh = req.downloadHandler as DownloadHandlerAudioClip;
                 if (dh != null) dh.streamAudio = true;
                 ApplyTimeout(req);
@@ -384,13 +390,20 @@ namespace FenreRen
                 {
                     Log.LogError($"{Tag} 压测第 {i + 1} 次请求失败：{req.error}");
                     req.Dispose();
+                    _activeRequest = null;
                     _status = $"压测中断于第 {i + 1} 次";
                     _busy = false;
                     yield break;
                 }
 
                 _clip = DownloadHandlerAudioClip.GetContent(req);
-                _activeRequest = req;
+                if (_clip == null)
+                {
+                    Log.LogError($"{Tag} 压测第 {i + 1} 次 GetContent 返回 null，音频解不出来。");
+                    _status = $"压测中断于第 {i + 1} 次";
+                    _busy = false;
+                    yield break;
+                }
                 _src.clip = _clip;
                 _src.Play();
 
