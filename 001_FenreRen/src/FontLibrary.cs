@@ -177,6 +177,9 @@ namespace FenreRen
             if (cleaned.Length == 0) return null;
             try
             {
+                // Only ttf/ttc/otf load; a bitmap or vector font (.fon/.fnt) never resolves.
+                string ext = Path.GetExtension(cleaned).ToLowerInvariant();
+                if (ext.Length > 0 && ext != ".ttf" && ext != ".ttc" && ext != ".otf") return null;
                 // A rooted path is used as given, but only if the file exists.
                 if (Path.IsPathRooted(cleaned))
                 {
