@@ -73,8 +73,9 @@ namespace FenreRen.UI
             try
             {
                 var r = c.GetComponent<Renderer>();
-                // Fix therefore changes this renderer's own instance, not the shared material.
-                if (r != null) Fix(r.material);   // material 首访会克隆一份实例
+                // MakeText already gave this text its own material copy, so that copy is fixed in
+                // place; reading r.material would make a second copy that nothing destroys.
+                if (r != null) Fix(r.sharedMaterial);
             }
             catch { }
         }

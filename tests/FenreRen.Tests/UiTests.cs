@@ -211,6 +211,14 @@ namespace FenreRen.Tests
             PluginTests.Open(g);
             Play(g, "晴天回声");
             g.WaitFor("[UI] 歌词材质已切到 Overlay shader（TextMeshPro/Distance Field → TextMeshPro/Distance Field Overlay）");
+            // Lines shown and hidden again leave no material behind.
+            int Materials() => int.Parse(Regex.Match(PluginTests.Ask(g, "world"), "materials (\\d+)").Groups[1].Value);
+            g.Send("press F4");
+            int hidden = Materials();
+            g.Send("press F4");
+            for (var until = DateTime.UtcNow.AddSeconds(15); !PluginTests.Ask(g, "world").Contains("FenreRen lyric") && DateTime.UtcNow < until; ) { }
+            g.Send("press F4");
+            Assert.Equal(hidden, Materials());
         }
 
         [Fact]
