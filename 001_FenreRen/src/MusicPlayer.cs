@@ -32,6 +32,7 @@ namespace FenreRen
         private AudioSource _src;
         private AudioClip _clip;
         private UnityWebRequest _req;
+        private IEnumerator _flacLoad;   // 无损下载；停掉的协程不会走它的 using，由 StopCore 释放
         private Coroutine _loading;
         /// <summary>
         /// Starting at -100 means the first StopCore always passes the 30 s unload check.
@@ -197,7 +198,8 @@ namespace FenreRen
                 FlacLoader.Result fr = null;
                 // fr stays null if the loader never reports a result. The failure reason then
                 // falls back to "未知".
-                yield return FlacLoader.Load(url, msg => Status = msg, r => fr = r);
+                _flacLoad = FlacLoader.Load(url, msg => Status = msg, r => fr = r);
+                yield return _flacLoad;
                 if (fr != null && fr.Ok)
                 {
                     // The flac path plays without storing a request, so StopCore only has the clip
@@ -469,6 +471,9 @@ namespace FenreRen
 
                 _req = null;
             }
+
+            (_flacLoad as IDisposable)?.Dispose();
+            _flacLoad = null;
 
             if (_clip != null)
             {
