@@ -2575,6 +2575,14 @@ namespace FenreRen
                 _status = "等房主切歌…";
                 return;
             }
+            // While a request is busy, an auto advance is deferred through _pendingAdvance and
+            // re-entry is held off for 1.5 s. A manual next is dropped.
+            if (_busy)
+            {
+                _playEndGrace = 1.5f;
+                if (auto) _pendingAdvance = true;
+                return;
+            }
             if (auto && RepeatOne && cur != null)
             {
                 Log.LogInfo(Tag + " 单曲循环：重播 " + cur.Name);
@@ -2602,14 +2610,6 @@ namespace FenreRen
             if (list.Count == 0)
             {
                 _status = "列表空，无法自动切歌";
-                return;
-            }
-            // While a request is busy, an auto advance is deferred through _pendingAdvance and
-            // re-entry is held off for 1.5 s. A manual next is dropped.
-            if (_busy)
-            {
-                _playEndGrace = 1.5f;
-                if (auto) _pendingAdvance = true;
                 return;
             }
             if (cur == null) return;

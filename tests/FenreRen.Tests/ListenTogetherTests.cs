@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -112,6 +113,9 @@ namespace FenreRen.Tests
         [Fact]
         public void A_guest_click_queues_the_song_with_its_requester_and_the_host_approval_plays_it_on_both()
         {
+            // The host's QQ service takes connections and never answers: a search there stays busy until it stops.
+            var mute = new TcpListener(IPAddress.Loopback, 0);
+            mute.Start();
             Together((host, guest) =>
             {
                 Search(host, "海风");
@@ -123,7 +127,14 @@ namespace FenreRen.Tests
                 Then(host, "海风", "一起听：同步播放 海风 - 白羽", guest);
                 Assert.Contains("批准点歌：海风", host.Output);
                 guest.WaitFor("[播放器] 起播 海风");
-            });
+                // The host's song ends while its search is busy: the queued song plays once the search is over.
+                Then(guest, "海风", "点歌入队：海风（Guest）", host);
+                int from = host.LineCount;
+                foreach (var c in new[] { "click QQ音乐", "press Escape", "press T", "type 星河", "press Enter" }) host.Send(c);
+                host.WaitFor("播放结束", 30000, from);
+                mute.Stop();
+                host.WaitFor("[播放器] 起播 海风", 30000, from);
+            }, new Dictionary<string, string> { ["FENREREN_QQ_BASE"] = "https://127.0.0.1:" + ((IPEndPoint)mute.LocalEndpoint).Port });
         }
 
         [Fact]
