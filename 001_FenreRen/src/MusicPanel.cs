@@ -1208,7 +1208,8 @@ namespace FenreRen
             _qrText = "";
             _qrKey = "";
             _qrCookie = "";
-            _qrError = "";
+            _qrError = null;
+            _qrPng = null;
             if (_qrTex != null)
             {
                 try { Destroy(_qrTex); } catch { }
@@ -2039,6 +2040,8 @@ namespace FenreRen
             }
             LibraryStore.AddHistory(kw);
             _libDirty = true;
+            _history.Clear();
+            _history.AddRange(LibraryStore.LoadHistory());
             if (_view != 0)
             {
                 _view = 0;
@@ -2307,9 +2310,9 @@ namespace FenreRen
                 }
                 else
                 {
-                    _status = "又加了 " + added + " 首 · 共 " + _songs.Count + " 首 · 第 " + PageNo + "/" + PageCount + " 页";
                     // After appending, the view moves to the next page, limited to the last page.
                     _page = Mathf.Min(_page + PageSize, MaxPageStart);
+                    _status = "又加了 " + added + " 首 · 共 " + _songs.Count + " 首 · 第 " + PageNo + "/" + PageCount + " 页";
                 }
                 Log.LogInfo(Tag + " 续拉 +" + added + " 首，共 " + _songs.Count + " 首，hasMore=" + _hasMore);
             }
@@ -3542,8 +3545,8 @@ namespace FenreRen
                 : "FenreRen\u3000·\u3000按住这里拖动\u3000·\u3000Ctrl+滚轮缩放\u3000" + Mathf.RoundToInt(_scale * 100f) + "%";
             GUI.Label(new Rect(_rGrip.x + 6f, _rGrip.y, _rGrip.width - 8f, _rGrip.height), title, _tiny);
             GUI.DrawTexture(new Rect(0f, 25f, _rPanel.width, 1f), _texDivider);
-            Button(_rZoomOut, "−", _scale > ScaleMin + 0.001f, false, _btnTextSmall);
-            Button(_rZoomIn, "+", _scale < ScaleMax - 0.001f, false, _btnTextSmall);
+            Button(_rZoomOut, "−", _scale > ScaleMin * _dpi + 0.001f, false, _btnTextSmall);
+            Button(_rZoomIn, "+", _scale < ScaleMax * _dpi - 0.001f, false, _btnTextSmall);
             Button(_rCollapse, _collapsed ? "▸" : "▾", true, false, _btnTextSmall);
             Button(_rClose, "×", true, false, _btnTextSmall);
             if (!_collapsed)
