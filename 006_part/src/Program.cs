@@ -895,7 +895,7 @@ class Program
             // a client that stopped reading holds up for over 1 s, disposes and drops that client.
             for (int i = Clients.Count - 1; i >= 0; i--)
             {
-                try { Clients[i].WriteAsync(b, 0, b.Length, new CancellationTokenSource(1000).Token).Wait(); Clients[i].Flush(); }
+                try { using var cts = new CancellationTokenSource(1000); Clients[i].WriteAsync(b, 0, b.Length, cts.Token).Wait(); Clients[i].Flush(); }
                 catch { try { Clients[i].Dispose(); } catch { } Clients.RemoveAt(i); }
             }
         }
