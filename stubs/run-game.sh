@@ -9,7 +9,7 @@ game="${GAME_DIR:-$root/game}"
 out() { echo "$root/$1/bin/Debug/$2"; }
 
 projects=(stubs/GameHost/GameHost.csproj stubs/Services/Services.csproj stubs/MusicListsGUI/MusicListsGUI.csproj
-          002_MusicListsGUILauncher/MusicListsGUILauncher.csproj 001_FenreRen/FenreRen.csproj 004_FenreRenUI/FenreRen.UI.csproj)
+          MusicListsGUILauncher/MusicListsGUILauncher.csproj FenreRen/FenreRen.csproj FenreRen.UI/FenreRen.UI.csproj)
 built=()
 for p in "${projects[@]}"; do
   grep -q "\"$p\"" "$root/FenreRen.slnx" || continue   # only parts that are in the build
@@ -20,14 +20,14 @@ has() { [[ " ${built[*]} " == *" $1 "* ]]; }
 
 # Each plug-in's build output goes to its own folder; MusicListsGUI.exe sits beside the launcher's dll,
 # with the rest of the collector's runtime (the MusicProgressReader it starts).
-plugins=(--plugin "MusicListsGUILauncher=$(out 002_MusicListsGUILauncher netstandard2.1)")
+plugins=(--plugin "MusicListsGUILauncher=$(out MusicListsGUILauncher netstandard2.1)")
 for f in "$(out stubs/MusicListsGUI net10.0)"/*; do
   [[ "$f" == *.pdb ]] || plugins+=(--plugin "MusicListsGUILauncher=$f")
 done
-has 001_FenreRen/FenreRen.csproj && plugins+=(--plugin "FenreRen=$(out 001_FenreRen netstandard2.1)")
-has 001_FenreRen/FenreRen.csproj &&
+has FenreRen/FenreRen.csproj && plugins+=(--plugin "FenreRen=$(out FenreRen netstandard2.1)")
+has FenreRen/FenreRen.csproj &&
   plugins+=(--plugin "FenreRen=$root/stubs/MusicListsGUI/bin/Debug/MusicListsGUI.runtime.zip")
-has 004_FenreRenUI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen=$(out 004_FenreRenUI netstandard2.1)/FenreRen.UI.dll")   # beside FenreRen.dll
+has FenreRen.UI/FenreRen.UI.csproj && plugins+=(--plugin "FenreRen=$(out FenreRen.UI netstandard2.1)/FenreRen.UI.dll")   # beside FenreRen.dll
 
 # The services stand-in: its first line is the settings that point the clients at it. A second player
 # (listen together) exports the first one's settings line and shares its services and room relay.

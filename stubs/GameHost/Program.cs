@@ -68,7 +68,7 @@ namespace GameHost
             Directory.CreateDirectory(_plugins);
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
-            // The OS fonts folder (SpecialFolder.Fonts, ~/.fonts here) holds Windows' Microsoft YaHei, which 001's 3D
+            // The OS fonts folder (SpecialFolder.Fonts, ~/.fonts here) holds Windows' Microsoft YaHei, which FenreRen's 3D
             // lyrics look up by file name: this machine's DejaVu Sans (Debian fonts-dejavu-core) stands in for it.
             string yahei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.Create), "msyh.ttc");
             try { if (!File.Exists(yahei)) File.CreateSymbolicLink(yahei, "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"); }

@@ -1,5 +1,5 @@
 // Stands in for the outside MusicListsGUI desktop collector that local mode starts: only what
-// 001's LocalBridge calls, /api/health and /api/progress on the first free port of
+// FenreRen's LocalBridge calls, /api/health and /api/progress on the first free port of
 // 127.0.0.1:8765-8775. Like the real collector it starts MusicProgressReader when one lies beside
 // it and follows its lines on the named pipe (QmProgress, or FENREREN_PROGRESS_PIPE here); the
 // song's lyric comes from the Netease API (FENREREN_NETEASE_BASE). progress is null ("nothing

@@ -1,5 +1,5 @@
-/* Stands in for the four kernel32.dll process-memory calls of MusicProgressReader (006) and
- * FenreRen.NowPlaying (005) on Linux, where .NET loads "kernel32.dll" as libkernel32.dll.so beside
+/* Stands in for the four kernel32.dll process-memory calls of MusicProgressReader and
+ * FenreRen.NowPlaying on Linux, where .NET loads "kernel32.dll" as libkernel32.dll.so beside
  * the program: OpenProcess, CloseHandle, ReadProcessMemory and VirtualQueryEx over
  * /proc/<pid>/mem and /proc/<pid>/maps, with Windows' return conventions (BOOL as int32). */
 #define _GNU_SOURCE

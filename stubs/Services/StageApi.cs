@@ -1,5 +1,5 @@
 // Stand-in for the outside desktop lyric app's local "Stage API" receiver: takes the lyric and
-// progress pushes of 001's FoliaStageBridge (POST /stage/lyrics and /stage/progress, JSON), prints
+// progress pushes of FenreRen's FoliaStageBridge (POST /stage/lyrics and /stage/progress, JSON), prints
 // each one and keeps them for the tests.
 using System.Collections.Concurrent;
 

@@ -8,14 +8,14 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>The launcher plug-in (002) in GameHost, with the MusicListsGUI stand-in beside its dll.</summary>
+    /// <summary>The launcher plug-in in GameHost, with the MusicListsGUI stand-in beside its dll.</summary>
     public class LauncherTests
     {
         private static string[] Plugins()
         {
             // The collector's own files only: without a MusicProgressReader beside it, it starts none.
             string gui = GameHostRun.Out("stubs/MusicListsGUI", "net10.0");
-            return new[] { GameHostRun.Out("002_MusicListsGUILauncher", "netstandard2.1") }
+            return new[] { GameHostRun.Out("MusicListsGUILauncher", "netstandard2.1") }
                 .Concat(new[] { "MusicListsGUI.exe", "MusicListsGUI", "MusicListsGUI.dll", "MusicListsGUI.runtimeconfig.json", "MusicListsGUI.deps.json" }
                     .Select(f => Path.Combine(gui, f)))
                 .Select(s => "MusicListsGUILauncher=" + s).ToArray();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>Listen together: two games with 001 in one Photon room on the relay of the services stand-in.</summary>
+    /// <summary>Listen together: two games with FenreRen in one Photon room on the relay of the services stand-in.</summary>
     [Collection(ServicesCollection.Name)]
     public class ListenTogetherTests
     {
@@ -19,7 +19,7 @@ namespace FenreRen.Tests
         public ListenTogetherTests(ServicesFixture svc) { _svc = svc; }
 
         /// <summary>
-        /// A game with 001 (and more plug-ins: then local mode starts its collector) that joins the room;
+        /// A game with FenreRen (and more plug-ins: then local mode starts its collector) that joins the room;
         /// the host joins first and is the master.
         /// </summary>
         static GameHostRun Player(string room, string nick, Dictionary<string, string> env, string[] more)
@@ -29,7 +29,7 @@ namespace FenreRen.Tests
             {
                 g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n" + (more.Length > 0 ? "" : "\n[本地]\nAutoStart = false\n"));
                 g.Args.AddRange(new[] { "--room", room, "--nick", nick });
-            }, env, more.Prepend("FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1")).ToArray());
+            }, env, more.Prepend("FenreRen=" + GameHostRun.Out("FenreRen", "netstandard2.1")).ToArray());
             g.WaitFor(nick == "Host" ? "房主=True" : "房主=False");
             return g;
         }
@@ -194,7 +194,7 @@ namespace FenreRen.Tests
                     Assert.Contains("playing=False", Ask(guest, "audio"));
                 }, new Dictionary<string, string> { ["FENREREN_MEDIA_SESSIONS"] = sess, ["FENREREN_PROGRESS_PIPE"] = "fenreren-test-" + Guid.NewGuid().ToString("N") },
                     "FenreRen=" + Path.Combine(GameHostRun.Root, "stubs", "MusicListsGUI", "bin", GameHostRun.Config, "MusicListsGUI.runtime.zip"),
-                    "FenreRen.UI=" + GameHostRun.Out("004_FenreRenUI", "netstandard2.1"));
+                    "FenreRen.UI=" + GameHostRun.Out("FenreRen.UI", "netstandard2.1"));
             }
             finally
             {

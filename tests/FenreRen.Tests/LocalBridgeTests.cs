@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>Local mode in GameHost: 001 unpacks the runtime zip and starts the collector, LocalBridge follows it.</summary>
+    /// <summary>Local mode in GameHost: FenreRen unpacks the runtime zip and starts the collector, LocalBridge follows it.</summary>
     [Collection(ServicesCollection.Name)]
     public class LocalBridgeTests
     {
@@ -40,9 +40,9 @@ namespace FenreRen.Tests
                 File.WriteAllText(Path.Combine(old, "MusicListsGUI.exe"), "old");
                 File.WriteAllText(old + ".installed", "1:1");
             }, env,
-                "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"),
+                "FenreRen=" + GameHostRun.Out("FenreRen", "netstandard2.1"),
                 "FenreRen=" + Path.Combine(GameHostRun.Root, "stubs", "MusicListsGUI", "bin", GameHostRun.Config, "MusicListsGUI.runtime.zip"),
-                "FenreRen.UI=" + GameHostRun.Out("004_FenreRenUI", "netstandard2.1"));
+                "FenreRen.UI=" + GameHostRun.Out("FenreRen.UI", "netstandard2.1"));
             try
             {
                 game.WaitFor("[本地] 运行时解压完成");

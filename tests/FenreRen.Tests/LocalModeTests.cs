@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>Local mode: MusicProgressReader (006) on the media-session stand-in.</summary>
+    /// <summary>Local mode: MusicProgressReader on the media-session stand-in.</summary>
     public class LocalModeTests
     {
         internal static readonly string Bin = AppContext.BaseDirectory;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>FenreRen.NowPlaying (005) run with its own flags on a media-session file.</summary>
+    /// <summary>FenreRen.NowPlaying run with its own flags on a media-session file.</summary>
     [Collection(ServicesCollection.Name)]
     public class NowPlayingTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>The main plug-in (001) alone in GameHost, against the services stand-in.</summary>
+    /// <summary>The main plug-in alone in GameHost, against the services stand-in.</summary>
     [Collection(ServicesCollection.Name)]
     public class PluginTests
     {
@@ -18,12 +18,12 @@ namespace FenreRen.Tests
         readonly ServicesFixture _svc;
         public PluginTests(ServicesFixture svc) { _svc = svc; }
 
-        /// <summary>The game with 001; appData is its own user folder (cookies, favourites, history), which must exist.</summary>
+        /// <summary>The game with FenreRen; appData is its own user folder (cookies, favourites, history), which must exist.</summary>
         static GameHostRun Game(string cfg = Quiet, string appData = null) =>
             new GameHostRun(g => g.Cfg(CfgFile, cfg), new Dictionary<string, string>
             {
                 ["XDG_CONFIG_HOME"] = Directory.CreateDirectory(appData ?? Path.Combine(TestEnv.Home, "app-" + Guid.NewGuid().ToString("N"))).FullName,
-            }, "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"));
+            }, "FenreRen=" + GameHostRun.Out("FenreRen", "netstandard2.1"));
 
         /// <summary>Runs a printing command (screen, world, audio) and returns its block.</summary>
         internal static string Ask(GameHostRun g, string cmd)

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FenreRen.Tests
 {
-    /// <summary>The UI plug-in (004) over the main plug-in (001) in GameHost, against the services stand-in.</summary>
+    /// <summary>The UI plug-in over the main plug-in in GameHost, against the services stand-in.</summary>
     [Collection(ServicesCollection.Name)]
     public class UiTests
     {
@@ -21,7 +21,7 @@ namespace FenreRen.Tests
             Directory.CreateDirectory(app);
             var g = new GameHostRun(g => g.Cfg("com.fenreren.probe.cfg", "[界面]\nKillHelpersOnExit = false\n\n[本地]\nAutoStart = false\n")
                     .Cfg("peak.music.ui.cfg", uiCfg), new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = app },
-                "FenreRen=" + GameHostRun.Out("001_FenreRen", "netstandard2.1"), "FenreRen=" + Path.Combine(GameHostRun.Out("004_FenreRenUI", "netstandard2.1"), "FenreRen.UI.dll"));
+                "FenreRen=" + GameHostRun.Out("FenreRen", "netstandard2.1"), "FenreRen=" + Path.Combine(GameHostRun.Out("FenreRen.UI", "netstandard2.1"), "FenreRen.UI.dll"));
             g.WaitFor("Chainloader startup complete");
             return g;
         }
@@ -95,7 +95,7 @@ namespace FenreRen.Tests
             string list = PluginTests.Ask(g, "screen");
             Assert.Contains("\"晴天回声\"", list);
             Assert.Contains("\"第 1 / 1 页　·　共 3 首\"", list);
-            Assert.Contains("\" 无版权\"", list);   // 001's static FeeTag on 旧城
+            Assert.Contains("\" 无版权\"", list);   // FenreRen's static FeeTag on 旧城
             g.Send("click ♡");
             Assert.Equal(2, Regex.Matches(Until(g, "\"1\""), "\"♥\"").Count);   // the row's and the sidebar's
             int from = g.LineCount;
@@ -164,7 +164,7 @@ namespace FenreRen.Tests
                 Assert.Contains("\"" + name + " ▸\"", Until(g, "\"" + name + " ▸\""));
             }
             Assert.Contains("Theme = 1", Cfg(g, "peak.music.ui.cfg"));
-            // The empty cover is drawn with 001's styles, whose textures 001's CycleTheme destroys.
+            // The empty cover is drawn with FenreRen's styles, whose textures FenreRen's CycleTheme destroys.
             Assert.Contains("[", PluginTests.Ask(g, "screen").Split('\n').First(l => l.StartsWith("box") && l.Contains("776   223")));
         }
 

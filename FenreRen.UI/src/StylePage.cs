@@ -33,7 +33,7 @@ namespace FenreRen.UI {
         }
 
         /// <summary>
-        /// Names come from 001's internal LyricColors.Presets and MusicPanel.FxLabels; a miss
+        /// Names come from FenreRen's internal LyricColors.Presets and MusicPanel.FxLabels; a miss
         /// leaves that group empty.
         /// </summary>
         private static void Load() {

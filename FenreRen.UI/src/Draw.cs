@@ -43,7 +43,7 @@ namespace FenreRen.UI
 
         /// <summary>
         /// Harmony prefix: returning true lets the classic panel draw, returning false skips it.
-        /// Any exception sets _faulted, which is never cleared, and puts 001's UiPage back to -1,
+        /// Any exception sets _faulted, which is never cleared, and puts FenreRen's UiPage back to -1,
         /// so the classic panel draws for the rest of the run.
         /// </summary>
         internal static bool Prefix()
@@ -70,7 +70,7 @@ namespace FenreRen.UI
             LibrarySync.Tick();
             LibraryPage.Tick();
 
-            // 001's CycleTheme (the theme pill also hits its _rTheme) destroys its style textures, and
+            // FenreRen's CycleTheme (the theme pill also hits its _rTheme) destroys its style textures, and
             // only EnsureStyles rebuilds them; it returns at once while they are built.
             R.Call("EnsureStyles");
             // Push page to the manager so its Tick (media-key detection) knows the current view.
