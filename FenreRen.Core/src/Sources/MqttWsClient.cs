@@ -40,8 +40,8 @@ namespace FenreRen.Core.Sources
             // Up to four attempts in total, counting the first. Each redirect rewrites the path
             // and opens a fresh socket.
             string curPath = path;
-            const int maxRedirects = 4;
-            for (int attempt = 0; attempt < maxRedirects; attempt++)
+            const int maxAttempts = 4;
+            for (int attempt = 0; attempt < maxAttempts; attempt++)
             {
                 var ws = new ClientWebSocket();
                 try { ws.Options.AddSubProtocol("mqtt"); } catch { /* 不支持的 runtime 会忽略，不影响功能 */ }
