@@ -236,7 +236,7 @@ namespace FenreRen.Core.Sources
             var b = new List<byte>();
             // Packet identifier 1, big-endian. SubscribeAsync skips over it in the SUBACK without
             // checking it.
-            b.Add(0x00); b.Add(0x01);
+            b.Add(0x00); b.Add(SubPacketId);
             var props = new List<byte>();
             if (userProps != null)
                 foreach (var kv in userProps) { props.Add(0x26); AddUtf8(props, kv.Key); AddUtf8(props, kv.Value); }
