@@ -199,12 +199,12 @@ namespace FenreRen.Core.Qr
             int cur = 1; // 当前已乘入的因子个数
             for (int i = 0; i < degree; i++)
             {
-                byte rootInv = Exp[i];
+                byte root = Exp[i];
                 // Multiplies by (x + α^i) in place. j runs downward so that poly[j-1] still holds
                 // its previous coefficient when it is read.
                 for (int j = cur; j > 0; j--)
                 {
-                    poly[j] = (byte)(poly[j] ^ Mul(poly[j - 1], rootInv));
+                    poly[j] = (byte)(poly[j] ^ Mul(poly[j - 1], root));
                 }
                 cur++;
             }
