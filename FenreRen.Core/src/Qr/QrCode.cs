@@ -14,11 +14,11 @@ namespace FenreRen.Core.Qr
         /// <summary>
         /// Indexed [y, x]; Dark swaps its arguments to match.
         /// </summary>
-        private readonly bool[,] _m;
+        private readonly bool[,] _modules;
 
         internal QrCode(bool[,] m, int version, int mask)
         {
-            _m = m;
+            _modules = m;
             Version = version;
             // Size is 17 + 4 × Version, e.g. 21 for version 1.
             Size = m.GetLength(0);
@@ -26,6 +26,6 @@ namespace FenreRen.Core.Qr
         }
 
         /// <summary>坐标单位是模块，左上角为 (0,0)</summary>
-        public bool Dark(int x, int y) { return _m[y, x]; }
+        public bool Dark(int x, int y) { return _modules[y, x]; }
     }
 }
