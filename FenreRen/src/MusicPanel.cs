@@ -134,7 +134,7 @@ namespace FenreRen
         // 一起听：无直链时自己搜（后台线程写，主线程读）
         private volatile bool _rrDone;
         private int _rrSeq;
-        private int _rrSeq2;
+        private int _rrDoneSeq;
         private SongInfo _rrSong;
         private string _rrUrl = "";
         private float _rrStartAt;
@@ -504,7 +504,7 @@ namespace FenreRen
                 _rrSong = found;
                 _rrUrl = foundUrl;
                 _rrStartAt = startAt;
-                _rrSeq2 = seq;
+                _rrDoneSeq = seq;
                 // _rrDone is volatile and written last, so when the main thread sees it the other
                 // _rr fields are already set.
                 _rrDone = true;
@@ -533,7 +533,7 @@ namespace FenreRen
         {
             if (!_rrDone) return;
             _rrDone = false;
-            if (_rrSeq2 != _rrSeq) return;  // 已有更新的广播覆盖
+            if (_rrDoneSeq != _rrSeq) return;  // 已有更新的广播覆盖
             // Without a playable match, the song is not played. Only the status and log change.
             if (_rrSong == null || string.IsNullOrEmpty(_rrUrl))
             {
