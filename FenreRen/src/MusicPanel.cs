@@ -483,7 +483,6 @@ namespace FenreRen
             _rrSong = null;
             _rrUrl = "";
             _rrStartAt = startAt;
-            SongInfo want = song;
             Task.Run(delegate
             {
                 SongInfo found = null;
@@ -491,8 +490,8 @@ namespace FenreRen
                 try
                 {
                     // Searches the host's platform for "name artists", 12 results from offset 0.
-                    List<SongInfo> songs = Client.SearchAsync(want.Platform, want.Name + " " + want.Artists, 12, 0).GetAwaiter().GetResult();
-                    found = PickBestMatch(songs, want.Name, want.Artists, want.DurationMs);
+                    List<SongInfo> songs = Client.SearchAsync(song.Platform, song.Name + " " + song.Artists, 12, 0).GetAwaiter().GetResult();
+                    found = PickBestMatch(songs, song.Name, song.Artists, song.DurationMs);
                     if (found != null)
                     {
                         SongUrlResult u = Client.GetUrlAsync(found).GetAwaiter().GetResult();
@@ -1225,10 +1224,9 @@ namespace FenreRen
                     {
                         // _qqAppScan chooses between the QQ Music app flow and the mobile QQ flow.
                         // The mode button switches it and restarts the login.
-                        byte[] png = _qqAppScan
+                        _qrPng = _qqAppScan
                             ? Client.QQ.AppQrBeginAsync().GetAwaiter().GetResult()
                             : Client.QQ.QrBeginAsync().GetAwaiter().GetResult();
-                        _qrPng = png;
                     }
                     else
                     {
@@ -2166,10 +2164,9 @@ namespace FenreRen
             LyricOverlay overlay = LyricOverlay.Instance;
             // Old lyrics are cleared before the URL fetch, so they don't show over the next song.
             if (overlay != null) overlay.Clear();
-            SongInfo target = song;
             _task = Task.Run(() =>
             {
-                try { _pendingUrl = Client.GetUrlAsync(target).GetAwaiter().GetResult(); }
+                try { _pendingUrl = Client.GetUrlAsync(song).GetAwaiter().GetResult(); }
                 catch (Exception e) { _taskError = e.GetType().Name + ": " + e.Message; }
             });
         }
@@ -2190,10 +2187,9 @@ namespace FenreRen
             _pendingRequester = requester;
             _status = "点歌中（取直链）：" + song.Name;
             Log.LogInfo(Tag + " 客机点歌先取流[" + Platforms.DisplayName(song.Platform) + "] " + song.Key + " " + song.Name + " - " + song.Artists);
-            SongInfo target = song;
             _task = Task.Run(() =>
             {
-                try { _pendingUrl = Client.GetUrlAsync(target).GetAwaiter().GetResult(); }
+                try { _pendingUrl = Client.GetUrlAsync(song).GetAwaiter().GetResult(); }
                 catch (Exception e) { _taskError = e.GetType().Name + ": " + e.Message; }
             });
         }
@@ -2725,10 +2721,9 @@ namespace FenreRen
             if (_lyricTask != null) return;
             _lyricSong = song;
             _lyricResult = null;
-            SongInfo target = song;
             _lyricTask = Task.Run(() =>
             {
-                try { _lyricResult = Client.GetLyricAsync(target).GetAwaiter().GetResult(); }
+                try { _lyricResult = Client.GetLyricAsync(song).GetAwaiter().GetResult(); }
                 catch (Exception e) { Log.LogWarning(Tag + " 取歌词失败：" + e.Message); }
             });
         }
