@@ -87,14 +87,14 @@ class Program
     static readonly List<NamedPipeServerStream> Clients = new List<NamedPipeServerStream>();
 
     // 候选地址三组数组（按需增长，初始 4M）
-    static ulong[] aAddr = new ulong[4194304];
+    static ulong[] CandAddr = new ulong[4194304];
     /// <summary>
-    /// aAddr, aVal and aT are parallel arrays: the address, the last value read and the ScanClock
-    /// ms of that read. The first n entries are valid.
+    /// CandAddr, CandVal and CandTime are parallel arrays: the address, the last value read and the
+    /// ScanClock ms of that read. The first CandCount entries are valid.
     /// </summary>
-    static int[] aVal = new int[4194304];
-    static int[] aT = new int[4194304];
-    static int n = 0;
+    static int[] CandVal = new int[4194304];
+    static int[] CandTime = new int[4194304];
+    static int CandCount = 0;
     const int CHUNK = 4194304;
     const int PAGE = 4096;                 // 只读 1 页确认整组，避免每组 1MB 的读
     static readonly byte[] ScanBuf = new byte[CHUNK + 64];
@@ -107,12 +107,12 @@ class Program
     /// </summary>
     static void EnsureCap(int need)
     {
-        if (need <= aAddr.Length) return;
-        int cap = aAddr.Length;
+        if (need <= CandAddr.Length) return;
+        int cap = CandAddr.Length;
         while (cap < need) cap <<= 1;
-        Array.Resize(ref aAddr, cap);
-        Array.Resize(ref aVal, cap);
-        Array.Resize(ref aT, cap);
+        Array.Resize(ref CandAddr, cap);
+        Array.Resize(ref CandVal, cap);
+        Array.Resize(ref CandTime, cap);
     }
 
     static readonly System.Text.UTF8Encoding Utf8 = new System.Text.UTF8Encoding(false);
@@ -562,27 +562,27 @@ class Program
     static bool TryLock(IntPtr h, double endMs, out ulong addr)
     {
         // This resets the candidate count. The arrays keep their grown capacity.
-        addr = 0; n = 0;
+        addr = 0; CandCount = 0;
 
         ScanClock.Restart();
         var sw = ScanClock;
         // Each region is stamped with ScanClock when its scan starts. Filter measures elapsed time
         // from that stamp.
         Collect(h);
-        Log("collect candidates=" + n + " in " + sw.ElapsedMilliseconds + " ms");
-        if (n == 0) return false;
+        Log("collect candidates=" + CandCount + " in " + sw.ElapsedMilliseconds + " ms");
+        if (CandCount == 0) return false;
 
-        int before = n;
+        int before = CandCount;
         Thread.Sleep(ScanGap);
         Filter(h, sw, 400);
-        Log("pass2 " + n + "/" + before);
-        if (n == 0) return false;
+        Log("pass2 " + CandCount + "/" + before);
+        if (CandCount == 0) return false;
 
-        before = n;
+        before = CandCount;
         Thread.Sleep(ScanGap);
         Filter(h, sw, 400);
-        Log("pass3 " + n + "/" + before);
-        if (n == 0) return false;
+        Log("pass3 " + CandCount + "/" + before);
+        if (CandCount == 0) return false;
 
         return VerifyPick(h, out addr);
     }
@@ -639,10 +639,10 @@ class Program
                 {
                     int val = BitConverter.ToInt32(ScanBuf, i);
                     if (val < MinVal || val > MaxVal) continue;
-                    EnsureCap(n + 1);
+                    EnsureCap(CandCount + 1);
                     // Candidates are appended in ascending address order, which Filter's per-page
                     // grouping relies on.
-                    aAddr[n] = p + (ulong)i; aVal[n] = val; aT[n] = t; n++;
+                    CandAddr[CandCount] = p + (ulong)i; CandVal[CandCount] = val; CandTime[CandCount] = t; CandCount++;
                 }
             }
             p += (ulong)len;
@@ -654,13 +654,13 @@ class Program
     static void Filter(IntPtr h, Stopwatch sw, int tol)
     {
         int w = 0, i = 0;
-        while (i < n)
+        while (i < CandCount)
         {
             // Candidates are stored in ascending address order, so all candidates on one 4096-byte
             // page sit next to each other and share one page read.
-            ulong page = aAddr[i] & ~(ulong)(PAGE - 1);
+            ulong page = CandAddr[i] & ~(ulong)(PAGE - 1);
             int j = i;
-            while (j < n && (aAddr[j] & ~(ulong)(PAGE - 1)) == page) j++;
+            while (j < CandCount && (CandAddr[j] & ~(ulong)(PAGE - 1)) == page) j++;
 
             // 按页读取，同页候选共用一次读取。
             IntPtr rdn;
@@ -672,25 +672,25 @@ class Program
                 // When the page read fails, every candidate on that page is dropped, because w
                 // does not advance for them.
                 if (!read) continue;
-                int off = (int)(aAddr[k] - page);
+                int off = (int)(CandAddr[k] - page);
                 if (off + 4 > PAGE) continue;
                 int v = BitConverter.ToInt32(PageBuf, off);
-                // If aT is 0, the region was stamped at 0 ms on ScanClock. Such a candidate is
-                // kept without a drift check and restamped.
-                int dtRead = aT[k] == 0 ? 0 : now - aT[k];
-                int dv = v - aVal[k];
+                // If CandTime is 0, the region was stamped at 0 ms on ScanClock. Such a candidate
+                // is kept without a drift check and restamped.
+                int dtRead = CandTime[k] == 0 ? 0 : now - CandTime[k];
+                int dv = v - CandVal[k];
                 // 残差 = 值变化 - 读数间隔。
                 int drift = dv - dtRead;
                 // Worked example with tol 400: value 60000 read at t=500 and re-read at t=1800
                 // gives dtRead 1300, so the new value must be between 60900 and 61700 to survive.
-                if (aT[k] != 0 && Math.Abs(drift) <= tol)
-                { aAddr[w] = aAddr[k]; aVal[w] = v; aT[w] = now; w++; }
-                else if (aT[k] == 0)
-                { aAddr[w] = aAddr[k]; aVal[w] = v; aT[w] = now; w++; }
+                if (CandTime[k] != 0 && Math.Abs(drift) <= tol)
+                { CandAddr[w] = CandAddr[k]; CandVal[w] = v; CandTime[w] = now; w++; }
+                else if (CandTime[k] == 0)
+                { CandAddr[w] = CandAddr[k]; CandVal[w] = v; CandTime[w] = now; w++; }
             }
             i = j;
         }
-        n = w;
+        CandCount = w;
     }
 
     // 前 64 个候选逐个观察 VerifySec 秒，剔除回退过多或与 SMTC 不符的，选残差最小者
@@ -698,13 +698,13 @@ class Program
     {
         addr = 0;
         // Only the first 64 survivors, the lowest addresses, are watched. Any others are ignored.
-        int cap = Math.Min(n, 64);
+        int cap = Math.Min(CandCount, 64);
         var cAddr = new ulong[cap]; var cVal = new int[cap];
         var cFirst = new int[cap]; var cLast = new int[cap];
         var cT0 = new int[cap]; var cT1 = new int[cap];
         var cBack = new int[cap];
         // int.MinValue in cFirst marks a candidate that was never read successfully.
-        for (int i = 0; i < cap; i++) { cAddr[i] = n > 0 ? aAddr[i] : 0; cFirst[i] = int.MinValue; }
+        for (int i = 0; i < cap; i++) { cAddr[i] = CandCount > 0 ? CandAddr[i] : 0; cFirst[i] = int.MinValue; }
 
         double smtc = 0;
         lock (Gate)
