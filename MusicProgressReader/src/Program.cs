@@ -44,7 +44,7 @@ class Program
     // ========== 共享状态 ==========
     static readonly object Gate = new object();
     static bool SmtcOk = false;
-    static string SReason = "starting";
+    static string SmtcReason = "starting";
     // smtcOk=false 时的原因：qq-running-no-smtc / qq-not-running / no-timeline / 异常信息
     static string Status = "Unknown";
     static bool Locked = false;
@@ -297,7 +297,7 @@ class Program
         {
             // A missing timeline (end <= 0) marks SMTC unusable, but Status is still updated.
             SmtcOk = end > 0;
-            SReason = end > 0 ? null : "no-timeline";
+            SmtcReason = end > 0 ? null : "no-timeline";
             Status = info.PlaybackStatus.ToString();
             SmtcRaw = raw;
             SmtcPos = pos;
@@ -314,7 +314,7 @@ class Program
         lock (Gate)
         {
             SmtcOk = false;
-            SReason = reason;
+            SmtcReason = reason;
         }
     }
 
@@ -784,7 +784,7 @@ class Program
         lock (Gate)
         {
             end = End; status = Status; title = Title; artist = Artist;
-            smtcReason = SReason;
+            smtcReason = SmtcReason;
             smtcPos = SmtcPos; smtcAge = SmtcAge;
             locked = Locked; addr = Locked ? ("0x" + Addr.ToString("X")) : null; stale = SmtcStale;
             seek = SeekFlag; SeekFlag = false;
