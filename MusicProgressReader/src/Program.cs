@@ -515,7 +515,7 @@ class Program
             {
                 // Worked example: MemVal 60000 and dms 100 give an expected 60100. A read of 62000
                 // differs by 1900, which exceeds 1500, so it is flagged as a seek.
-                long expect = (long)MemVal + dms;
+                long expect = MemVal + dms;
                 if (Math.Abs(v - expect) > 1500) jump = true;
             }
         }
@@ -793,8 +793,7 @@ class Program
             // the position comes from SMTC extrapolation.
             if (Locked && MemStamp > 0 && now - MemStamp < Interval * 6)
             {
-                int v = MemVal;
-                pos = v;
+                pos = MemVal;
                 source = "memory"; reason = null;
             }
             else if (SmtcOk)
