@@ -147,19 +147,19 @@ namespace FenreRen.NowPlaying {
 
             if (Has(args, "--lyric-debug")) {
                 LyricProvider.Debug = true;
-                string spec0 = null;
-                foreach (string a in args) { if (!a.StartsWith("--")) { spec0 = a; break; } }
-                if (string.IsNullOrEmpty(spec0)) {
+                string spec = null;
+                foreach (string a in args) { if (!a.StartsWith("--")) { spec = a; break; } }
+                if (string.IsNullOrEmpty(spec)) {
                     Console.WriteLine("用法: --lyric-debug \"歌名|歌手|时长ms\"");
                     return 1;
                 }
                 // Spec is "title|artist|durationMs", with an optional fourth field that picks the
                 // platform tag. A non-numeric duration makes long.Parse throw.
-                var pp = spec0.Split('|');
+                var pp = spec.Split('|');
                 string pplat = pp.Length > 3 ? pp[3] : "netease";
-                string pS = pp[0], pAr = pp.Length > 1 ? pp[1] : "";
+                string pTitle = pp[0], pArtist = pp.Length > 1 ? pp[1] : "";
                 long pDur = pp.Length > 2 ? long.Parse(pp[2]) : 0;
-                LyricProvider.Entry pe = LyricProvider.Get(pplat, pS, pAr, pDur);
+                LyricProvider.Entry pe = LyricProvider.Get(pplat, pTitle, pArtist, pDur);
                 // Polls the entry from Get for up to 50 × 200 ms = 10 s, because its Lyric can
                 // fill in after Get returns.
                 for (int t = 0; t < 50; t++) {
@@ -179,19 +179,19 @@ namespace FenreRen.NowPlaying {
                     return 1;
                 }
                 var p = spec.Split('|');
-                string S = p.Length > 0 ? p[0] : "", Ar = p.Length > 1 ? p[1] : "";
-                long Dur = p.Length > 2 ? long.Parse(p[2]) : 0;
-                LyricProvider.Entry e = LyricProvider.Get("netease", S, Ar, Dur);
+                string title = p.Length > 0 ? p[0] : "", artist = p.Length > 1 ? p[1] : "";
+                long dur = p.Length > 2 ? long.Parse(p[2]) : 0;
+                LyricProvider.Entry e = LyricProvider.Get("netease", title, artist, dur);
                 for (int t = 0; t < 50; t++) {
                     if (!string.IsNullOrEmpty(e.Lyric)) break;
                     await Task.Delay(200);
                 }
                 // Exit codes: 1 for usage, 3 for no lyric found, 0 for a hit.
                 if (string.IsNullOrEmpty(e.Lyric)) {
-                    Console.WriteLine("MISS  " + S + " - " + Ar);
+                    Console.WriteLine("MISS  " + title + " - " + artist);
                     return 3;
                 }
-                Console.WriteLine("HIT   " + S + " - " + Ar);
+                Console.WriteLine("HIT   " + title + " - " + artist);
                 Console.WriteLine("来源  " + e.Source);
                 Console.WriteLine("原文  " + e.Lyric.Length + " 字符, 翻译 " + e.Trans.Length + " 字符");
                 var lines = e.Lyric.Replace("\r", "").Split('\n');
