@@ -255,13 +255,13 @@ namespace FenreRen.NowPlaying {
             if (Has(args, "--follow") || !jsonMode) {
                 // resident mode
                 string outFile = ValueOf(args, "--out") ?? file;
-                int iv2 = interval;
-                string iv2s = ValueOf(args, "--interval");
-                if (!string.IsNullOrEmpty(iv2s)) int.TryParse(iv2s, out iv2);
+                int residentInterval = interval;
+                string residentIv = ValueOf(args, "--interval");
+                if (!string.IsNullOrEmpty(residentIv)) int.TryParse(residentIv, out residentInterval);
                 // Same 100..5000 ms clamp as the main interval.
-                if (iv2 < 100) iv2 = 100;
-                if (iv2 > 5000) iv2 = 5000;
-                return await Compat.RunAsync(outFile, iv2, Has(args, "--verbose"), Has(args, "--strict"));
+                if (residentInterval < 100) residentInterval = 100;
+                if (residentInterval > 5000) residentInterval = 5000;
+                return await Compat.RunAsync(outFile, residentInterval, Has(args, "--verbose"), Has(args, "--strict"));
             }
 
             GlobalSystemMediaTransportControlsSessionManager mgr = null;
