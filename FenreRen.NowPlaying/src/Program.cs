@@ -89,8 +89,7 @@ namespace FenreRen.NowPlaying {
         internal static string Esc(string s) {
             if (s == null) return "";
             var sb = new StringBuilder(s.Length + 8);
-            string src = s;
-            for (int si = 0; si < src.Length; si++) { char c = src[si];
+            for (int si = 0; si < s.Length; si++) { char c = s[si];
                 switch (c) {
                     case '"': sb.Append("\\\""); break;
                     case '\\': sb.Append("\\\\"); break;
