@@ -89,8 +89,7 @@ namespace FenreRen.NowPlaying {
         internal static string Esc(string s) {
             if (s == null) return "";
             var sb = new StringBuilder(s.Length + 8);
-            string src = s;
-            for (int si = 0; si < src.Length; si++) { char c = src[si];
+            for (int si = 0; si < s.Length; si++) { char c = s[si];
                 switch (c) {
                     case '"': sb.Append("\\\""); break;
                     case '\\': sb.Append("\\\\"); break;
@@ -147,19 +146,19 @@ namespace FenreRen.NowPlaying {
 
             if (Has(args, "--lyric-debug")) {
                 LyricProvider.Debug = true;
-                string spec0 = null;
-                foreach (string a in args) { if (!a.StartsWith("--")) { spec0 = a; break; } }
-                if (string.IsNullOrEmpty(spec0)) {
+                string spec = null;
+                foreach (string a in args) { if (!a.StartsWith("--")) { spec = a; break; } }
+                if (string.IsNullOrEmpty(spec)) {
                     Console.WriteLine("用法: --lyric-debug \"歌名|歌手|时长ms\"");
                     return 1;
                 }
                 // Spec is "title|artist|durationMs", with an optional fourth field that picks the
                 // platform tag. A non-numeric duration makes long.Parse throw.
-                var pp = spec0.Split('|');
+                var pp = spec.Split('|');
                 string pplat = pp.Length > 3 ? pp[3] : "netease";
-                string pS = pp[0], pAr = pp.Length > 1 ? pp[1] : "";
+                string pTitle = pp[0], pArtist = pp.Length > 1 ? pp[1] : "";
                 long pDur = pp.Length > 2 ? long.Parse(pp[2]) : 0;
-                LyricProvider.Entry pe = LyricProvider.Get(pplat, pS, pAr, pDur);
+                LyricProvider.Entry pe = LyricProvider.Get(pplat, pTitle, pArtist, pDur);
                 // Polls the entry from Get for up to 50 × 200 ms = 10 s, because its Lyric can
                 // fill in after Get returns.
                 for (int t = 0; t < 50; t++) {
@@ -179,19 +178,19 @@ namespace FenreRen.NowPlaying {
                     return 1;
                 }
                 var p = spec.Split('|');
-                string S = p.Length > 0 ? p[0] : "", Ar = p.Length > 1 ? p[1] : "";
-                long Dur = p.Length > 2 ? long.Parse(p[2]) : 0;
-                LyricProvider.Entry e = LyricProvider.Get("netease", S, Ar, Dur);
+                string title = p.Length > 0 ? p[0] : "", artist = p.Length > 1 ? p[1] : "";
+                long dur = p.Length > 2 ? long.Parse(p[2]) : 0;
+                LyricProvider.Entry e = LyricProvider.Get("netease", title, artist, dur);
                 for (int t = 0; t < 50; t++) {
                     if (!string.IsNullOrEmpty(e.Lyric)) break;
                     await Task.Delay(200);
                 }
                 // Exit codes: 1 for usage, 3 for no lyric found, 0 for a hit.
                 if (string.IsNullOrEmpty(e.Lyric)) {
-                    Console.WriteLine("MISS  " + S + " - " + Ar);
+                    Console.WriteLine("MISS  " + title + " - " + artist);
                     return 3;
                 }
-                Console.WriteLine("HIT   " + S + " - " + Ar);
+                Console.WriteLine("HIT   " + title + " - " + artist);
                 Console.WriteLine("来源  " + e.Source);
                 Console.WriteLine("原文  " + e.Lyric.Length + " 字符, 翻译 " + e.Trans.Length + " 字符");
                 var lines = e.Lyric.Replace("\r", "").Split('\n');
@@ -255,13 +254,13 @@ namespace FenreRen.NowPlaying {
             if (Has(args, "--follow") || !jsonMode) {
                 // resident mode
                 string outFile = ValueOf(args, "--out") ?? file;
-                int iv2 = interval;
-                string iv2s = ValueOf(args, "--interval");
-                if (!string.IsNullOrEmpty(iv2s)) int.TryParse(iv2s, out iv2);
+                int residentInterval = interval;
+                string residentIv = ValueOf(args, "--interval");
+                if (!string.IsNullOrEmpty(residentIv)) int.TryParse(residentIv, out residentInterval);
                 // Same 100..5000 ms clamp as the main interval.
-                if (iv2 < 100) iv2 = 100;
-                if (iv2 > 5000) iv2 = 5000;
-                return await Compat.RunAsync(outFile, iv2, Has(args, "--verbose"), Has(args, "--strict"));
+                if (residentInterval < 100) residentInterval = 100;
+                if (residentInterval > 5000) residentInterval = 5000;
+                return await Compat.RunAsync(outFile, residentInterval, Has(args, "--verbose"), Has(args, "--strict"));
             }
 
             GlobalSystemMediaTransportControlsSessionManager mgr = null;
