@@ -54,7 +54,7 @@ namespace FenreRen.UI {
             // ---------- 头部：封面 / 歌名 / 歌手 / 主题 / 徽标 ----------
             R.SetRect("_rCover", new Rect(232f, 44f, 52f, 52f));
             R.SetRect("_rTitle", new Rect(296f, 46f, 330f, 28f));
-            R.SetRect("_rArtist", new Rect(296f, 76f, 330f, PadX));
+            R.SetRect("_rArtist", new Rect(296f, 76f, 330f, 20f));
             R.SetRect("_rTheme", new Rect(606f, 44f, 92f, 28f));
             R.SetRect("_rBadge", new Rect(706f, 44f, 96f, 28f));
             R.SetRect("_rHeaderLine", new Rect(MainX, 104f, MainW, 1f));
@@ -62,9 +62,8 @@ namespace FenreRen.UI {
             // ---------- 搜索区 ----------
             float y0 = 116f;
             R.SetRect("_rSearch", new Rect(MainX, y0, 444f, 36f));
-            // SideH (676) is used as x here. The button ends at 752, leaving 8 px before Clear at
-            // 760.
-            R.SetRect("_rSearchBtn", new Rect(SideH, y0, 76f, 36f));
+            // The button ends at 752, leaving 8 px before Clear at 760.
+            R.SetRect("_rSearchBtn", new Rect(676f, y0, 76f, 36f));
             R.SetRect("_rClear", new Rect(MainRight - 60f, y0, 60f, 36f));
             // 快捷标签：按编号读标签（没有则为 null），按标签长度算宽，依次排开
             var presets = R.G<Rect[]>("_rPreset", null);
@@ -77,7 +76,7 @@ namespace FenreRen.UI {
                     if (t == null) { presets[i] = default(Rect); continue; }
                     // For example, a 4-character tag is 24 + 60 = 84 px wide.
                     float w = 24f + t.Length * 15f;                   // 每个字约 15px，另加 24px 边距
-                    presets[i] = new Rect(px, y0 + 46f, w, GripH);
+                    presets[i] = new Rect(px, y0 + 46f, w, 26f);
                     px += w + 8f;
                 }
             }
@@ -92,18 +91,18 @@ namespace FenreRen.UI {
             R.SetRect("_rPageInfo", new Rect(MainX + (76f + 8f) * 2f, pgY, MainW - ((76f + 8f) * 2f), 28f));
 
             // ---------- 底栏：进度 / 停止 / 循环 / 暂停 / 音量 ----------
-            float barY = MainW;
-            // barY is MainW (596), just below the pager, which ends at 584. The hint ends at 700,
+            float barY = 596f;
+            // barY (596) is just below the pager, which ends at 584. The hint ends at 700,
             // inside H (722).
             R.SetRect("_rBar", new Rect(MainX, barY, MainW, 84f));
-            R.SetRect("_rProgress", new Rect(LyricLabelY, barY + 10f, 564f, 4f));
-            R.SetRect("_rTime", new Rect(LyricLabelY, barY + PadX, 150f, 18f));
-            R.SetRect("_rStop", new Rect(LyricLabelY, barY + 44f, 72f, 30f));
+            R.SetRect("_rProgress", new Rect(240f, barY + 10f, 564f, 4f));
+            R.SetRect("_rTime", new Rect(240f, barY + 20f, 150f, 18f));
+            R.SetRect("_rStop", new Rect(240f, barY + 44f, 72f, 30f));
             R.SetRect("_rRepeat", new Rect(318f, barY + 44f, 66f, 30f));
             R.SetRect("_rPause", new Rect(502f, barY + 38f, 40f, 40f));
             R.SetRect("_rVolDown", new Rect(672f, barY + 44f, 32f, 30f));
             R.SetRect("_rVolUp", new Rect(708f, barY + 44f, 32f, 30f));
-            R.SetRect("_rVolText", new Rect(744f, barY + 44f, 60f, PadX));
+            R.SetRect("_rVolText", new Rect(744f, barY + 44f, 60f, 20f));
             R.SetRect("_rHint", new Rect(MainX, barY + 88f, MainW, 16f));
             // 右上：关闭 / 折叠 / 放大 / 缩小，剩下的宽度给拖动条
             float rx = 786f;
