@@ -223,7 +223,7 @@ namespace FenreRen.UI
             SideItem(R.RectOf("_rFavNav"), "♥", "我的收藏", favs != null ? favs.Count : 0, v == 1);
             SideItem(R.RectOf("_rQueueNav"), "♪", "一起听", 0, v == 2);
 
-            GUI.Label(new Rect(20f, 240f, 184f, 14f), "歌词",
+            GUI.Label(new Rect(Layout.PadX, Layout.LyricLabelY, Layout.ItemW, 14f), "歌词",
                 Skin.T(10, Skin.TextDim, TextAnchor.MiddleLeft, true));
             LyricBtn(R.RectOf("_rLyricEdge"), "边缘 " + LyricConfig.Edge);
             LyricBtn(R.RectOf("_rLyricHeight"), "高度 " + LyricConfig.Y);
@@ -267,7 +267,7 @@ namespace FenreRen.UI
         {
             string line = R.G<string>("_loginLine", "");
             // Bottom of the sidebar.
-            Rect card = new Rect(20f, 640f, 184f, 56f);
+            Rect card = new Rect(Layout.PadX, 640f, Layout.ItemW, 56f);
             bool hover = Hover(card);
             GUI.Box(card, GUIContent.none, hover ? Skin.BtnOn : Skin.Btn);
 

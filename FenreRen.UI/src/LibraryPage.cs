@@ -83,7 +83,7 @@ namespace FenreRen.UI
 
         internal static void DrawSidebar()
         {
-            float x = 20f, w = 184f;
+            float x = Layout.PadX, w = Layout.ItemW;
             float y = 434f;
 
             var caption = _lists.Count > 0 ? "我的歌单 (" + _lists.Count + ")" : "我的歌单";
