@@ -160,12 +160,12 @@ namespace FenreRen.UI
 
             // trailing controls: [⌂ 主页] [−] [+] [▾/▸] [×]
             Rect closeR = R.RectOf("_rClose");
-            Rect homeR = R.RectOf("_rZoomOut");
-            if (homeR.width > 0f)
+            Rect zoomOutR = R.RectOf("_rZoomOut");
+            if (zoomOutR.width > 0f)
             {
                 // The home button sits 96 px left of the zoom-out rect and is 88 px wide, leaving
                 // an 8 px gap. It is hidden whenever zoom-out has no width.
-                Rect hr = new Rect(homeR.x - 96f, homeR.y, 88f, homeR.height);
+                Rect hr = new Rect(zoomOutR.x - 96f, zoomOutR.y, 88f, zoomOutR.height);
                 bool h = Hover(hr);
                 GUI.Box(hr, GUIContent.none, h ? Skin.BtnOn : Skin.Btn);
                 GUI.Label(new Rect(hr.x + 6f, hr.y, 26f, hr.height), "⌂",
@@ -176,8 +176,7 @@ namespace FenreRen.UI
                 // down.
                 if (ClickEdge("chrome_home", hr)) _uiPage = 0;
             }
-            Rect zoomOutR = R.RectOf("_rZoomOut");
-            TopBtn(zoomOutR, "−");
+            TopBtn(R.RectOf("_rZoomOut"), "−");
             TopBtn(R.RectOf("_rZoomIn"), "+");
             TopBtn(R.RectOf("_rCollapse"), collapsed ? "▸" : "▾");
             TopBtn(closeR, "×");
