@@ -32,7 +32,7 @@ namespace FenreRen.UI {
             bool localOn = R.G<bool>("LocalMode", false);
             Card(new Rect(x + (cw + gap) * 2, cy, cw, ch), "local", "本地模式",
                 localOn ? "已开启 · 跟随本机播放" : "点击开启 · 跟随本机播放",
-                localOn ? new Color(0.42f, 0.78f, 0.62f) : new Color(0.55f, 0.58f, 0.66f), LocalHint);
+                localOn ? new Color(0.42f, 0.78f, 0.62f) : new Color(0.55f, 0.58f, 0.66f), ToggleLocal);
 
             // 界面设置
             float sy = panel.y + 430f;
@@ -70,7 +70,7 @@ namespace FenreRen.UI {
         /// <summary>
         /// Toggles local mode without changing the page, so the user stays on the home page.
         /// </summary>
-        private static void LocalHint() {
+        private static void ToggleLocal() {
             R.Call("ToggleLocalMode");
             Plugin.Log.LogInfo("[UI] 首页 → 本地模式 切换");
         }
