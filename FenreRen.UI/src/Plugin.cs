@@ -113,8 +113,8 @@ namespace FenreRen.UI
             {
                 if (PanelType == null)
                 {
-                    PanelType = AccessTools_TypeByName("FenreRen.MusicPanel");
-                    PlayerType = AccessTools_TypeByName("FenreRen.MusicPlayer");
+                    PanelType = TypeByName("FenreRen.MusicPanel");
+                    PlayerType = TypeByName("FenreRen.MusicPlayer");
                     if (PanelType != null) Plugin.Log.LogInfo("[UI] 已绑定 MusicPanel：" + PanelType.FullName);
                     else Plugin.Log.LogError("[UI] 找不到 FenreRen.MusicPanel，新界面不可用");
                 }
@@ -126,7 +126,7 @@ namespace FenreRen.UI
             }
         }
 
-        private static System.Type AccessTools_TypeByName(string name)
+        private static System.Type TypeByName(string name)
         {
             try { return AccessTools.TypeByName(name); } catch { return null; }
         }
@@ -286,7 +286,7 @@ namespace FenreRen.UI
         /// <summary>面板上的底层 MusicPlayer 实例（_player 字段）。</summary>
         internal static object Player() { return G<object>("_player"); }
 
-        static System.Type _playerType;
+        static System.Type _boundPlayerType;
         static System.Reflection.PropertyInfo _propCurrent, _propHasClip;
 
         /// <summary>
@@ -296,8 +296,8 @@ namespace FenreRen.UI
         static void BindPlayerProps(object pl)
         {
             var t = pl.GetType();
-            if (_playerType == t) return;
-            _playerType = t;
+            if (_boundPlayerType == t) return;
+            _boundPlayerType = t;
             _propCurrent = t.GetProperty("Current", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             _propHasClip = t.GetProperty("HasClip", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         }
@@ -427,7 +427,7 @@ namespace FenreRen.UI
                 if (!_lyrTried)
                 {
                     _lyrTried = true;
-                    _lyrType = AccessTools_TypeByName("FenreRen.LyricOverlay");
+                    _lyrType = TypeByName("FenreRen.LyricOverlay");
                     if (_lyrType != null)
                     {
                         var inst = _lyrType.GetProperty("Instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
