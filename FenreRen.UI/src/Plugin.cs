@@ -43,8 +43,7 @@ namespace FenreRen.UI
             // Any exception is logged and Awake still finishes. A patch applied before the throw
             // stays in place until OnDestroy unpatches it.
             try { Mount(); }
-            catch (Exception e) { Log.LogError("[UI] 挂载失败，继续用经典界面："
-                + (e == null ? null : e.ToString())); }
+            catch (Exception e) { Log.LogError("[UI] 挂载失败，继续用经典界面：" + e); }
         }
 
         private void Mount()
