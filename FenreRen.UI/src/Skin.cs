@@ -129,20 +129,20 @@ namespace FenreRen.UI
             t.hideFlags = HideFlags.DontSave;
 
             var pixels = new Color32[size * size];
-            float inner = size * 0.5f;
+            float half = size * 0.5f;
             float r = radius;
             for (int y = 0; y < size; y++)
             {
                 for (int x = 0; x < size; x++)
                 {
-                    float px = x + 0.5f - inner;
-                    float py = y + 0.5f - inner;
-                    float dx = Mathf.Abs(px) - (inner - r);
-                    float dy = Mathf.Abs(py) - (inner - r);
+                    float px = x + 0.5f - half;
+                    float py = y + 0.5f - half;
+                    float dx = Mathf.Abs(px) - (half - r);
+                    float dy = Mathf.Abs(py) - (half - r);
                     float ax = Mathf.Max(dx, 0f);
                     float ay = Mathf.Max(dy, 0f);
                     // Signed distance to the rounded rectangle: negative inside, zero on the
-                    // outline, positive outside. Corner arcs of radius r are centred inner - r
+                    // outline, positive outside. Corner arcs of radius r are centred half - r
                     // from the middle on each axis.
                     float dist = Mathf.Sqrt(ax * ax + ay * ay) + Mathf.Min(Mathf.Max(dx, dy), 0f) - r;
                     // A one-pixel anti-aliased edge: dist -0.5 is fully opaque and +0.5 fully
