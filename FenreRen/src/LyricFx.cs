@@ -27,7 +27,7 @@ namespace FenreRen
         /// room.
         /// </summary>
         private const int MaxParticles = 512;
-        private readonly P[] _p = new P[MaxParticles];
+        private readonly Particle[] _particles = new Particle[MaxParticles];
         private int _count;
         private int _lastLine = -1;
         private int _lastChars = -1;
@@ -119,10 +119,10 @@ namespace FenreRen
                       Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
             // 我们把坐标关在一条以歌词矩形高度为「1」的坐标系里——粒子锚在歌字附近才不会飘
             float pScale = 1f;
-            var pGo = _go.transform.parent;
-            if (pGo != null)
+            var parent = _go.transform.parent;
+            if (parent != null)
             {
-                pScale = pGo.lossyScale.y;
+                pScale = parent.lossyScale.y;
                 // A near-zero parent scale would blow up h / pScale, so it falls back to 1.
                 if (pScale < 0.0001f) pScale = 1f;
             }
@@ -208,7 +208,7 @@ namespace FenreRen
                     {
                         // Built directly rather than through Add, so Rot, Spin and Gravity stay
                         // zero.
-                        var p = new P
+                        var p = new Particle
                         {
                             Pos = new Vector2(UnityEngine.Random.Range(-0.6f, 0.6f), 0.45f),
                             Vel = new Vector2(UnityEngine.Random.Range(-0.25f, -0.05f),
@@ -270,7 +270,7 @@ namespace FenreRen
             {
                 // Rings neither move nor spin; Rebuild grows them over their life because of shape
                 // 4.
-                var p = new P
+                var p = new Particle
                 {
                     Pos = Vector2.zero, Vel = Vector2.zero,
                     MaxLife = UnityEngine.Random.Range(0.4f, 0.7f),
@@ -285,7 +285,7 @@ namespace FenreRen
         private void Add(Vector2 pos, Vector2 vel, float life, float size, Color c,
             int shape, float gravity)
         {
-            var p = new P
+            var p = new Particle
             {
                 Pos = pos, Vel = vel, MaxLife = life, Life = life,
                 Size = size, Color = c, Shape = shape, Gravity = gravity,
@@ -295,27 +295,27 @@ namespace FenreRen
             Push(p);
         }
 
-        private void Push(P p)
+        private void Push(Particle p)
         {
             if (_count >= MaxParticles) return;
-            _p[_count++] = p;
+            _particles[_count++] = p;
         }
 
         private void Step(float dt)
         {
             for (int i = _count - 1; i >= 0; i--)
             {
-                var p = _p[i];
+                var p = _particles[i];
                 p.Life -= dt;
                 // Removal swaps the last live particle into slot i. Because the loop runs
                 // backwards, that particle has already been stepped this frame, so none is skipped
                 // or stepped twice.
-                if (p.Life <= 0f) { _p[i] = _p[_count - 1]; _count--; continue; }
+                if (p.Life <= 0f) { _particles[i] = _particles[_count - 1]; _count--; continue; }
                 p.Vel.y -= p.Gravity * dt;
                 p.Vel *= (1f - 0.9f * dt);
                 p.Pos += p.Vel * dt;
                 p.Rot += p.Spin * dt;
-                _p[i] = p;
+                _particles[i] = p;
             }
         }
 
@@ -339,11 +339,11 @@ namespace FenreRen
 
             for (int i = 0; i < _count; i++)
             {
-                var p = _p[i];
+                var p = _particles[i];
                 // life01 runs from 1 down to 0. Alpha stays full until life01 falls below 0.625 (1
                 // / 1.6), then fades linearly.
                 float life01 = p.Life / p.MaxLife;
-                var col = (Color)p.Color;
+                var col = p.Color;
                 col.a *= Mathf.Clamp01(life01 * 1.6f);
                 // Rings grow from 1x to 3.2x their size over their life; every other shape shrinks
                 // from 1.1x to 0.6x.
@@ -463,9 +463,9 @@ namespace FenreRen
         }
 
         /// <summary>
-        /// P is a struct, so Step copies each particle, changes the copy and writes it back.
+        /// Particle is a struct, so Step copies each particle, changes the copy and writes it back.
         /// </summary>
-        private struct P
+        private struct Particle
         {
             internal Vector2 Pos, Vel;
             internal float Life, MaxLife, Size, Rot, Spin;
