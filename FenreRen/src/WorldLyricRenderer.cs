@@ -333,7 +333,7 @@ namespace FenreRen
             {
                 // The main layer's own glow alpha is zeroed, so the highlight comes only from the
                 // separate Glow layer.
-                Color go = e.Mat.GetColor("_GlowColor"); go.a = 0f; e.Mat.SetColor("_GlowColor", go);
+                Color glowColor = e.Mat.GetColor("_GlowColor"); glowColor.a = 0f; e.Mat.SetColor("_GlowColor", glowColor);
             }
             e.Glow = MakeText(e.Root, "Glow", text, 36f);
             Material gm = e.Glow.fontSharedMaterial;
@@ -672,7 +672,7 @@ namespace FenreRen
 
         private void Animate(Camera camera, double positionMs)
         {
-            long __t0 = Stopwatch.GetTimestamp();
+            long startTicks = Stopwatch.GetTimestamp();
             // The loop runs backwards because finished entries are removed inside it.
             for (int idx = _entries.Count - 1; idx >= 0; idx--)
             {
@@ -882,12 +882,12 @@ namespace FenreRen
                             default: break;
                         }
                     }
-                    Vector3[] setv = e.Original[material].vertices;
+                    Vector3[] origVerts = e.Original[material].vertices;
                     Vector3[] verts = info.meshInfo[material].vertices;
                     Color32[] cols = info.meshInfo[material].colors32;
                     // Vertices 0 and 2 are opposite corners of a TMP glyph quad, so g0 is the quad
                     // centre. Rotation and scale pivot there.
-                    Vector3 g0 = (setv[offset] + setv[offset + 2]) * 0.5f;
+                    Vector3 g0 = (origVerts[offset] + origVerts[offset + 2]) * 0.5f;
                     // frame.Rotation is in radians, while warp wz is already in degrees.
                     Quaternion rot = Quaternion.Euler(0f, 0f, (float)(frame.Rotation * 180.0 / Math.PI) + wz);
                     // Frame and warp offsets are in abstract units scaled by Distance / 6.5. The
@@ -895,7 +895,7 @@ namespace FenreRen
                     float s = 0.03f * (Distance / 6.5f);
                     for (int j = 0; j < 4; j++)
                     {
-                        verts[offset + j] = g0 + rot * ((setv[offset + j] - g0) * (float)frame.Scale)
+                        verts[offset + j] = g0 + rot * ((origVerts[offset + j] - g0) * (float)frame.Scale)
                             + new Vector3(((float)frame.XOffset + wx) * s, ((float)frame.YOffset + wy) * s, 0f);
                         cols[offset + j] = (Color32)new Color(color.r, color.g, color.b, Mathf.Clamp01(outAlpha0));
                     }
@@ -909,7 +909,7 @@ namespace FenreRen
                 if (e.Translation.text.Length > 0) e.Translation.alpha = finalAlpha;
             }
             // Stopwatch ticks are converted to milliseconds for the last Animate call.
-            LastTickMs = (float)((Stopwatch.GetTimestamp() - __t0) * 1000.0
+            LastTickMs = (float)((Stopwatch.GetTimestamp() - startTicks) * 1000.0
                 / Stopwatch.Frequency);
         }
 
