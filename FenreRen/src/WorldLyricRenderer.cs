@@ -712,7 +712,7 @@ namespace FenreRen
                 // ---- idle motion presets ----
                 float mt = (now - e.Born) * 2f * Mathf.PI * 0.22f;
                 float br = Breath, dr = Drift;
-                float pScalePhase = 0f, pRotZdeg = 0f, pDeltaUp = 0f, pDeltaRight = 0f;
+                float pRotZdeg = 0f, pDeltaUp = 0f, pDeltaRight = 0f;
                 switch (MotionMode) // 0 off 1 breathe 2 bob 3 sway 4 pop 5 breeze
                 {
                     case 1: if (br > 0.001f) scale *= 1f + br * Mathf.Sin(mt); break;
@@ -897,7 +897,7 @@ namespace FenreRen
                     {
                         verts[offset + j] = g0 + rot * ((origVerts[offset + j] - g0) * (float)frame.Scale)
                             + new Vector3(((float)frame.XOffset + wx) * s, ((float)frame.YOffset + wy) * s, 0f);
-                        cols[offset + j] = (Color32)new Color(color.r, color.g, color.b, Mathf.Clamp01(outAlpha0));
+                        cols[offset + j] = new Color(color.r, color.g, color.b, Mathf.Clamp01(outAlpha0));
                     }
                 }
                 e.Main.UpdateVertexData(TMP_VertexDataUpdateFlags.Vertices | TMP_VertexDataUpdateFlags.Colors32);
@@ -936,7 +936,7 @@ namespace FenreRen
                 Vector3[] dst = gi.meshInfo[s].vertices;
                 Array.Copy(src, dst, Math.Min(src.Length, dst.Length));
             }
-            Color32 tint = (Color32)LyricColors.Lit;
+            Color32 tint = LyricColors.Lit;
             for (int i = 0; i < gi.characterCount; i++)
             {
                 TMP_CharacterInfo ch = gi.characterInfo[i];
