@@ -760,7 +760,7 @@ namespace FenreRen
                                 // fallback is hit minus 0.18 but no less than 0.32, so a hit at
                                 // 0.7 gives 0.52.
                                 want = hit.distance - 0.16f - 0.22f;
-                                if (want < 0.6f) want = Mathf.Max(0.32f, hit.distance - 0.18f);
+                                if (want < MinDist) want = Mathf.Max(0.32f, hit.distance - 0.18f);
                                 want = Mathf.Min(want, Distance);
                             }
                             // A camera within 0.30 of geometry caps the distance at 0.85.
