@@ -89,7 +89,7 @@ namespace FenreRen
             else if (KeyPressed(KeyCode.F8, Key.F8, "F8")) { if (!_busy) StartCoroutine(SeekCoroutine()); }
             else if (KeyPressed(KeyCode.F9, Key.F9, "F9")) TogglePause();
             else if (KeyPressed(KeyCode.F10, Key.F10, "F10")) { if (!_busy) StartCoroutine(StressCoroutine(20)); }
-            else if (KeyPressed(KeyCode.F11, Key.F11, "F11")) { if (!_busy) StartCoroutine(StopCoroutineSafe()); }
+            else if (KeyPressed(KeyCode.F11, Key.F11, "F11")) { if (!_busy) StartCoroutine(StopAndReport()); }
             else if (KeyPressed(KeyCode.F6, Key.F6, "F6")) _showGui = !_showGui;
             // F5：慢链故障注入。真实 seek 要对着慢链做，否则远距 seek 测不出来。
             else if (KeyPressed(KeyCode.F5, Key.F5, "F5")) { if (!_busy) StartCoroutine(SlowLinkCoroutine()); }
@@ -187,7 +187,7 @@ namespace FenreRen
             }
 
             // Releases the previous source clip, request and clip before the new request is made.
-            yield return StopCoroutineSafeCore();
+            yield return StopCore();
 
             var sw = Stopwatch.StartNew();
 
@@ -227,7 +227,7 @@ namespace FenreRen
             }
 
             _clip = clip;
-            // The request is kept, not disposed, while the clip plays; StopCoroutineSafeCore or
+            // The request is kept, not disposed, while the clip plays; StopCore or
             // OnDestroy releases it.
 
             _src.clip = clip;
@@ -376,7 +376,7 @@ namespace FenreRen
                 var url = _urls[i % _urls.Count];
                 // The previous clip and request go first, so a rising count reflects leftovers
                 // rather than the clip in use.
-                yield return StopCoroutineSafeCore();
+                yield return StopCore();
 
                 var req = UnityWebRequestMultimedia.GetAudioClip(url, AudioType.MPEG);
                 _activeRequest = req;
@@ -423,15 +423,15 @@ namespace FenreRen
             _busy = false;
         }
 
-        private IEnumerator StopCoroutineSafe()
+        private IEnumerator StopAndReport()
         {
             _busy = true;
-            yield return StopCoroutineSafeCore();
+            yield return StopCore();
             _status = "已停止并清理";
             _busy = false;
         }
 
-        private IEnumerator StopCoroutineSafeCore()
+        private IEnumerator StopCore()
         {
             // The source is stopped and detached before the request is aborted and the clip it
             // plays is destroyed.
@@ -512,7 +512,7 @@ namespace FenreRen
         {
             try
             {
-                // The same release as StopCoroutineSafeCore, done at once without waiting a frame.
+                // The same release as StopCore, done at once without waiting a frame.
                 if (_src != null) { _src.Stop(); _src.clip = null; }
                 if (_activeRequest != null) { _activeRequest.Abort(); _activeRequest.Dispose(); _activeRequest = null; }
                 if (_clip != null) UnityEngine.Object.Destroy(_clip);
