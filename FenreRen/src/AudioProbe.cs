@@ -270,7 +270,7 @@ namespace FenreRen
             }
             _busy = true;
 
-            // 阶段 3 的「从第 N 秒开始播」就靠这一下。
+            // 「从第 N 秒开始播」就靠这一下。
             // 但流式模式下，只要目标点还没被缓冲，这一下就不落位。
             var target = Plugin.SeekSeconds.Value;
             var len = _clip.length;
