@@ -81,12 +81,12 @@ namespace FenreRen
         public readonly long TotalSamples;   // 每声道采样数，0 = 头里没写
         public float Seconds => SampleRate > 0 ? TotalSamples / (float)SampleRate : 0f;
 
-        readonly byte[] _d;
+        readonly byte[] _data;
         long _bit;        // 读位置（比特）
 
         public FlacDecoder(byte[] data)
         {
-            _d = data;
+            _data = data;
             // 有的文件前面带 ID3v2 标签
             if (data.Length > 10 && data[0] == 'I' && data[1] == 'D' && data[2] == '3')
                 _bit = 8L * (10 + (data[6] << 21 | data[7] << 14 | data[8] << 7 | data[9]));
@@ -115,7 +115,7 @@ namespace FenreRen
             var outp = new float[Math.Max(TotalSamples, 4096) * Channels];
             long n = 0;
             var ch = new int[Channels][];
-            while ((_bit >> 3) + 2 <= _d.Length && _d[_bit >> 3] == 0xFF && (_d[(_bit >> 3) + 1] & 0xFE) == 0xF8)
+            while ((_bit >> 3) + 2 <= _data.Length && _data[_bit >> 3] == 0xFF && (_data[(_bit >> 3) + 1] & 0xFE) == 0xF8)
             {
                 int bs = Frame(ref ch, out int bits);
                 if (n + bs > outp.Length / Channels) Array.Resize(ref outp, (int)Math.Max(outp.Length * 2L, (n + bs) * Channels));
@@ -245,7 +245,7 @@ namespace FenreRen
             while (n > 0)
             {
                 int left = 8 - (int)(_bit & 7), take = Math.Min(left, n);
-                v = v << take | (uint)(_d[_bit >> 3] >> (left - take)) & (uint)((1 << take) - 1);
+                v = v << take | (uint)(_data[_bit >> 3] >> (left - take)) & (uint)((1 << take) - 1);
                 n -= take;
                 _bit += take;
             }
