@@ -249,9 +249,7 @@ namespace FenreRen
                 Log.LogInfo($"{Tag} 已回退 320k：{ShortenUrl(url)}");
             }
 
-            AudioType audioType = AudioType.MPEG;   // 网易云 mp3
-
-            UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(url, audioType);
+            UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(url, AudioType.MPEG);   // 网易云 mp3
             _req = req;   // 缓冲中被 Play/Stop 打断时，由 StopCore 中止并释放
             if (req.downloadHandler is DownloadHandlerAudioClip dh)
             {
