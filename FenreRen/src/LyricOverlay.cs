@@ -170,8 +170,7 @@ namespace FenreRen
                 _world.Hide();
                 return;
             }
-            float pos = _player.Time;
-            _world.Tick(_player, Camera.main, pos);
+            _world.Tick(_player, Camera.main, _player.Time);
         }
 
         float _extProbeAt;
