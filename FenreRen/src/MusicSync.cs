@@ -584,8 +584,7 @@ namespace FenreRen
                 Artists = a[baseIdx + 1] as string ?? "",
                 Album = a[baseIdx + 2] as string ?? ""
             };
-            string p = a[baseIdx + 3] as string;
-            s.Platform = ParsePlatform(p);
+            s.Platform = ParsePlatform(a[baseIdx + 3] as string);
             // The fallback applies only when the item is null or not a string; an empty string is
             // kept.
             s.SourceId = a[baseIdx + 4] as string ?? fallbackSourceId;
