@@ -210,15 +210,15 @@ namespace FenreRen
             if (!Plugin.LyricEnabled.Value || _extLines.Count == 0 || !InWorldScene) { _world.Hide(); return true; }
             // The bridge reports milliseconds, but the renderer takes seconds.
             _world.Tick(key, Camera.main, (float)(lb.PositionMsNow / 1000.0));
-            string x = lb.LineTextAt(lb.PositionMsNow);
+            string expected = lb.LineTextAt(lb.PositionMsNow);
             // _extDriftSince is -1 while the drawn line matches the source. A mismatch lasting
             // over 2 s rebuilds from the current text.
-            if (!string.IsNullOrEmpty(x) && !string.Equals(x, WorldLyricRenderer.LastLineText, StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(expected) && !string.Equals(expected, WorldLyricRenderer.LastLineText, StringComparison.Ordinal))
             { if (_extDriftSince < 0f) _extDriftSince = Time.unscaledTime;
               else if (Time.unscaledTime - _extDriftSince > 2f)     // 连续 2s 漂移 → 重建
               { _extDriftSince = -1f; _extLines.Clear(); FillLines(_extLines, lrc);
                 _world.SetLyrics(key, _extLines); _extCount = _extLines.Count;
-                Plugin.Log.LogWarning(Tag + " 本地歌词漂移 2s，已按最新歌词重建（" + _extLines.Count + " 行）· 期望「" + x + "」"); } }
+                Plugin.Log.LogWarning(Tag + " 本地歌词漂移 2s，已按最新歌词重建（" + _extLines.Count + " 行）· 期望「" + expected + "」"); } }
             else _extDriftSince = -1f;
             // A mismatch is logged at most once every 3 s.
             if (Time.unscaledTime >= _extProbeAt)      // 每 3s 探针：显示漂移
