@@ -8,7 +8,7 @@ namespace FenreRen.UI {
     /// </summary>
     internal static class Layout {
         // 窗口尺寸与各区域常量。
-        internal const float W = 832f, H = 722f, GripH = 26f;
+        internal const float W = 832f, H = 722f;
         internal const float SideX = 12f, SideY = 34f, SideW = 200f, SideH = 676f;
         internal const float PadX = 20f, ItemW = 184f;
         internal const float LyricLabelY = 240f, LyricGridY = 256f;
